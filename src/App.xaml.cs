@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Rectalog;
+
+public partial class App : Application
+{
+}

@@ -13,7 +13,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using WinForms = System.Windows.Forms;
-using static Rectalog.SvgSourceRenderer;
 
 
 namespace Rectalog

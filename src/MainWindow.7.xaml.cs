@@ -19,7 +19,7 @@ using System.Windows.Shapes;
 using WinPoint = System.Windows.Point;
 using Color = System.Windows.Media.Color;
 using ComboBox = System.Windows.Controls.ComboBox;
-using DpiScale = System.Windows.Media.DpiScale;
+using DpiScale = System.Windows.DpiScale;
 using System.Windows.Media.Effects;
 using Seg = System.Windows.Media.PathSegment;
 using Fig = System.Windows.Media.PathFigure;
@@ -91,7 +91,7 @@ namespace Rectalog
 
             // This fallback is used when no item is selected or the item's tag is not a ShapeKind
             // name.
-            return activeDrawCategory == DrawCategory.Pen ? ShapeKind.Pen : ShapeKind.Rectangle;
+            return activeDrawCategory == DrawCategory.Freehand ? ShapeKind.Pen : ShapeKind.Rectangle;
         }
 
         private void BeginDrawing(Point point)
@@ -378,7 +378,7 @@ namespace Rectalog
         {
             if (!IsEditableDrawShape(shape)) return false;
             bool pen = IsPenTag(shape.Tag?.ToString());
-            return activeDrawCategory == DrawCategory.Pen ? pen : !pen;
+            return activeDrawCategory == DrawCategory.Freehand ? pen : !pen;
         }
 
         /// <summary>
@@ -415,7 +415,7 @@ namespace Rectalog
             var shapes = GetDrawShapesInLayerOrder();
             if (shapes.Count == 0)
             {
-                StatusText.Text = activeDrawCategory == DrawCategory.Pen ? "選択できる描画がありません。" : "選択できる図形・線がありません。";
+                StatusText.Text = activeDrawCategory == DrawCategory.Freehand ? "選択できる描画がありません。" : "選択できる図形・線がありません。";
                 UpdateShapeNavigationControls();
                 return;
             }
@@ -467,7 +467,7 @@ namespace Rectalog
             UpdateToolPanels();
             UpdateToolHeader();
             UpdateWorkspacePanCursor();
-            string scope = activeDrawCategory == DrawCategory.Pen ? "描画" : "図形・線";
+            string scope = activeDrawCategory == DrawCategory.Freehand ? "描画" : "図形・線";
             StatusText.Text = $"{scope} {nextIndex + 1} / {shapes.Count} を選択しました。{scope}ツールを継続します。";
         }
 

@@ -14,7 +14,6 @@ using System.Xml.XPath;
 using DrawingRect = System.Drawing.Rectangle;
 using DrawingImage = System.Drawing.Image;
 using DrawingSize = System.Drawing.Size;
-using EffectMode = Rectalog.ShapeLighting.EffectMode;
 
 namespace Rectalog;
 

@@ -457,7 +457,7 @@ public partial class MainWindow
     private bool CanMoveBottomSelectedFreehandAtCurrentPointer()
     {
         if (WorkspaceHost is null || DrawingCanvas is null ||
-            currentTool != EditorTool.Pen ||
+            currentTool != EditorTool.Draw ||
             !useDrawMenuMoveBoundsForBottomSelectedFreehand ||
             selectedElement is not Shape shape ||
             !IsPenTag(shape.Tag?.ToString()))

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Windows;
@@ -244,69 +245,90 @@ public partial class MainWindow : Window
     /// </summary>
     public void InitializeComponent()
     {
+        Title = "Rectalog";
+        Width = 1280;
+        Height = 820;
         PreviewKeyDown += Window_KeyDown;
         PreviewKeyUp += Window_KeyUp;
         DragOver += Window_DragOver;
         Drop += Window_Drop;
         Closing += Window_Closing;
 
-        WpfButton AddButton(WpfPanel parent, RoutedEventHandler click)
+        WpfButton AddButton(WpfPanel parent, RoutedEventHandler click, string? content = null)
         {
-            var button = new WpfButton();
+            var button = new WpfButton { Content = content };
             button.Click += click;
             parent.Children.Add(button);
             return button;
         }
 
-        WpfButton AddTopMenuButton(RoutedEventHandler click)
+        WpfButton AddTopMenuButton(RoutedEventHandler click, string content)
         {
-            var button = AddButton(FileToolbarPanel, click);
+            var button = AddButton(FileToolbarPanel, click, content);
             button.PreviewMouseLeftButtonDown += TopMenuButton_PreviewMouseLeftButtonDown;
             return button;
         }
 
-        WpfButton AddColorButton(WpfPanel parent, RoutedEventHandler click, out Border preview)
+        WpfButton AddColorButton(WpfPanel parent, RoutedEventHandler click, string caption, string hex, out Border preview)
         {
             var button = AddButton(parent, click);
-            preview = new Border();
+            preview = new Border { Width = 28, Height = 16, Background = BrushFromHex(hex) };
             button.Content = preview;
+            button.ToolTip = caption;
             return button;
         }
 
-        TextBlock AddText(WpfPanel parent)
+        void AddColorSwatch(WpfPanel palette, RoutedEventHandler click, string hex)
         {
-            var text = new TextBlock();
+            var swatch = AddButton(palette, click);
+            swatch.Tag = hex;
+            swatch.ToolTip = hex;
+            swatch.Background = BrushFromHex(hex);
+            swatch.Width = 22;
+            swatch.Height = 22;
+        }
+
+        TextBlock AddText(WpfPanel parent, string initialText = "")
+        {
+            var text = new TextBlock { Text = initialText };
             parent.Children.Add(text);
             return text;
         }
 
-        Slider AddSlider(WpfPanel parent, RoutedPropertyChangedEventHandler<double> changed)
+        Slider AddSlider(WpfPanel parent, RoutedPropertyChangedEventHandler<double> changed, string caption, double minimum, double maximum, double value)
         {
-            var slider = new Slider();
+            var slider = new Slider { Minimum = minimum, Maximum = maximum, Value = value, ToolTip = caption };
             slider.ValueChanged += changed;
             parent.Children.Add(slider);
             return slider;
         }
 
-        WpfComboBox AddComboBox(WpfPanel parent, SelectionChangedEventHandler changed)
+        WpfComboBox AddComboBox(WpfPanel parent, SelectionChangedEventHandler changed, string caption, string? selectedTag = null, params (string Content, string Tag)[] items)
         {
-            var comboBox = new WpfComboBox();
+            var comboBox = new WpfComboBox { ToolTip = caption };
+            foreach (var (content, tag) in items)
+            {
+                var item = new ComboBoxItem { Content = content, Tag = tag };
+                comboBox.Items.Add(item);
+                if (tag == selectedTag)
+                    comboBox.SelectedItem = item;
+            }
             comboBox.SelectionChanged += changed;
             parent.Children.Add(comboBox);
             return comboBox;
         }
 
-        StackPanel AddCategory(out Border panel)
+        StackPanel AddCategory(out Border panel, Visibility visibility = Visibility.Collapsed)
         {
             var content = new StackPanel();
-            panel = new Border { Child = content };
+            panel = new Border { Child = content, Visibility = visibility };
             LeftControlPanel.Children.Add(panel);
             return content;
         }
 
-        WpfThumb AddCropHandle()
+        WpfThumb AddCropHandle(string direction)
         {
-            var handle = new WpfThumb();
+            var handle = new WpfThumb { Tag = direction };
             handle.DragStarted += CropHandle_DragStarted;
             handle.DragCompleted += CropHandle_DragCompleted;
             handle.DragDelta += CropHandle_DragDelta;
@@ -314,9 +336,9 @@ public partial class MainWindow : Window
             return handle;
         }
 
-        WpfThumb AddBubbleResizeHandle()
+        WpfThumb AddBubbleResizeHandle(string direction)
         {
-            var handle = new WpfThumb();
+            var handle = new WpfThumb { Tag = direction };
             handle.DragStarted += BubbleResizeHandle_DragStarted;
             handle.DragDelta += BubbleResizeHandle_DragDelta;
             handle.DragCompleted += BubbleTransform_DragCompleted;
@@ -336,15 +358,15 @@ public partial class MainWindow : Window
 
         FileToolbarPanel = new StackPanel { Orientation = WpfOrientation.Horizontal };
         headerPanel.Children.Add(FileToolbarPanel);
-        TopNewImageButton = AddTopMenuButton(NewImage_Click);
-        TopOpenImageButton = AddTopMenuButton(OpenImage_Click);
-        SaveButton = AddTopMenuButton(SaveImage_Click);
-        GridButton = AddTopMenuButton(GridButton_Click);
-        ResizeButton = AddTopMenuButton(ResizeButton_Click);
-        MarginButton = AddTopMenuButton(MarginButton_Click);
-        UndoButton = AddTopMenuButton(Undo_Click);
-        RedoButton = AddTopMenuButton(Redo_Click);
-        InformationButton = AddButton(headerPanel, InformationButton_Click);
+        TopNewImageButton = AddTopMenuButton(NewImage_Click, "新規作成");
+        TopOpenImageButton = AddTopMenuButton(OpenImage_Click, "画像を開く");
+        SaveButton = AddTopMenuButton(SaveImage_Click, "保存");
+        GridButton = AddTopMenuButton(GridButton_Click, "グリッド");
+        ResizeButton = AddTopMenuButton(ResizeButton_Click, "リサイズ");
+        MarginButton = AddTopMenuButton(MarginButton_Click, "余白");
+        UndoButton = AddTopMenuButton(Undo_Click, "元に戻す");
+        RedoButton = AddTopMenuButton(Redo_Click, "やり直す");
+        InformationButton = AddButton(headerPanel, InformationButton_Click, "情報");
         FileNameText = AddText(headerPanel);
         FileSizeText = AddText(headerPanel);
 
@@ -358,39 +380,41 @@ public partial class MainWindow : Window
         // Left panel: tools and their settings
         LeftControlPanel = new StackPanel();
         mainGrid.Children.Add(LeftControlPanel);
-        SelectToolButton = AddButton(LeftControlPanel, ToolButton_Click);
-        TextToolButton = AddButton(LeftControlPanel, ToolButton_Click);
-        FreehandToolButton = AddButton(LeftControlPanel, DrawCategoryButton_Click);
-        DrawToolButton = AddButton(LeftControlPanel, DrawCategoryButton_Click);
-        IconToolButton = AddButton(LeftControlPanel, IconToolButton_Click);
-        CropToolButton = AddButton(LeftControlPanel, ToolButton_Click);
+        SelectToolButton = AddButton(LeftControlPanel, ToolButton_Click, "選択・移動");
+        TextToolButton = AddButton(LeftControlPanel, ToolButton_Click, "文字");
+        FreehandToolButton = AddButton(LeftControlPanel, DrawCategoryButton_Click, "描画");
+        FreehandToolButton.CommandParameter = "Freehand";
+        DrawToolButton = AddButton(LeftControlPanel, DrawCategoryButton_Click, "図形・線");
+        DrawToolButton.CommandParameter = "Shapes";
+        IconToolButton = AddButton(LeftControlPanel, IconToolButton_Click, "アイコン");
+        CropToolButton = AddButton(LeftControlPanel, ToolButton_Click, "トリミング");
 
         var selectCategory = AddCategory(out SelectCategoryPanel);
-        AddButton(selectCategory, HelpTextButton_Click);
+        AddButton(selectCategory, HelpTextButton_Click, "画像上のオブジェクトをクリックして選択し、ドラッグで移動します。矢印キーで1px（Shift+矢印で10px）動かせます。Deleteで削除、Escで選択を解除します。");
 
         var textCategory = AddCategory(out TextCategoryPanel);
-        AddNewTextButton = AddButton(textCategory, TextToolButton_Click);
-        EditSelectedTextButton = AddButton(textCategory, EditSelectedTextButton_Click);
-        PreviousTextButton = AddButton(textCategory, PreviousTextButton_Click);
-        NextTextButton = AddButton(textCategory, NextTextButton_Click);
-        AddButton(textCategory, HelpTextButton_Click);
+        AddNewTextButton = AddButton(textCategory, TextToolButton_Click, "新しい文字");
+        EditSelectedTextButton = AddButton(textCategory, EditSelectedTextButton_Click, "文字を編集");
+        PreviousTextButton = AddButton(textCategory, PreviousTextButton_Click, "◀");
+        NextTextButton = AddButton(textCategory, NextTextButton_Click, "▶");
+        AddButton(textCategory, HelpTextButton_Click, "「新しい文字」で文字を作成し、設定画面で内容・フォント・色などを決めてOKで確定します。作成済みの文字は◀ ▶で選び、「文字を編集」で変更できます。");
 
         var drawCategory = AddCategory(out DrawingSettingsPanel);
-        ShapeTypeComboBox = AddComboBox(drawCategory, ShapeTypeComboBox_SelectionChanged);
-        DrawColorButton = AddColorButton(drawCategory, DrawColorButton_Click, out DrawColorPreview);
-        DrawStrokeWidthSlider = AddSlider(drawCategory, DrawStrokeWidthSlider_ValueChanged);
+        ShapeTypeComboBox = AddComboBox(drawCategory, ShapeTypeComboBox_SelectionChanged, "種類");
+        DrawColorButton = AddColorButton(drawCategory, DrawColorButton_Click, "色", strokeColorHex, out DrawColorPreview);
+        DrawStrokeWidthSlider = AddSlider(drawCategory, DrawStrokeWidthSlider_ValueChanged, "太さ", 1, 60, 4);
         DrawStrokeWidthValueText = AddText(drawCategory);
-        DrawOpacitySlider = AddSlider(drawCategory, DrawOpacitySlider_ValueChanged);
+        DrawOpacitySlider = AddSlider(drawCategory, DrawOpacitySlider_ValueChanged, "不透明度 (%)", 1, 100, 100);
         DrawOpacityValueText = AddText(drawCategory);
         PenStabilizationRow = new Grid();
         PenStabilizationRow.ColumnDefinitions.Add(new ColumnDefinition());
         PenStabilizationRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         drawCategory.Children.Add(PenStabilizationRow);
-        PenStabilizationSlider = AddSlider(PenStabilizationRow, PenStabilizationSlider_ValueChanged);
-        PenStabilizationValueText = AddText(PenStabilizationRow);
+        PenStabilizationSlider = AddSlider(PenStabilizationRow, PenStabilizationSlider_ValueChanged, "手ぶれ補正", 0, 20, 5);
+        PenStabilizationValueText = AddText(PenStabilizationRow, PenStabilizationSlider.Value.ToString("0"));
         Grid.SetColumn(PenStabilizationValueText, 1);
-        PreviousShapeButton = AddButton(drawCategory, PreviousShapeButton_Click);
-        NextShapeButton = AddButton(drawCategory, NextShapeButton_Click);
+        PreviousShapeButton = AddButton(drawCategory, PreviousShapeButton_Click, "◀");
+        NextShapeButton = AddButton(drawCategory, NextShapeButton_Click, "▶");
         DrawCategoryHelpText = AddButton(drawCategory, HelpTextButton_Click);
         DrawExistingHelpText = AddButton(drawCategory, HelpTextButton_Click);
 
@@ -399,45 +423,47 @@ public partial class MainWindow : Window
         iconCategory.Children.Add(IconPreviewImage);
         IconPreviewEmptyText = AddText(iconCategory);
         IconNameText = AddText(iconCategory);
-        ChooseIconButton = AddButton(iconCategory, ChooseIconButton_Click);
-        IconColorButton = AddColorButton(iconCategory, IconColorButton_Click, out IconColorPreview);
-        IconOpacitySlider = AddSlider(iconCategory, IconOpacitySlider_ValueChanged);
+        ChooseIconButton = AddButton(iconCategory, ChooseIconButton_Click, "アイコンを選ぶ");
+        IconColorButton = AddColorButton(iconCategory, IconColorButton_Click, "色", bootstrapIconColorHex, out IconColorPreview);
+        IconOpacitySlider = AddSlider(iconCategory, IconOpacitySlider_ValueChanged, "不透明度 (%)", 0, 100, 100);
         IconOpacitySlider.PreviewMouseLeftButtonUp += IconOpacitySlider_MouseButtonUp;
         IconOpacitySlider.LostMouseCapture += IconOpacitySlider_LostMouseCapture;
         IconOpacitySlider.PreviewKeyUp += IconOpacitySlider_KeyUp;
         IconOpacityText = AddText(iconCategory);
-        PlaceIconButton = AddButton(iconCategory, PlaceIconButton_Click);
-        PreviousIconButton = AddButton(iconCategory, PreviousIconButton_Click);
-        NextIconButton = AddButton(iconCategory, NextIconButton_Click);
-        AddButton(iconCategory, HelpTextButton_Click);
+        PlaceIconButton = AddButton(iconCategory, PlaceIconButton_Click, "配置");
+        PreviousIconButton = AddButton(iconCategory, PreviousIconButton_Click, "◀");
+        NextIconButton = AddButton(iconCategory, NextIconButton_Click, "▶");
+        AddButton(iconCategory, HelpTextButton_Click, "「アイコンを選ぶ」で一覧から選び、色と不透明度を決めて「配置」で画像に追加します。作成済みのアイコンは◀ ▶で選択できます。");
 
-        BubbleToolButton = AddButton(LeftControlPanel, ToolButton_Click);
+        BubbleToolButton = AddButton(LeftControlPanel, ToolButton_Click, "吹き出し");
 
-        var bubbleCategory = AddCategory(out BubbleSettingsPanel);
-        BubbleTypeComboBox = AddComboBox(bubbleCategory, BubbleSetting_Changed);
-        BubbleTailComboBox = AddComboBox(bubbleCategory, BubbleSetting_Changed);
-        BubbleFillColorButton = AddColorButton(bubbleCategory, BubbleFillColorButton_Click, out BubbleFillColorPreview);
-        BubbleStrokeColorButton = AddColorButton(bubbleCategory, BubbleStrokeColorButton_Click, out BubbleStrokeColorPreview);
+        var bubbleCategory = AddCategory(out BubbleSettingsPanel, Visibility.Visible);
+        BubbleTypeComboBox = AddComboBox(bubbleCategory, BubbleSetting_Changed, "種類", "Oval",
+            new[] { "Oval", "Rounded", "Square", "Cloud", "Jagged", "Caption", "Design01" }.Select(type => (GetBubbleTypeLabel(type), type)).ToArray());
+        BubbleTailComboBox = AddComboBox(bubbleCategory, BubbleSetting_Changed, "しっぽの向き", "BottomLeft",
+            new[] { "TopLeft", "TopRight", "Left", "Right", "BottomLeft", "Center", "BottomRight" }.Select(tail => (GetBubbleTailLabel(tail), tail)).ToArray());
+        BubbleFillColorButton = AddColorButton(bubbleCategory, BubbleFillColorButton_Click, "塗りの色", bubbleFillColorHex, out BubbleFillColorPreview);
+        BubbleStrokeColorButton = AddColorButton(bubbleCategory, BubbleStrokeColorButton_Click, "線の色", bubbleStrokeColorHex, out BubbleStrokeColorPreview);
         var bubbleStrokeWidthRow = new StackPanel { Orientation = WpfOrientation.Horizontal };
         bubbleCategory.Children.Add(bubbleStrokeWidthRow);
-        BubbleStrokeWidthTextBox = new WpfTextBox();
+        BubbleStrokeWidthTextBox = new WpfTextBox { Text = "2", ToolTip = "線の太さ" };
         BubbleStrokeWidthTextBox.TextChanged += BubbleStrokeWidthTextBox_TextChanged;
         bubbleStrokeWidthRow.Children.Add(BubbleStrokeWidthTextBox);
         for (int i = 0; i < 2; i++)
         {
-            var stepButton = new WpfRepeatButton();
+            var stepButton = new WpfRepeatButton { Content = i == 0 ? "－" : "＋", Tag = i == 0 ? "-1" : "+1" };
             stepButton.Click += BubbleStrokeWidthStep_Click;
             bubbleStrokeWidthRow.Children.Add(stepButton);
         }
-        AddButton(bubbleCategory, HelpTextButton_Click);
+        AddButton(bubbleCategory, HelpTextButton_Click, "種類・しっぽの向き・色・線の太さを選び、画像上をドラッグして吹き出しを配置します。Escで作成をキャンセルできます。");
 
         var cropCategory = AddCategory(out CropSettingsInlinePanel);
-        CropFreeModeButton = AddButton(cropCategory, CropFreeModeButton_Click);
-        CropFixedModeButton = AddButton(cropCategory, CropFixedModeButton_Click);
+        CropFreeModeButton = AddButton(cropCategory, CropFreeModeButton_Click, "自由トリミング");
+        CropFixedModeButton = AddButton(cropCategory, CropFixedModeButton_Click, "サイズ割り当て");
         CropFixedOptionsPanel = new StackPanel();
         cropCategory.Children.Add(CropFixedOptionsPanel);
-        CropWidthTextBox = new WpfTextBox();
-        CropHeightTextBox = new WpfTextBox();
+        CropWidthTextBox = new WpfTextBox { ToolTip = "幅 (px)" };
+        CropHeightTextBox = new WpfTextBox { ToolTip = "高さ (px)" };
         foreach (var sizeTextBox in new[] { CropWidthTextBox, CropHeightTextBox })
         {
             sizeTextBox.TextChanged += CropSizeTextBox_TextChanged;
@@ -445,8 +471,8 @@ public partial class MainWindow : Window
             sizeTextBox.PreviewKeyDown += CropSizeTextBox_PreviewKeyDown;
             CropFixedOptionsPanel.Children.Add(sizeTextBox);
         }
-        CropInlineExecuteButton = AddButton(cropCategory, ApplyCrop_Click);
-        AddButton(cropCategory, HelpTextButton_Click);
+        CropInlineExecuteButton = AddButton(cropCategory, ApplyCrop_Click, "実行");
+        AddButton(cropCategory, HelpTextButton_Click, "自由トリミング：画像上をドラッグして範囲を作り、「実行」を押します。サイズ割り当て：幅と高さを数値で指定し、枠を動かして「実行」を押します。");
 
         // Workspace
         WorkspaceHost = new Grid();
@@ -502,14 +528,14 @@ public partial class MainWindow : Window
         CropSelectionContrastRectangle = new WpfRectangle();
         InteractionCanvas.Children.Add(CropSelectionContrastRectangle);
 
-        CropHandleTopLeft = AddCropHandle();
-        CropHandleTop = AddCropHandle();
-        CropHandleTopRight = AddCropHandle();
-        CropHandleLeft = AddCropHandle();
-        CropHandleRight = AddCropHandle();
-        CropHandleBottomLeft = AddCropHandle();
-        CropHandleBottom = AddCropHandle();
-        CropHandleBottomRight = AddCropHandle();
+        CropHandleTopLeft = AddCropHandle("TopLeft");
+        CropHandleTop = AddCropHandle("Top");
+        CropHandleTopRight = AddCropHandle("TopRight");
+        CropHandleLeft = AddCropHandle("Left");
+        CropHandleRight = AddCropHandle("Right");
+        CropHandleBottomLeft = AddCropHandle("BottomLeft");
+        CropHandleBottom = AddCropHandle("Bottom");
+        CropHandleBottomRight = AddCropHandle("BottomRight");
 
         PenSelectionFrame = new WpfRectangle();
         InteractionCanvas.Children.Add(PenSelectionFrame);
@@ -522,14 +548,14 @@ public partial class MainWindow : Window
         BubbleRotateHandle.DragDelta += BubbleRotateHandle_DragDelta;
         BubbleRotateHandle.DragCompleted += BubbleTransform_DragCompleted;
         BubbleTransformAdorner.Children.Add(BubbleRotateHandle);
-        AddBubbleResizeHandle();
-        AddBubbleResizeHandle();
-        BubbleHandleTop = AddBubbleResizeHandle();
-        BubbleHandleLeft = AddBubbleResizeHandle();
-        BubbleHandleRight = AddBubbleResizeHandle();
-        BubbleHandleBottom = AddBubbleResizeHandle();
-        AddBubbleResizeHandle();
-        AddBubbleResizeHandle();
+        AddBubbleResizeHandle("TopLeft");
+        AddBubbleResizeHandle("TopRight");
+        BubbleHandleTop = AddBubbleResizeHandle("Top");
+        BubbleHandleLeft = AddBubbleResizeHandle("Left");
+        BubbleHandleRight = AddBubbleResizeHandle("Right");
+        BubbleHandleBottom = AddBubbleResizeHandle("Bottom");
+        AddBubbleResizeHandle("BottomLeft");
+        AddBubbleResizeHandle("BottomRight");
 
         NavigatorPanel = new Border();
         WorkspaceHost.Children.Add(NavigatorPanel);
@@ -545,7 +571,7 @@ public partial class MainWindow : Window
         NavigatorCanvas.Children.Add(NavigatorImageBorder);
         NavigatorViewportRect = new WpfRectangle();
         NavigatorCanvas.Children.Add(NavigatorViewportRect);
-        NavigatorHintText = AddText(navigatorContent);
+        NavigatorHintText = AddText(navigatorContent, "ドラッグで表示位置を移動");
 
         EmptyStatePanel = new StackPanel();
         WorkspaceHost.Children.Add(EmptyStatePanel);
@@ -554,79 +580,91 @@ public partial class MainWindow : Window
         RightControlPanel = new StackPanel();
         Grid.SetColumn(RightControlPanel, 2);
         mainGrid.Children.Add(RightControlPanel);
-        ImageProcessingButton = AddButton(RightControlPanel, ImageProcessingButton_Click);
-        MosaicButton = AddButton(RightControlPanel, MosaicButton_Click);
-        BubbleButton = AddButton(RightControlPanel, BubbleButton_Click);
-        PaintBucketButton = AddButton(RightControlPanel, PaintBucketButton_Click);
-        RotateLeftButton = AddButton(RightControlPanel, RotateLeftButton_Click);
-        RotateRightButton = AddButton(RightControlPanel, RotateRightButton_Click);
-        MirrorButton = AddButton(RightControlPanel, MirrorButton_Click);
-        FlipVerticalButton = AddButton(RightControlPanel, FlipVerticalButton_Click);
-        ImageImportButton = AddButton(RightControlPanel, ImageImport_Click);
-        ClipboardPasteButton = AddButton(RightControlPanel, ClipboardPasteButton_Click);
-        SvgMaterialButton = AddButton(RightControlPanel, SvgColorTest_Click);
-        AddButton(RightControlPanel, HelpTextButton_Click);
+        ImageProcessingButton = AddButton(RightControlPanel, ImageProcessingButton_Click, "画像処理");
+        MosaicButton = AddButton(RightControlPanel, MosaicButton_Click, "モザイク");
+        BubbleButton = AddButton(RightControlPanel, BubbleButton_Click, "吹き出し設定");
+        PaintBucketButton = AddButton(RightControlPanel, PaintBucketButton_Click, "バケツ");
+        RotateLeftButton = AddButton(RightControlPanel, RotateLeftButton_Click, "左回転");
+        RotateRightButton = AddButton(RightControlPanel, RotateRightButton_Click, "右回転");
+        MirrorButton = AddButton(RightControlPanel, MirrorButton_Click, "鏡面");
+        FlipVerticalButton = AddButton(RightControlPanel, FlipVerticalButton_Click, "上下反転");
+        ImageImportButton = AddButton(RightControlPanel, ImageImport_Click, "画像を追加");
+        ClipboardPasteButton = AddButton(RightControlPanel, ClipboardPasteButton_Click, "貼り付け");
+        SvgMaterialButton = AddButton(RightControlPanel, SvgColorTest_Click, "SVG素材");
+        AddButton(RightControlPanel, HelpTextButton_Click, "左回転・右回転・鏡面・上下反転は、選択中のオブジェクトがあればそれに、なければ土台画像に適用します。「画像を追加」「貼り付け」「SVG素材」は画像をオブジェクトとして重ねます。Ctrl+Vでクリップボードの画像を土台として貼り付けます。");
 
         ObjectOpacityPanel = new StackPanel();
         RightControlPanel.Children.Add(ObjectOpacityPanel);
-        ObjectOpacityText = AddText(ObjectOpacityPanel);
-        ObjectOpacitySlider = AddSlider(ObjectOpacityPanel, ObjectOpacitySlider_ValueChanged);
+        ObjectOpacityText = AddText(ObjectOpacityPanel, "100%");
+        ObjectOpacitySlider = AddSlider(ObjectOpacityPanel, ObjectOpacitySlider_ValueChanged, "不透明度 (%)", 0, 100, 100);
         ObjectOpacitySlider.PreviewMouseLeftButtonUp += ObjectOpacitySlider_MouseButtonUp;
         ObjectOpacitySlider.LostMouseCapture += ObjectOpacitySlider_LostMouseCapture;
         ObjectOpacitySlider.PreviewKeyUp += ObjectOpacitySlider_KeyUp;
-        AddButton(RightControlPanel, HelpTextButton_Click);
+        AddButton(RightControlPanel, HelpTextButton_Click, "「選択・移動」で選んだ吹き出しや画像の不透明度を変更します。");
 
-        BringToFrontButton = AddButton(RightControlPanel, BringToFrontButton_Click);
-        BringForwardButton = AddButton(RightControlPanel, BringForwardButton_Click);
-        SendBackwardButton = AddButton(RightControlPanel, SendBackwardButton_Click);
-        SendToBackButton = AddButton(RightControlPanel, SendToBackButton_Click);
-        DeleteSelectedObjectButton = AddButton(RightControlPanel, DeleteSelectedObjectButton_Click);
-        MergeObjectsButton = AddButton(RightControlPanel, MergeObjectsButton_Click);
+        BringToFrontButton = AddButton(RightControlPanel, BringToFrontButton_Click, "最前面へ");
+        BringForwardButton = AddButton(RightControlPanel, BringForwardButton_Click, "前面へ");
+        SendBackwardButton = AddButton(RightControlPanel, SendBackwardButton_Click, "背面へ");
+        SendToBackButton = AddButton(RightControlPanel, SendToBackButton_Click, "最背面へ");
+        DeleteSelectedObjectButton = AddButton(RightControlPanel, DeleteSelectedObjectButton_Click, "削除");
+        MergeObjectsButton = AddButton(RightControlPanel, MergeObjectsButton_Click, "画像とオブジェクトを統合");
 
-        SaveFormatComboBox = AddComboBox(RightControlPanel, SaveFormatComboBox_SelectionChanged);
-        QualitySlider = AddSlider(RightControlPanel, QualitySlider_ValueChanged);
+        SaveFormatComboBox = AddComboBox(RightControlPanel, SaveFormatComboBox_SelectionChanged, "保存形式", ".webp",
+            ("WebP", ".webp"), ("PNG", ".png"), ("JPG", ".jpg"));
+        QualitySlider = AddSlider(RightControlPanel, QualitySlider_ValueChanged, "保存品質", 1, 100, 90);
         QualityText = AddText(RightControlPanel);
-        PreserveTransparencyCheckBox = new WpfCheckBox();
+        PreserveTransparencyCheckBox = new WpfCheckBox { Content = "透過を保持" };
         PreserveTransparencyCheckBox.Checked += SaveTransparencyOption_Changed;
         PreserveTransparencyCheckBox.Unchecked += SaveTransparencyOption_Changed;
         RightControlPanel.Children.Add(PreserveTransparencyCheckBox);
         TransparencySaveNoteText = AddText(RightControlPanel);
-        EstimateButton = AddButton(RightControlPanel, EstimateSize_Click);
+        EstimateButton = AddButton(RightControlPanel, EstimateSize_Click, "容量を計算");
         EstimatedSizeText = AddText(RightControlPanel);
         ActiveToolText = AddText(RightControlPanel);
 
-        SelectSettingsPanel = new StackPanel();
+        SelectSettingsPanel = new StackPanel { Visibility = Visibility.Collapsed };
         RightControlPanel.Children.Add(SelectSettingsPanel);
-        CropSettingsPanel = new StackPanel();
+        CropSettingsPanel = new StackPanel { Visibility = Visibility.Collapsed };
         RightControlPanel.Children.Add(CropSettingsPanel);
 
-        TextSettingsPanel = new StackPanel();
+        TextSettingsPanel = new StackPanel { Visibility = Visibility.Collapsed };
         RightControlPanel.Children.Add(TextSettingsPanel);
-        AddTextButton = AddButton(TextSettingsPanel, AddTextButton_Click);
+        AddTextButton = AddButton(TextSettingsPanel, AddTextButton_Click, "文字を追加");
         TextInputBox = new WpfTextBox();
         TextInputBox.TextChanged += TextInputBox_TextChanged;
         TextSettingsPanel.Children.Add(TextInputBox);
-        FontFamilyComboBox = AddComboBox(TextSettingsPanel, TextStyleControl_Changed);
-        FontSizeComboBox = AddComboBox(TextSettingsPanel, TextStyleControl_Changed);
+        FontFamilyComboBox = AddComboBox(TextSettingsPanel, TextStyleControl_Changed, "フォント");
+        FontSizeComboBox = AddComboBox(TextSettingsPanel, TextStyleControl_Changed, "サイズ");
+        FontSizeComboBox.IsEditable = true;
+        foreach (int size in new[] { 10, 12, 14, 16, 18, 20, 24, 28, 32, 36, 40, 48, 54, 64, 72, 80, 96, 100, 120, 160, 200, 300, 400, 500, 600, 800, 1000 }.Where(size => size <= MaxTextFontSize))
+        {
+            FontSizeComboBox.Items.Add(size.ToString(CultureInfo.InvariantCulture));
+        }
+        FontSizeComboBox.Text = "48";
         FontSizeComboBox.LostFocus += TextStyleControl_LostFocus;
+        string[] paletteHexColors =
+        {
+            "#111111", "#FFFFFF", "#757575", "#E53935", "#FB8C00", "#FDD835",
+            "#43A047", "#00ACC1", "#1E88E5", "#3949AB", "#8E24AA", "#D81B60"
+        };
         TextColorPalette = new WrapPanel();
         TextSettingsPanel.Children.Add(TextColorPalette);
         for (int i = 0; i < 12; i++)
         {
-            AddButton(TextColorPalette, TextColorSwatch_Click);
+            AddColorSwatch(TextColorPalette, TextColorSwatch_Click, paletteHexColors[i]);
         }
-        AdvancedTextColorButton = AddButton(TextSettingsPanel, AdvancedTextColorButton_Click);
-        TextAngleText = AddText(TextSettingsPanel);
-        TextDoneButton = AddButton(TextSettingsPanel, TextDoneButton_Click);
+        AdvancedTextColorButton = AddButton(TextSettingsPanel, AdvancedTextColorButton_Click, "その他の色…");
+        TextAngleText = AddText(TextSettingsPanel, "角度 0°");
+        TextDoneButton = AddButton(TextSettingsPanel, TextDoneButton_Click, "完了");
 
         StrokeColorPalette = new WrapPanel();
         RightControlPanel.Children.Add(StrokeColorPalette);
         for (int i = 0; i < 12; i++)
         {
-            AddButton(StrokeColorPalette, StrokeColorSwatch_Click);
+            AddColorSwatch(StrokeColorPalette, StrokeColorSwatch_Click, paletteHexColors[i]);
         }
-        AdvancedStrokeColorButton = AddButton(RightControlPanel, AdvancedStrokeColorButton_Click);
-        StrokeWidthSlider = AddSlider(RightControlPanel, StrokeWidthSlider_ValueChanged);
+        AdvancedStrokeColorButton = AddButton(RightControlPanel, AdvancedStrokeColorButton_Click, "その他の色…");
+        StrokeWidthSlider = AddSlider(RightControlPanel, StrokeWidthSlider_ValueChanged, "線の太さ", 1, 60, 4);
         StrokeWidthText = AddText(RightControlPanel);
 
         // Status bar: status, object navigation, rotation and zoom
@@ -635,36 +673,58 @@ public partial class MainWindow : Window
         rootGrid.Children.Add(statusBar);
         StatusText = AddText(statusBar);
         ImageInfoText = AddText(statusBar);
-        PreviousObjectButton = AddButton(statusBar, PreviousObjectButton_Click);
-        NextObjectButton = AddButton(statusBar, NextObjectButton_Click);
-        ObjectRotationSlider = AddSlider(statusBar, ObjectRotationSlider_ValueChanged);
+        PreviousObjectButton = AddButton(statusBar, PreviousObjectButton_Click, "◀");
+        NextObjectButton = AddButton(statusBar, NextObjectButton_Click, "▶");
+        ObjectRotationSlider = AddSlider(statusBar, ObjectRotationSlider_ValueChanged, "回転 (°)", -180, 180, 0);
         ObjectRotationSlider.PreviewMouseLeftButtonUp += ObjectRotationSlider_MouseButtonUp;
         ObjectRotationSlider.LostMouseCapture += ObjectRotationSlider_LostMouseCapture;
         ObjectRotationSlider.PreviewKeyUp += ObjectRotationSlider_KeyUp;
-        ObjectRotationText = AddText(statusBar);
-        ResetObjectRotationButton = AddButton(statusBar, ResetObjectRotationButton_Click);
-        AddButton(statusBar, ZoomOut_Click);
+        ObjectRotationText = AddText(statusBar, "0°");
+        ResetObjectRotationButton = AddButton(statusBar, ResetObjectRotationButton_Click, "回転リセット");
+        AddButton(statusBar, ZoomOut_Click, "－");
         ZoomButton = AddButton(statusBar, ZoomButton_Click);
         var zoomMenu = new System.Windows.Controls.ContextMenu();
         for (int i = 0; i < 10; i++)
         {
-            var zoomItem = new System.Windows.Controls.MenuItem();
+            // The first item fits the image to the window; the others are the zoomLevels presets
+            // from 25% up, tagged with the factor ZoomMenuItem_Click parses.
+            var zoomItem = new System.Windows.Controls.MenuItem
+            {
+                Header = i == 0 ? "全体表示" : $"{zoomLevels[i] * 100:0}%",
+                Tag = i == 0 ? "Fit" : zoomLevels[i].ToString(CultureInfo.InvariantCulture)
+            };
             zoomItem.Click += ZoomMenuItem_Click;
             zoomMenu.Items.Add(zoomItem);
         }
         ZoomButton.ContextMenu = zoomMenu;
-        AddButton(statusBar, ZoomIn_Click);
+        AddButton(statusBar, ZoomIn_Click, "＋");
 
         // Help overlay
-        HelpOverlay = new Grid();
+        HelpOverlay = new Grid
+        {
+            Visibility = Visibility.Collapsed,
+            IsHitTestVisible = false,
+            Opacity = 0,
+            Background = new SolidColorBrush(WpfColor.FromArgb(0x66, 0, 0, 0))
+        };
         Grid.SetRowSpan(HelpOverlay, 3);
         HelpOverlay.MouseLeftButtonDown += HelpOverlay_MouseLeftButtonDown;
         rootGrid.Children.Add(HelpOverlay);
-        HelpOverlayTranslate = new TranslateTransform();
+        HelpOverlayTranslate = new TranslateTransform { Y = 8 };
         var helpContent = new StackPanel();
-        HelpOverlayCard = new Border { RenderTransform = HelpOverlayTranslate, Child = helpContent };
+        HelpOverlayCard = new Border
+        {
+            RenderTransform = HelpOverlayTranslate,
+            Child = helpContent,
+            Background = Brushes.White,
+            Padding = new Thickness(16),
+            MaxWidth = 520,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
         HelpOverlay.Children.Add(HelpOverlayCard);
-        AddButton(helpContent, CloseHelpOverlay_Click);
+        AddButton(helpContent, CloseHelpOverlay_Click, "閉じる");
         HelpOverlayText = AddText(helpContent);
+        HelpOverlayText.TextWrapping = TextWrapping.Wrap;
     }
 }

@@ -750,5 +750,272 @@ namespace Rectalog
             if (length < 0.0001f) return new SKPoint(0f, 1f);
             return new SKPoint(x / length, y / length);
         }
+
+        /// <summary>
+        /// Used for SVG rasters, which are made larger than they are shown, and for enlarged or
+        /// rotated bitmaps. Mitchell keeps edges smooth without the ringing of sharper cubics.
+        /// </summary>
+        private static readonly SKSamplingOptions SkiaBridgeCubicSampling = new(SKCubicResampler.Mitchell);
+
+        /// <summary>
+        /// Chooses how a bitmap is filtered for a rotation angle and a zoom (drawn size over pixel
+        /// size). Shrinking uses linear filtering with mipmaps so detail does not alias; an upright
+        /// bitmap at its own size uses plain linear filtering, which keeps pixels exact when they
+        /// line up; enlarging or rotating uses the cubic resampler.
+        /// </summary>
+        private static SKSamplingOptions ResolveSkiaBridgeSampling(double angle, double zoomX, double zoomY)
+        {
+            double minZoom = Math.Min(Math.Abs(zoomX), Math.Abs(zoomY));
+            double maxZoom = Math.Max(Math.Abs(zoomX), Math.Abs(zoomY));
+            if (minZoom < 0.999)
+            {
+                return new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear);
+            }
+
+            bool upright = Math.Abs(Math.IEEERemainder(angle, 90.0)) < 0.01;
+            if (upright && maxZoom < 1.001)
+            {
+                return new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.None);
+            }
+
+            return SkiaBridgeCubicSampling;
+        }
+
+        /// <summary>
+        /// The shapes Skia draws: bubbles ("Bubble:" paths), pen, square pen and airbrush
+        /// polylines, lines, and the rectangle and ellipse kinds, filled or not.
+        /// </summary>
+        private static bool IsSkiaBridgeShape(Shape shape)
+        {
+            string tag = shape.Tag?.ToString() ?? string.Empty;
+            return shape switch
+            {
+                System.Windows.Shapes.Path => tag.StartsWith("Bubble:", StringComparison.Ordinal),
+                Polyline => IsPenTag(tag),
+                Line => tag == "Line",
+                Rectangle or Ellipse => IsTransformableBoxShape(shape),
+                _ => false
+            };
+        }
+
+        /// <summary>
+        /// Draws one shape as WPF shows it on DrawingCanvas: at its canvas position, through its
+        /// render transform, with its stroke, fill, width and blur. Opacity is applied to one layer
+        /// holding the whole shape, as WPF does, so a fill and stroke that overlap are not doubled.
+        /// </summary>
+        private void DrawSkiaBridgeShape(SKCanvas canvas, Shape shape, double originX, double originY, double scaleX, double scaleY, double viewScale, bool forDocument)
+        {
+            byte alpha = (byte)Math.Clamp((int)Math.Round(shape.Opacity * 255.0), 0, 255);
+            if (shape.Visibility != Visibility.Visible || alpha == 0)
+            {
+                return;
+            }
+
+            double width = GetSkiaBridgeElementWidth(shape);
+            double height = GetSkiaBridgeElementHeight(shape);
+            double blurSigma = shape.Effect is System.Windows.Media.Effects.BlurEffect blur ? Math.Max(0, blur.Radius) / 3.0 : 0;
+
+            // Shape space to workspace: the render transform about its origin, then the canvas
+            // offset, then the view's scale and origin.
+            Matrix matrix = Matrix.Identity;
+            Transform? renderTransform = shape.RenderTransform;
+            if (renderTransform != null && !renderTransform.Value.IsIdentity)
+            {
+                double pivotX = shape.RenderTransformOrigin.X * width;
+                double pivotY = shape.RenderTransformOrigin.Y * height;
+                matrix.Translate(-pivotX, -pivotY);
+                matrix.Append(renderTransform.Value);
+                matrix.Translate(pivotX, pivotY);
+            }
+            matrix.Translate(GetCanvasLeft(shape), GetCanvasTop(shape));
+            matrix.Scale(scaleX, scaleY);
+            matrix.Translate(originX, originY);
+
+            int saveCount = canvas.Save();
+            try
+            {
+                using SKPaint? layerPaint = alpha < 255 ? new SKPaint { Color = new SKColor(0, 0, 0, alpha) } : null;
+                if (layerPaint != null)
+                {
+                    // The layer is bounded by the shape's extent plus stroke, miter and blur, so a
+                    // faded shape does not cost a layer the size of the whole surface.
+                    Rect local = shape switch
+                    {
+                        Line line => new Rect(new Point(line.X1, line.Y1), new Point(line.X2, line.Y2)),
+                        Polyline polyline when polyline.Points.Count > 0 => polyline.Points.Aggregate(new Rect(polyline.Points[0], polyline.Points[0]), Rect.Union),
+                        _ => new Rect(0, 0, width, height)
+                    };
+                    double pad = shape.StrokeThickness * Math.Max(1.0, shape.StrokeMiterLimit) / 2.0 + blurSigma * 3.0 + 2.0;
+                    local.Inflate(pad, pad);
+                    Rect bounds = Rect.Transform(local, matrix);
+                    canvas.SaveLayer(new SKRect((float)bounds.Left, (float)bounds.Top, (float)bounds.Right, (float)bounds.Bottom), layerPaint);
+                }
+
+                if (shape is System.Windows.Shapes.Path bubble)
+                {
+                    DrawSkiaBridgeBubble(canvas, bubble, originX, originY, scaleX, scaleY, viewScale, forDocument);
+                    return;
+                }
+
+                var skMatrix = new SKMatrix(
+                    (float)matrix.M11, (float)matrix.M21, (float)matrix.OffsetX,
+                    (float)matrix.M12, (float)matrix.M22, (float)matrix.OffsetY,
+                    0f, 0f, 1f);
+                canvas.Concat(in skMatrix);
+
+                using SKPath path = CreateSkiaBridgeShapePath(shape, width, height);
+                using SKPaint? fillPaint = CreateSkiaBridgeFillPaint(shape);
+                using SKPaint strokePaint = CreateSkiaBridgeStrokePaint(shape, 1.0);
+                // The blur is given in shape units and follows the canvas scale, as the WPF
+                // effect follows the zoom.
+                using SKMaskFilter? blurFilter = blurSigma > 0.01 ? SKMaskFilter.CreateBlur(SKBlurStyle.Normal, (float)blurSigma) : null;
+                if (fillPaint != null)
+                {
+                    fillPaint.MaskFilter = blurFilter;
+                    canvas.DrawPath(path, fillPaint);
+                }
+
+                if (strokePaint.Color.Alpha > 0 && strokePaint.StrokeWidth > 0f)
+                {
+                    strokePaint.MaskFilter = blurFilter;
+                    canvas.DrawPath(path, strokePaint);
+                }
+            }
+            finally
+            {
+                canvas.RestoreToCount(saveCount);
+            }
+        }
+
+        /// <summary>
+        /// The shape's outline in its own coordinates. Rectangles and ellipses are inset by half
+        /// the stroke width, as WPF fits them, so the stroke stays inside the element's box.
+        /// </summary>
+        private static SKPath CreateSkiaBridgeShapePath(Shape shape, double width, double height)
+        {
+            using var builder = new SKPathBuilder();
+            switch (shape)
+            {
+                case Line line:
+                    builder.MoveTo((float)line.X1, (float)line.Y1);
+                    builder.LineTo((float)line.X2, (float)line.Y2);
+                    break;
+
+                case Polyline polyline:
+                    for (int i = 0; i < polyline.Points.Count; i++)
+                    {
+                        var point = new SKPoint((float)polyline.Points[i].X, (float)polyline.Points[i].Y);
+                        if (i == 0) builder.MoveTo(point);
+                        else builder.LineTo(point);
+                    }
+                    break;
+
+                case Rectangle or Ellipse:
+                    float inset = shape.Stroke == null ? 0f : (float)Math.Abs(shape.StrokeThickness) / 2f;
+                    var rect = new SKRect(inset, inset, Math.Max(inset, (float)width - inset), Math.Max(inset, (float)height - inset));
+                    if (shape is Rectangle rectangle)
+                    {
+                        builder.AddRoundRect(rect, (float)Math.Max(0, rectangle.RadiusX), (float)Math.Max(0, rectangle.RadiusY), SKPathDirection.Clockwise);
+                    }
+                    else
+                    {
+                        builder.AddOval(rect, SKPathDirection.Clockwise);
+                    }
+                    break;
+            }
+
+            return builder.Detach();
+        }
+
+        /// <summary>
+        /// A fill paint for the shape's solid fill, or null when it has no visible fill
+        /// (transparent, missing or not a solid colour brush).
+        /// </summary>
+        private static SKPaint? CreateSkiaBridgeFillPaint(Shape shape)
+        {
+            if (!TryGetSkiaBridgeBrushColor(shape.Fill, out SKColor color))
+            {
+                return null;
+            }
+
+            return new SKPaint
+            {
+                IsAntialias = true,
+                Style = SKPaintStyle.Fill,
+                Color = color
+            };
+        }
+
+        /// <summary>
+        /// A stroke paint with the shape's colour, caps, join and miter limit, its width multiplied
+        /// by scale. Without a visible stroke brush the colour is transparent, which callers skip.
+        /// </summary>
+        private static SKPaint CreateSkiaBridgeStrokePaint(Shape shape, double scale)
+        {
+            return new SKPaint
+            {
+                IsAntialias = true,
+                Style = SKPaintStyle.Stroke,
+                Color = TryGetSkiaBridgeBrushColor(shape.Stroke, out SKColor color) ? color : SKColors.Transparent,
+                StrokeWidth = (float)Math.Max(0, shape.StrokeThickness * scale),
+                StrokeCap = shape.StrokeStartLineCap switch
+                {
+                    PenLineCap.Flat => SKStrokeCap.Butt,
+                    PenLineCap.Square => SKStrokeCap.Square,
+                    _ => SKStrokeCap.Round
+                },
+                StrokeJoin = shape.StrokeLineJoin switch
+                {
+                    PenLineJoin.Round => SKStrokeJoin.Round,
+                    PenLineJoin.Bevel => SKStrokeJoin.Bevel,
+                    _ => SKStrokeJoin.Miter
+                },
+                StrokeMiter = (float)Math.Max(1.0, shape.StrokeMiterLimit)
+            };
+        }
+
+        /// <summary>
+        /// The colour of a solid brush with the brush's own opacity folded into alpha. False for
+        /// other brushes and for a fully transparent colour.
+        /// </summary>
+        private static bool TryGetSkiaBridgeBrushColor(Brush? brush, out SKColor color)
+        {
+            color = SKColors.Transparent;
+            if (brush is not SolidColorBrush solid)
+            {
+                return false;
+            }
+
+            byte alpha = (byte)Math.Clamp((int)Math.Round(solid.Color.A * Math.Clamp(solid.Opacity, 0.0, 1.0)), 0, 255);
+            if (alpha == 0)
+            {
+                return false;
+            }
+
+            color = new SKColor(solid.Color.R, solid.Color.G, solid.Color.B, alpha);
+            return true;
+        }
+
+        /// <summary>
+        /// One cached SVG raster of an image item; Key describes the file, colours and pixel size it
+        /// was made for.
+        /// </summary>
+        private sealed class SvgRasterCacheEntry : IDisposable
+        {
+            public required string Key { get; init; }
+
+            public required SKBitmap Bitmap { get; init; }
+
+            public void Dispose() => Bitmap.Dispose();
+        }
+
+        /// <summary>
+        /// One horizontal text line: its text, left x, baseline, advance width, and the top and
+        /// bottom of its glyph ink, all relative to the text block's centre.
+        /// </summary>
+        private readonly record struct SkiaBridgeTextLineRun(string Text, float X, float Baseline, float LineWidth, float InkTop, float InkBottom)
+        {
+            public float InkHeight => InkBottom - InkTop;
+        }
     }
 }

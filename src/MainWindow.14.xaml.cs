@@ -412,6 +412,7 @@ namespace Rectalog
                 // allows no more than 148 per side. Outer margins are left unclamped here.
                 int maxInner = Math.Max(0, currentWidth - 1) + Math.Max(0, currentHeight - 1);
                 resultInnerMargin = innerRadio.IsChecked == true;
+                UpdateColorSwatch();
                 if (resultInnerMargin)
                 {
                     resultTop = Math.Min(maxInner, Math.Max(0, int.Parse(topBox.Text)));

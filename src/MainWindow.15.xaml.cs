@@ -186,6 +186,9 @@ namespace Rectalog
                     return;
                 }
 
+                // The capture is opaque, but its fourth byte may be 0, so alpha is set to 255.
+                screenSnapshot.CopyPixels(new Int32Rect(startX - ownerPixelArea.X, startY - ownerPixelArea.Y, width, height), samplePixels, 20, 0);
+                for (int i = 3; i < samplePixels.Length; i += 4) samplePixels[i] = 255;
                 // The stride of 20 is 5 pixels × 4 bytes per row.
                 pickerBitmap.WritePixels(new Int32Rect(0, 0, 5, 5), samplePixels, 20, 0);
             }

@@ -250,6 +250,7 @@ public partial class MainWindow : Window
         Height = 820;
         PreviewKeyDown += Window_KeyDown;
         PreviewKeyUp += Window_KeyUp;
+        AllowDrop = true;
         DragOver += Window_DragOver;
         Drop += Window_Drop;
         Closing += Window_Closing;
@@ -338,7 +339,14 @@ public partial class MainWindow : Window
 
         WpfThumb AddBubbleResizeHandle(string direction)
         {
-            var handle = new WpfThumb { Tag = direction };
+            var handle = new WpfThumb
+            {
+                Tag = direction,
+                Width = 10,
+                Height = 10,
+                HorizontalAlignment = direction.Contains("Left") ? HorizontalAlignment.Left : direction.Contains("Right") ? HorizontalAlignment.Right : HorizontalAlignment.Center,
+                VerticalAlignment = direction.Contains("Top") ? VerticalAlignment.Top : direction.Contains("Bottom") ? VerticalAlignment.Bottom : VerticalAlignment.Center
+            };
             handle.DragStarted += BubbleResizeHandle_DragStarted;
             handle.DragDelta += BubbleResizeHandle_DragDelta;
             handle.DragCompleted += BubbleTransform_DragCompleted;
@@ -542,9 +550,9 @@ public partial class MainWindow : Window
 
         BubbleTransformAdorner = new Grid();
         InteractionCanvas.Children.Add(BubbleTransformAdorner);
-        BubbleSelectionFrame = new WpfRectangle();
+        BubbleSelectionFrame = new WpfRectangle { Stroke = Brushes.DodgerBlue, StrokeThickness = 1 };
         BubbleTransformAdorner.Children.Add(BubbleSelectionFrame);
-        BubbleRotateHandle = new WpfThumb();
+        BubbleRotateHandle = new WpfThumb { Width = 12, Height = 12, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, -24, 0, 0) };
         BubbleRotateHandle.DragDelta += BubbleRotateHandle_DragDelta;
         BubbleRotateHandle.DragCompleted += BubbleTransform_DragCompleted;
         BubbleTransformAdorner.Children.Add(BubbleRotateHandle);

@@ -328,10 +328,10 @@ public partial class MainWindow
         void UpdateHueControlVisual()
         {
             // The marker's left edge travels across the lane width minus the marker width, so the
-            // marker never runs past either end. For example, with an area 300 wide, hue 0.5 gives
+            // marker never runs past either end. For example, with an area 300 wide, hue 180° gives
             // left = 141.
             double width = Math.Max(1, hueArea.ActualWidth - hueMarker.Width);
-            double left = width * currentHue;
+            double left = width * currentHue / 360.0;
             Canvas.SetLeft(hueMarker, left);
             Canvas.SetTop(hueMarker, Math.Max(4, (36 - hueMarker.Height) / 2));
         }
@@ -354,7 +354,7 @@ public partial class MainWindow
             double width = Math.Max(1, hueArea.ActualWidth - hueMarker.Width);
             // Half the marker width is subtracted so the marker centre follows the pointer,
             // matching the range used in UpdateHueControlVisual.
-            currentHue = Math.Clamp((p.X - hueMarker.Width / 2.0) / width, 0, 1);
+            currentHue = Math.Clamp((p.X - hueMarker.Width / 2.0) / width, 0, 1) * 360.0;
             selected = HsvToRgb(currentHue, currentSaturation, currentValue);
             UpdateDialogVisuals();
             UpdateExternalPreview();

@@ -283,7 +283,6 @@ public partial class MainWindow : Window
         {
             var swatch = AddButton(palette, click);
             swatch.Tag = hex;
-            swatch.ToolTip = hex;
             swatch.Background = BrushFromHex(hex);
             swatch.Width = 22;
             swatch.Height = 22;
@@ -329,7 +328,7 @@ public partial class MainWindow : Window
 
         WpfThumb AddCropHandle(string direction)
         {
-            var handle = new WpfThumb { Tag = direction };
+            var handle = new WpfThumb { Tag = direction, Visibility = Visibility.Collapsed };
             handle.DragStarted += CropHandle_DragStarted;
             handle.DragCompleted += CropHandle_DragCompleted;
             handle.DragDelta += CropHandle_DragDelta;
@@ -548,7 +547,7 @@ public partial class MainWindow : Window
         PenSelectionFrame = new WpfRectangle();
         InteractionCanvas.Children.Add(PenSelectionFrame);
 
-        BubbleTransformAdorner = new Grid();
+        BubbleTransformAdorner = new Grid { Visibility = Visibility.Collapsed };
         InteractionCanvas.Children.Add(BubbleTransformAdorner);
         BubbleSelectionFrame = new WpfRectangle { Stroke = Brushes.DodgerBlue, StrokeThickness = 1 };
         BubbleTransformAdorner.Children.Add(BubbleSelectionFrame);
@@ -644,9 +643,10 @@ public partial class MainWindow : Window
         FontFamilyComboBox = AddComboBox(TextSettingsPanel, TextStyleControl_Changed, "フォント");
         FontSizeComboBox = AddComboBox(TextSettingsPanel, TextStyleControl_Changed, "サイズ");
         FontSizeComboBox.IsEditable = true;
-        foreach (int size in new[] { 10, 12, 14, 16, 18, 20, 24, 28, 32, 36, 40, 48, 54, 64, 72, 80, 96, 100, 120, 160, 200, 300, 400, 500, 600, 800, 1000 }.Where(size => size <= MaxTextFontSize))
+        // The sizes the text dialog offers, up to MaxTextFontSize.
+        foreach (string size in new[] { "10", "12", "14", "16", "18", "20", "24", "28", "32", "36", "40", "48", "54", "64", "72", "80", "96", "100", "120", "160", "200" })
         {
-            FontSizeComboBox.Items.Add(size.ToString(CultureInfo.InvariantCulture));
+            FontSizeComboBox.Items.Add(size);
         }
         FontSizeComboBox.Text = "48";
         FontSizeComboBox.LostFocus += TextStyleControl_LostFocus;

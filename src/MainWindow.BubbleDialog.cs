@@ -77,8 +77,7 @@ public partial class MainWindow
             tempBasicFrame = NormalizeHexColor(initialFrame, "#111111"),
             tempSvgFill = NormalizeHexColor(pendingSvgBubbleFillColor, "#FFFFFF"),
             tempSvgFrame = NormalizeHexColor(pendingSvgBubbleFrameColor, "#000000"),
-            tempSvgShadow = NormalizeHexColor(pendingSvgBubbleShadowColor, "#2F80ED"),
-            tempSvgShadowEnabled = pendingSvgBubbleShadowEnabled
+            tempSvgShadow = NormalizeHexColor(pendingSvgBubbleShadowColor, "#2F80ED")
         };
         // Finds the Bubble type combo entry of the confirmed type when OK is pressed.
         state.TypeMatchPredicate = item => string.Equals(item.Tag?.ToString(), state.selectedType, StringComparison.Ordinal);
@@ -112,24 +111,16 @@ public partial class MainWindow
         WrapPanel basicPanel = new WrapPanel();
         foreach (string type in new[] { "Oval", "Rounded", "Square", "Cloud", "Jagged", "Caption", "Design01" })
         {
-            try
-            {
-                basicPanel.Children.Add(state.CreateBasicCard(GetBubbleTypeLabel(type), type));
-            }
-            catch (Exception)
-            {
-                // A shape whose geometry cannot be built is left out rather than failing the
-                // whole dialog.
-            }
+            basicPanel.Children.Add(state.CreateBasicCard(GetBubbleTypeLabel(type), type));
         }
         cardsPanel.Children.Add(basicPanel);
 
         cardsPanel.Children.Add(CreateDialogLabel("タイプB（SVG素材）", new Thickness(4, 14, 0, 4)));
         state.svgThumbnailPanel = new WrapPanel();
         cardsPanel.Children.Add(state.svgThumbnailPanel);
-        // Type B materials are role-tagged SVGs (inside, frame, shadow) kept in
-        // Assets\BubbleMaterials.
-        state.LoadSvgThumbnails(FindProjectAssetFolder("BubbleMaterials") ?? string.Empty);
+        // Type B materials are the role-tagged SVGs (inside, frame, shadow) of the SVG material
+        // folder that the SVG material dialog remembers.
+        state.LoadSvgThumbnails(LoadSvgMaterialFolder());
 
         ScrollViewer cardsScroll = new ScrollViewer
         {
@@ -314,8 +305,6 @@ public partial class MainWindow
             pendingSvgBubbleShadowColor = state.tempSvgShadow;
             pendingSvgBubbleShadowEnabled = state.selectedSvgHasShadow && state.tempSvgShadowEnabled;
 
-            // SelectTool runs first: leaving another tool never clears the pending material, but
-            // the order keeps it safe whatever tool was current.
             SelectTool(EditorTool.Bubble);
             pendingSvgBubbleBitmap = state.renderedSvgBitmap;
             pendingSvgBubbleSourcePath = state.selectedSvgPath;
@@ -337,12 +326,11 @@ public partial class MainWindow
         BubbleFillColorPreview.Background = BrushFromHex(bubbleFillColorHex);
         BubbleStrokeColorPreview.Background = BrushFromHex(bubbleStrokeColorHex);
 
-        SelectBubbleComboItem(BubbleTypeComboBox, state.TypeMatchPredicate, type, GetBubbleTypeLabel(type));
-        SelectBubbleComboItem(
-            BubbleTailComboBox,
-            item => string.Equals(item.Tag?.ToString(), tail, StringComparison.Ordinal),
-            tail,
-            GetBubbleTailLabel(tail));
+        // The combo boxes list every type and tail the dialog offers (InitializeComponent), and
+        // GetBubbleType and GetBubbleTail read the selected item's Tag.
+        BubbleTypeComboBox.SelectedItem = BubbleTypeComboBox.Items.OfType<ComboBoxItem>().FirstOrDefault(state.TypeMatchPredicate);
+        BubbleTailComboBox.SelectedItem = BubbleTailComboBox.Items.OfType<ComboBoxItem>()
+            .FirstOrDefault(item => string.Equals(item.Tag?.ToString(), tail, StringComparison.Ordinal));
         BubbleStrokeWidthTextBox.Text = width.ToString("0.##", CultureInfo.InvariantCulture);
 
         if (targetBubble != null && ReferenceEquals(selectedElement, targetBubble))
@@ -360,22 +348,6 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Selects the first combo entry that match accepts. An entry is added when none matches, so
-    /// GetBubbleType and GetBubbleTail read the confirmed value from the selected item's Tag.
-    /// </summary>
-    private static void SelectBubbleComboItem(ComboBox combo, Func<ComboBoxItem, bool> match, string tag, string label)
-    {
-        ComboBoxItem? item = combo.Items.OfType<ComboBoxItem>().FirstOrDefault(match);
-        if (item == null)
-        {
-            item = new ComboBoxItem { Content = label, Tag = tag };
-            combo.Items.Add(item);
-        }
-
-        combo.SelectedItem = item;
-    }
-
-    /// <summary>
     /// Japanese display name of a type A bubble; an unknown type shows its own name.
     /// </summary>
     private static string GetBubbleTypeLabel(string type)
@@ -389,7 +361,7 @@ public partial class MainWindow
             "Jagged" => "ギザギザ",
             "Caption" => "キャプション",
             "Design01" => "デザイン01",
-            _ => type ?? string.Empty
+            _ => type
         };
     }
 
@@ -407,19 +379,21 @@ public partial class MainWindow
             "BottomLeft" => "左下",
             "BottomRight" => "右下",
             "Center" => "下中央",
-            _ => tail ?? string.Empty
+            _ => tail
         };
     }
 
     private sealed partial class BubbleDialogState
     {
         /// <summary>
-        /// TypeBをOKで確定したときに描画済みのビットマップ。次の吹き出し配置で使う。
+        /// The type B material rendered in its confirmed colours when OK is pressed; the next
+        /// bubble drag places it.
         /// </summary>
         public BitmapSource? renderedSvgBitmap;
 
         /// <summary>
-        /// OKボタン。TypeBは閉じる前に確定色で描画し、失敗したらダイアログを開いたままにする。
+        /// OK button. Type B is rendered in its confirmed colours before the dialog closes; when
+        /// that fails the dialog stays open.
         /// </summary>
         internal void OnOkClick(object _, RoutedEventArgs __)
         {
@@ -430,11 +404,6 @@ public partial class MainWindow
 
             if (selectedIsSvg)
             {
-                if (string.IsNullOrWhiteSpace(selectedSvgPath))
-                {
-                    return;
-                }
-
                 try
                 {
                     // The final render (last argument false) is made here, so a broken file is

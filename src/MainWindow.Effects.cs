@@ -135,22 +135,7 @@ public partial class MainWindow
 
         internal void AddSettingsHeader(string title, string description)
         {
-            settingsPanel!.Children.Add(new TextBlock
-            {
-                Text = title,
-                FontSize = 15,
-                FontWeight = FontWeights.SemiBold,
-                Foreground = textBrush,
-                Margin = new Thickness(0, 0, 0, 4)
-            });
-            settingsPanel.Children.Add(new TextBlock
-            {
-                Text = description,
-                FontSize = 11.5,
-                TextWrapping = TextWrapping.Wrap,
-                Foreground = new SolidColorBrush(WpfColor.FromRgb(110, 114, 122)),
-                Margin = new Thickness(0, 0, 0, 14)
-            });
+            AddDialogHeading(settingsPanel!, title, description);
         }
 
         /// <summary>
@@ -210,25 +195,13 @@ public partial class MainWindow
         }
 
         /// <summary>
-        /// Shows the untouched preview copy while no effect is chosen, and otherwise the chosen
-        /// effect rendered with the current settings. Apply is enabled only in the second case.
+        /// Shows the chosen effect rendered on the preview copy with the current settings, and
+        /// enables Apply. Called once an effect is chosen (ResetEffects shows the original itself).
         /// </summary>
         internal void RefreshPreview()
         {
-            if (previewImage is null || previewSource is null || previewStatus is null || applyButton is null)
-            {
-                return;
-            }
-
-            if (selectedEffect is not ImageEffectKind effect || effectSettings is null)
-            {
-                previewImage.Source = previewSource;
-                previewStatus.Text = "元画像";
-                applyButton.IsEnabled = false;
-                return;
-            }
-
-            var settings = effectSettings.Clone();
+            var effect = selectedEffect!.Value;
+            var settings = effectSettings!.Clone();
             if (previewScale < 1d)
             {
                 // The sharpen radius never drops below 1, as in ApplySharpenEffect. A bloom radius
@@ -241,17 +214,41 @@ public partial class MainWindow
 
             try
             {
-                previewImage.Source = ApplyImageEffect(previewSource, effect, settings);
-                previewStatus.Text = selectedEffectName + " のプレビュー";
-                applyButton.IsEnabled = true;
+                previewImage!.Source = ApplyImageEffect(previewSource!, effect, settings);
+                previewStatus!.Text = selectedEffectName + " のプレビュー";
+                applyButton!.IsEnabled = true;
             }
             catch (Exception ex)
             {
-                previewImage.Source = previewSource;
-                previewStatus.Text = "プレビューを作成できませんでした：" + ex.Message;
-                applyButton.IsEnabled = false;
+                previewImage!.Source = previewSource;
+                previewStatus!.Text = "プレビューを作成できませんでした：" + ex.Message;
+                applyButton!.IsEnabled = false;
             }
         }
+    }
+
+    /// <summary>
+    /// Adds a semi-bold title and a wrapped grey description under it, as the head of a dialog's
+    /// panel (the effect settings, the bucket window).
+    /// </summary>
+    private static void AddDialogHeading(Panel panel, string title, string description)
+    {
+        panel.Children.Add(new TextBlock
+        {
+            Text = title,
+            FontSize = 15,
+            FontWeight = FontWeights.SemiBold,
+            Foreground = new SolidColorBrush(WpfColor.FromRgb(35, 39, 47)),
+            Margin = new Thickness(0, 0, 0, 4)
+        });
+        panel.Children.Add(new TextBlock
+        {
+            Text = description,
+            FontSize = 11.5,
+            TextWrapping = TextWrapping.Wrap,
+            Foreground = new SolidColorBrush(WpfColor.FromRgb(110, 114, 122)),
+            Margin = new Thickness(0, 0, 0, 14)
+        });
     }
 
     /// <summary>

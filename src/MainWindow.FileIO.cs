@@ -99,33 +99,36 @@ public partial class MainWindow
             Filter = OpenImageFilter
         };
 
-        if (!string.IsNullOrEmpty(currentFilePath))
-        {
-            string? folder = Path.GetDirectoryName(currentFilePath);
-            if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
-            {
-                dialog.InitialDirectory = folder;
-            }
-        }
-
-        bool? result;
-        // The timer is paused while the modal dialog is open, as for the image import dialog.
-        PauseSkiaBridgeTimer();
-        try
-        {
-            result = dialog.ShowDialog(this);
-        }
-        finally
-        {
-            ResumeSkiaBridgeTimer();
-        }
-
-        if (result != true)
+        if (!ShowFileDialogInCurrentFolder(dialog))
         {
             return;
         }
 
         OpenBaseImageFile(dialog.FileName);
+    }
+
+    /// <summary>
+    /// Shows an open or save dialog that starts in the folder of the current file. The Skia
+    /// bridge timer is paused while the modal dialog is open, as for the image import dialog.
+    /// Returns true when the user chose a file.
+    /// </summary>
+    private bool ShowFileDialogInCurrentFolder(FileDialog dialog)
+    {
+        string? folder = string.IsNullOrEmpty(currentFilePath) ? null : Path.GetDirectoryName(currentFilePath);
+        if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
+        {
+            dialog.InitialDirectory = folder;
+        }
+
+        PauseSkiaBridgeTimer();
+        try
+        {
+            return dialog.ShowDialog(this) == true;
+        }
+        finally
+        {
+            ResumeSkiaBridgeTimer();
+        }
     }
 
     /// <summary>
@@ -171,7 +174,7 @@ public partial class MainWindow
 
         FileNameText.Text = FormatHeaderFileName(displayName);
         FileNameText.ToolTip = filePath;
-        FileSizeText.Text = filePath != null && File.Exists(filePath)
+        FileSizeText.Text = filePath != null
             ? "(" + FormatFileSize(new FileInfo(filePath).Length) + ")"
             : string.Empty;
         EstimatedSizeText.Text = string.Empty;
@@ -188,7 +191,7 @@ public partial class MainWindow
         history.Clear();
         historyIndex = -1;
         PushHistorySnapshot();
-        MarkDocumentSaved();
+        savedHistorySnapshot = GetCurrentHistorySnapshot();
         SelectTool(EditorTool.Select);
     }
 
@@ -209,9 +212,7 @@ public partial class MainWindow
         byte[] data = File.ReadAllBytes(filePath);
 
         // WebP is recognised by its RIFF header rather than the extension.
-        if (data.Length >= 12 &&
-            data[0] == (byte)'R' && data[1] == (byte)'I' && data[2] == (byte)'F' && data[3] == (byte)'F' &&
-            data[8] == (byte)'W' && data[9] == (byte)'E' && data[10] == (byte)'B' && data[11] == (byte)'P')
+        if (IsWebpData(data))
         {
             return ConvertToBgra32At96(DecodeImageWithSkia(data));
         }
@@ -224,6 +225,16 @@ public partial class MainWindow
         }
 
         return ConvertToBgra32At96(decoder.Frames[0]);
+    }
+
+    /// <summary>
+    /// True for a RIFF container of type "WEBP".
+    /// </summary>
+    private static bool IsWebpData(byte[] data)
+    {
+        return data.Length >= 12 &&
+               data[0] == (byte)'R' && data[1] == (byte)'I' && data[2] == (byte)'F' && data[3] == (byte)'F' &&
+               data[8] == (byte)'W' && data[9] == (byte)'E' && data[10] == (byte)'B' && data[11] == (byte)'P';
     }
 
     /// <summary>
@@ -281,9 +292,7 @@ public partial class MainWindow
             canvas.Flush();
         }
 
-        var result = BitmapSource.Create(width, height, 96, 96, PixelFormats.Pbgra32, null, bitmap.Bytes, bitmap.RowBytes);
-        result.Freeze();
-        return result;
+        return CreatePbgra32BitmapSource(bitmap);
     }
 
     /// <summary>
@@ -335,10 +344,7 @@ public partial class MainWindow
         InteractionCanvas.Width = width;
         InteractionCanvas.Height = height;
 
-        if (NavigatorImage != null)
-        {
-            NavigatorImage.Source = bitmap;
-        }
+        NavigatorImage.Source = bitmap;
 
         ImageInfoText.Text = $"{width} × {height} px";
 
@@ -349,30 +355,12 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// True when any pixel has alpha below 255. Formats without an alpha channel return false
-    /// without reading pixels; indexed formats are checked through their palette first.
+    /// True when any pixel has alpha below 255. Other formats are read as Bgra32, so a format
+    /// without alpha reads as opaque.
     /// </summary>
     private static bool BitmapHasTransparency(BitmapSource bitmap)
     {
-        PixelFormat format = bitmap.Format;
-        bool indexed = format == PixelFormats.Indexed1 || format == PixelFormats.Indexed2 ||
-                       format == PixelFormats.Indexed4 || format == PixelFormats.Indexed8;
-
-        if (indexed)
-        {
-            if (bitmap.Palette == null || !bitmap.Palette.Colors.Any(color => color.A < 255))
-            {
-                return false;
-            }
-        }
-        else if (format != PixelFormats.Bgra32 && format != PixelFormats.Pbgra32 &&
-                 format != PixelFormats.Rgba64 && format != PixelFormats.Prgba64 &&
-                 format != PixelFormats.Rgba128Float && format != PixelFormats.Prgba128Float)
-        {
-            return false;
-        }
-
-        BitmapSource bgra = format == PixelFormats.Bgra32 || format == PixelFormats.Pbgra32
+        BitmapSource bgra = bitmap.Format == PixelFormats.Bgra32 || bitmap.Format == PixelFormats.Pbgra32
             ? bitmap
             : new FormatConvertedBitmap(bitmap, PixelFormats.Bgra32, null, 0);
 
@@ -449,20 +437,15 @@ public partial class MainWindow
     /// </summary>
     private bool HasUnsavedChanges()
     {
-        if (currentBitmap == null || historyIndex < 0 || historyIndex >= history.Count)
-        {
-            return false;
-        }
-
-        return !ReferenceEquals(history[historyIndex], savedHistorySnapshot);
+        return currentBitmap != null && !ReferenceEquals(GetCurrentHistorySnapshot(), savedHistorySnapshot);
     }
 
     /// <summary>
-    /// Records the current history entry as the state that is on disk.
+    /// The history entry the editor shows now; null while there is none.
     /// </summary>
-    private void MarkDocumentSaved()
+    private EditorSnapshot? GetCurrentHistorySnapshot()
     {
-        savedHistorySnapshot = historyIndex >= 0 && historyIndex < history.Count ? history[historyIndex] : null;
+        return historyIndex >= 0 && historyIndex < history.Count ? history[historyIndex] : null;
     }
 
     /// <summary>

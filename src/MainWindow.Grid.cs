@@ -52,12 +52,7 @@ public partial class MainWindow
     /// </summary>
     private void UpdateGridOverlay()
     {
-        if (GridOverlay is null)
-        {
-            return;
-        }
-
-        if (!gridVisible || currentBitmap is null || gridSpacing <= 0)
+        if (!gridVisible || currentBitmap is null)
         {
             GridOverlay.Visibility = Visibility.Collapsed;
             GridOverlay.Fill = null;
@@ -88,13 +83,8 @@ public partial class MainWindow
         };
         tile.Freeze();
 
-        // The overlay stretches over EditorSurface, which SetBaseBitmap sizes to the image, so a
-        // rotated or cropped image is covered without another call here.
-        GridOverlay.Width = double.NaN;
-        GridOverlay.Height = double.NaN;
-        GridOverlay.HorizontalAlignment = HorizontalAlignment.Stretch;
-        GridOverlay.VerticalAlignment = VerticalAlignment.Stretch;
-        GridOverlay.Stroke = null;
+        // The overlay keeps its default stretch over EditorSurface, which SetBaseBitmap sizes to
+        // the image, so a rotated or cropped image is covered without another call here.
         GridOverlay.Fill = tile;
         GridOverlay.IsHitTestVisible = false;
         GridOverlay.Visibility = Visibility.Visible;
@@ -107,7 +97,7 @@ public partial class MainWindow
     private bool TrySnapValueToGrid(double value, out double snappedValue)
     {
         snappedValue = value;
-        if (!gridSnapEnabled || gridSpacing <= 0 || double.IsNaN(value) || double.IsInfinity(value))
+        if (!gridSnapEnabled || !double.IsFinite(value))
         {
             return false;
         }
@@ -166,30 +156,28 @@ public partial class MainWindow
             return;
         }
 
-        if (direction.Contains("Right", StringComparison.Ordinal) &&
-            TrySnapValueToGrid(left + width, out double snappedRight))
-        {
-            width = Math.Max(minSize, snappedRight - left);
-        }
-        else if (direction.Contains("Left", StringComparison.Ordinal) &&
-                 TrySnapValueToGrid(left, out double snappedLeft))
-        {
-            double right = left + width;
-            width = Math.Max(minSize, right - snappedLeft);
-            left = right - width;
-        }
+        SnapResizedAxisToGrid(direction, "Left", "Right", ref left, ref width, minSize);
+        SnapResizedAxisToGrid(direction, "Top", "Bottom", ref top, ref height, minSize);
+    }
 
-        if (direction.Contains("Bottom", StringComparison.Ordinal) &&
-            TrySnapValueToGrid(top + height, out double snappedBottom))
+    /// <summary>
+    /// One axis of SnapAxisAlignedResizeToGrid. When direction names the high edge (Right or
+    /// Bottom) that edge snaps and start stays; when it names the low edge, that edge snaps and
+    /// the high edge stays. The length never drops below minSize.
+    /// </summary>
+    private void SnapResizedAxisToGrid(string direction, string lowEdge, string highEdge, ref double start, ref double length, double minSize)
+    {
+        if (direction.Contains(highEdge, StringComparison.Ordinal) &&
+            TrySnapValueToGrid(start + length, out double snappedHigh))
         {
-            height = Math.Max(minSize, snappedBottom - top);
+            length = Math.Max(minSize, snappedHigh - start);
         }
-        else if (direction.Contains("Top", StringComparison.Ordinal) &&
-                 TrySnapValueToGrid(top, out double snappedTop))
+        else if (direction.Contains(lowEdge, StringComparison.Ordinal) &&
+                 TrySnapValueToGrid(start, out double snappedLow))
         {
-            double bottom = top + height;
-            height = Math.Max(minSize, bottom - snappedTop);
-            top = bottom - height;
+            double end = start + length;
+            length = Math.Max(minSize, end - snappedLow);
+            start = end - length;
         }
     }
 

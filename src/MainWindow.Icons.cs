@@ -55,8 +55,6 @@ public partial class MainWindow
     private string? selectedBootstrapIconPath;
     /// <summary>Opacity (0 to 1) given to newly placed icons.</summary>
     private double bootstrapIconOpacity = 1.0;
-    /// <summary>Set while the icon opacity slider has changed an icon that is not yet in history.</summary>
-    private bool iconOpacityDirty;
     /// <summary>Raised while the icon opacity slider is written from code, so the change is not applied back.</summary>
     private bool suppressIconOpacitySync;
     /// <summary>Path and colour of the bitmap now shown in the icon tool panel; it is re-rendered only when they change.</summary>
@@ -73,32 +71,14 @@ public partial class MainWindow
     /// </summary>
     private string? ShowBootstrapIconLibraryDialog(string folder)
     {
+        Window dialog = CreateMaterialDialogWindow("アイコンを選択", 780, 640, 420, 320);
         var state = new IconLibraryDialogState
         {
             Owner = this,
+            dialog = dialog,
             folder = folder,
             loadedIconFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         };
-
-        var dialog = new Window
-        {
-            Owner = this,
-            Title = "アイコンを選択",
-            Width = 780,
-            Height = 640,
-            MinWidth = 420,
-            MinHeight = 320,
-            ResizeMode = ResizeMode.CanResize,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            ShowInTaskbar = false,
-            Background = Brushes.White
-        };
-        state.dialog = dialog;
-
-        var root = new Grid { Margin = new Thickness(14) };
-        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         var header = new Grid { Margin = new Thickness(0, 0, 0, 10) };
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -137,63 +117,12 @@ public partial class MainWindow
         Grid.SetColumn(state.reloadButton, 2);
         header.Children.Add(state.reloadButton);
 
-        Grid.SetRow(header, 0);
-        root.Children.Add(header);
-
+        // Loading the cards disables OK until a card is chosen.
         state.thumbnailPanel = new WrapPanel { Margin = new Thickness(4) };
-        state.scroll = new ScrollViewer
-        {
-            Content = state.thumbnailPanel,
-            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-            Background = new SolidColorBrush(WpfColor.FromRgb(245, 246, 248))
-        };
-        var scrollFrame = new Border
-        {
-            BorderBrush = new SolidColorBrush(WpfColor.FromRgb(214, 218, 224)),
-            BorderThickness = new Thickness(1),
-            Child = state.scroll
-        };
-        Grid.SetRow(scrollFrame, 1);
-        root.Children.Add(scrollFrame);
-
-        var footer = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 12, 0, 0)
-        };
-        state.okButton = new Button
-        {
-            Content = "OK",
-            Width = 90,
-            Height = 34,
-            FontWeight = FontWeights.SemiBold,
-            Margin = new Thickness(0, 0, 8, 0),
-            IsEnabled = false
-        };
-        state.okButton.Click += state.OnOkClicked;
-        var cancelButton = new Button { Content = "キャンセル", Width = 90, Height = 34 };
-        cancelButton.Click += state.OnCancelClicked;
-        footer.Children.Add(state.okButton);
-        footer.Children.Add(cancelButton);
-        Grid.SetRow(footer, 2);
-        root.Children.Add(footer);
-
-        // Escape cancels like the Cancel button. Cancel is not marked IsCancel, because its own
-        // handler already closes the window.
-        dialog.PreviewKeyDown += (_, args) =>
-        {
-            if (args.Key == Key.Escape)
-            {
-                args.Handled = true;
-                state.OnCancelClicked(cancelButton, new RoutedEventArgs());
-            }
-        };
-        dialog.Loaded += (_, _) => ApplyDialogWindowIcon(dialog);
+        StackPanel footer = CreateMaterialDialogFooter(dialog, "OK", state.OnOkClicked, state.OnCancelClicked, out state.okButton);
+        dialog.Content = CreateCardDialogLayout(header, state.thumbnailPanel, footer, out state.scroll);
         dialog.Loaded += state.OnDialogLoaded;
         dialog.Closed += (_, closedArgs) => state.OnDialogClosed(dialog, closedArgs);
-        dialog.Content = root;
 
         bool? result = dialog.ShowDialog();
         return result == true && !string.IsNullOrWhiteSpace(state.selectedPath) ? state.selectedPath : null;
@@ -332,35 +261,53 @@ public partial class MainWindow
     private static BitmapSource RenderSvgFileToBitmapSource(string path, int maxSide)
     {
         using var svg = new Svg.Skia.SKSvg();
-        SKPicture? picture = svg.Load(path);
-        if (picture == null)
-        {
-            throw new InvalidOperationException("SVGを読み込めませんでした。");
-        }
-
+        SKPicture picture = LoadSvgPicture(svg, path);
         SKRect cullRect = picture.CullRect;
-        if (cullRect.Width <= 0 || cullRect.Height <= 0)
-        {
-            throw new InvalidOperationException("SVGの表示サイズを取得できませんでした。");
-        }
+        SKSizeI size = FitSvgRasterSize(cullRect, maxSide);
 
-        // The aspect ratio of the SVG is kept: a 16×16 icon at 64 gives 64×64, a 200×100 drawing
-        // gives 64×32.
-        float scale = maxSide / Math.Max(cullRect.Width, cullRect.Height);
-        int width = Math.Clamp((int)Math.Round(cullRect.Width * scale), 1, 8192);
-        int height = Math.Clamp((int)Math.Round(cullRect.Height * scale), 1, 8192);
-
-        using var bitmap = new SKBitmap(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul));
+        using var bitmap = new SKBitmap(new SKImageInfo(size.Width, size.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
         using (var canvas = new SKCanvas(bitmap))
         {
             canvas.Clear(SKColors.Transparent);
-            canvas.Scale(width / cullRect.Width, height / cullRect.Height);
+            canvas.Scale(size.Width / cullRect.Width, size.Height / cullRect.Height);
             canvas.Translate(-cullRect.Left, -cullRect.Top);
             canvas.DrawPicture(picture);
             canvas.Flush();
         }
 
         return CreatePbgra32BitmapSource(bitmap);
+    }
+
+    /// <summary>
+    /// Loads the SVG file into svg, which owns the returned picture. Throws when the file gives no
+    /// picture or a picture with empty bounds.
+    /// </summary>
+    private static SKPicture LoadSvgPicture(Svg.Skia.SKSvg svg, string path)
+    {
+        SKPicture? picture = svg.Load(path);
+        if (picture == null)
+        {
+            throw new InvalidOperationException("SVGを読み込めませんでした。");
+        }
+
+        if (picture.CullRect.Width <= 0 || picture.CullRect.Height <= 0)
+        {
+            throw new InvalidOperationException("SVGの表示サイズを取得できませんでした。");
+        }
+
+        return picture;
+    }
+
+    /// <summary>
+    /// The pixel size of the bounds scaled so the longer side is longestSide, keeping the aspect
+    /// ratio: a 16×16 icon at 64 gives 64×64, a 200×100 drawing gives 64×32.
+    /// </summary>
+    private static SKSizeI FitSvgRasterSize(SKRect bounds, float longestSide)
+    {
+        float scale = longestSide / Math.Max(bounds.Width, bounds.Height);
+        return new SKSizeI(
+            Math.Clamp((int)Math.Round(bounds.Width * scale), 1, 8192),
+            Math.Clamp((int)Math.Round(bounds.Height * scale), 1, 8192));
     }
 
     /// <summary>
@@ -706,36 +653,25 @@ public partial class MainWindow
         }
 
         iconItem.Opacity = opacity;
-        // No history entry is pushed for each slider step; the drag is recorded once when it ends.
-        iconOpacityDirty = true;
+        // No history entry is pushed for each slider step: the object opacity slider's dirty flag
+        // is shared, and the drag is recorded once when it ends.
+        objectOpacityDirty = true;
         MarkModified();
-        RequestSkiaBridgeRedraw();
-    }
-
-    private void CommitIconOpacityIfDirty()
-    {
-        if (!iconOpacityDirty || suppressIconOpacitySync || restoringHistory)
-        {
-            return;
-        }
-
-        PushHistorySnapshot();
-        iconOpacityDirty = false;
     }
 
     private void IconOpacitySlider_MouseButtonUp(object sender, MouseButtonEventArgs e)
     {
-        CommitIconOpacityIfDirty();
+        CommitObjectOpacityIfDirty();
     }
 
     private void IconOpacitySlider_LostMouseCapture(object sender, MouseEventArgs e)
     {
-        CommitIconOpacityIfDirty();
+        CommitObjectOpacityIfDirty();
     }
 
     private void IconOpacitySlider_KeyUp(object sender, KeyEventArgs e)
     {
-        CommitIconOpacityIfDirty();
+        CommitObjectOpacityIfDirty();
     }
 
     /// <summary>

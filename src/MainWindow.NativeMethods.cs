@@ -42,21 +42,16 @@ public partial class MainWindow
             return false;
         }
 
-        color = Color.FromRgb(value.R, value.G, value.B);
+        color = value;
         return true;
     }
 
     /// <summary>
-    /// Returns the opaque colour of one pixel. Coordinates outside the bitmap are clamped to its
-    /// nearest edge, and formats other than 32-bit BGR are converted first.
+    /// Returns the opaque colour of one pixel of a screen capture. Coordinates outside the bitmap
+    /// are clamped to its nearest edge, and formats other than 32-bit BGR are converted first.
     /// </summary>
     private static Color ReadPixel(BitmapSource source, int x, int y)
     {
-        if (source.PixelWidth <= 0 || source.PixelHeight <= 0)
-        {
-            return Colors.Black;
-        }
-
         x = Math.Clamp(x, 0, source.PixelWidth - 1);
         y = Math.Clamp(y, 0, source.PixelHeight - 1);
 
@@ -69,20 +64,9 @@ public partial class MainWindow
         byte[] pixel = new byte[4];
         bgra.CopyPixels(new Int32Rect(x, y, 1, 1), pixel, 4, 0);
 
-        // Byte order is B, G, R, A. A premultiplied pixel is divided back by its alpha; a screen
-        // capture is opaque, so this only matters for other sources.
-        byte blue = pixel[0];
-        byte green = pixel[1];
-        byte red = pixel[2];
-        byte alpha = pixel[3];
-        if (bgra.Format == PixelFormats.Pbgra32 && alpha > 0 && alpha < 255)
-        {
-            blue = (byte)Math.Min(255, blue * 255 / alpha);
-            green = (byte)Math.Min(255, green * 255 / alpha);
-            red = (byte)Math.Min(255, red * 255 / alpha);
-        }
-
-        return Color.FromRgb(red, green, blue);
+        // Byte order is B, G, R, A. The alpha byte is ignored: a capture is opaque, but its fourth
+        // byte may be 0, which is also why a 32-bit capture is read as it is, not converted.
+        return Color.FromRgb(pixel[2], pixel[1], pixel[0]);
     }
 
     /// <summary>
@@ -122,7 +106,7 @@ public partial class MainWindow
     [DllImport("gdi32.dll")]
     private static extern IntPtr SelectObject(IntPtr hdc, IntPtr h);
 
-    [DllImport("gdi32.dll", SetLastError = true)]
+    [DllImport("gdi32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool BitBlt(IntPtr hdc, int x, int y, int cx, int cy, IntPtr hdcSrc, int x1, int y1, int rop);
 

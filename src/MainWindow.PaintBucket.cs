@@ -81,13 +81,7 @@ public partial class MainWindow
     /// </summary>
     private void PaintBucketButton_Click(object sender, RoutedEventArgs e)
     {
-        if (paintSettingsWindow is not null)
-        {
-            paintSettingsWindow.Activate();
-            return;
-        }
-
-        if (BlockNonTextActionDuringTextEdit())
+        if (BlockNonPaintActionDuringPaint() || BlockNonTextActionDuringTextEdit())
         {
             return;
         }
@@ -100,9 +94,6 @@ public partial class MainWindow
 
         // The size labels are kept so that a cancelled session shows them again; the fills call
         // MarkModified, which clears them.
-        paintSessionOriginalShapeState.Clear();
-        paintSessionOriginalImageBitmaps.Clear();
-        paintSessionOriginalBaseBitmap = null;
         paintSessionOriginalFileSizeText = FileSizeText.Text;
         paintSessionOriginalEstimatedSizeText = EstimatedSizeText.Text;
 
@@ -140,22 +131,8 @@ public partial class MainWindow
         };
 
         var root = new StackPanel { Margin = new Thickness(16) };
-        root.Children.Add(new TextBlock
-        {
-            Text = "バケツ",
-            FontSize = 16,
-            FontWeight = FontWeights.SemiBold,
-            Foreground = new SolidColorBrush(WpfColor.FromRgb(35, 39, 47)),
-            Margin = new Thickness(0, 0, 0, 6)
-        });
-        root.Children.Add(new TextBlock
-        {
-            Text = "画像をクリックすると、つながった同じ色の範囲をこの色で塗ります。図形をクリックすると図形の塗りを変えます。",
-            FontSize = 11.5,
-            TextWrapping = TextWrapping.Wrap,
-            Foreground = new SolidColorBrush(WpfColor.FromRgb(110, 114, 122)),
-            Margin = new Thickness(0, 0, 0, 12)
-        });
+        AddDialogHeading(root, "バケツ",
+            "画像をクリックすると、つながった同じ色の範囲をこの色で塗ります。図形をクリックすると図形の塗りを変えます。");
 
         var colorRow = new Grid { Margin = new Thickness(0, 0, 0, 12) };
         colorRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(70) });
@@ -259,22 +236,8 @@ public partial class MainWindow
             return;
         }
 
-        if (currentBitmap is null)
-        {
-            return;
-        }
-
-        Color fillColor;
-        try
-        {
-            var parsed = (Color)ColorConverter.ConvertFromString(paintColorHex);
-            fillColor = WpfColor.FromRgb(parsed.R, parsed.G, parsed.B);
-        }
-        catch (FormatException)
-        {
-            StatusText.Text = "バケツの色を読み取れませんでした。色を選び直してください。";
-            return;
-        }
+        // paintColorHex is an opaque "#RRGGBB", as the colour picker returns it.
+        var fillColor = (Color)ColorConverter.ConvertFromString(paintColorHex);
 
         for (int index = DrawingCanvas.Children.Count - 1; index >= 0; index--)
         {
@@ -317,7 +280,7 @@ public partial class MainWindow
             }
         }
 
-        var baseBitmap = currentBitmap;
+        var baseBitmap = currentBitmap!;
         int x = Math.Clamp((int)Math.Floor(point.X), 0, baseBitmap.PixelWidth - 1);
         int y = Math.Clamp((int)Math.Floor(point.Y), 0, baseBitmap.PixelHeight - 1);
         var filled = CreatePaintBucketFilledBitmap(baseBitmap, x, y, fillColor);
@@ -335,39 +298,21 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Ends the armed click after a fill. The bucket window stays open for OK or Cancel; without
-    /// a window the fill is kept at once as its own undo step.
+    /// Disarms the bucket after a click. The session goes on: the bucket window stays open for
+    /// 「もう一度塗る」, OK or Cancel.
     /// </summary>
     private void FinishPaintBucketOneShot()
     {
-        if (!paintBucketArmed)
-        {
-            return;
-        }
-
         paintBucketArmed = false;
         UpdateWorkspacePanCursor();
-        if (paintSettingsWindow is null)
-        {
-            EndPaintSession(true);
-        }
     }
 
     /// <summary>
-    /// Drops a pending bucket click. With the bucket window open the session goes on; without it
-    /// the session ends and any fill made in it is rolled back.
+    /// Ends the session with every fill in it rolled back, as the bucket window's Cancel does.
     /// </summary>
     private void CancelPaintBucketOneShot()
     {
-        paintBucketArmed = false;
-        UpdateWorkspacePanCursor();
-        if (paintSettingsWindow is null)
-        {
-            EndPaintSession(false);
-            return;
-        }
-
-        StatusText.Text = "バケツのクリック待ちを取り消しました。OKまたはキャンセルで終了してください。";
+        EndPaintSession(false);
     }
 
     /// <summary>

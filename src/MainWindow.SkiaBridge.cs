@@ -783,7 +783,8 @@ namespace Rectalog
 
         /// <summary>
         /// The shapes Skia draws: bubbles ("Bubble:" paths), pen, square pen and airbrush
-        /// polylines, lines, and the rectangle and ellipse kinds, filled or not.
+        /// polylines, lines, the rectangle and ellipse kinds, filled or not, and the dot a pen
+        /// click without a drag leaves (an ellipse or square rectangle with the pen's tag).
         /// </summary>
         private static bool IsSkiaBridgeShape(Shape shape)
         {
@@ -793,7 +794,7 @@ namespace Rectalog
                 System.Windows.Shapes.Path => tag.StartsWith("Bubble:", StringComparison.Ordinal),
                 Polyline => IsPenTag(tag),
                 Line => tag == "Line",
-                Rectangle or Ellipse => IsTransformableBoxShape(shape),
+                Rectangle or Ellipse => IsTransformableBoxShape(shape) || IsPenTag(tag),
                 _ => false
             };
         }

@@ -113,12 +113,8 @@ public partial class MainWindow
 
     private void SkiaBridgeTimer_Tick(object? sender, EventArgs e)
     {
-        // Objects restored from history or added by other paths arrive without a mask, so it is
-        // put on here before they can show through.
-        EnsureSkiaBridgeMasks();
-
         // The WPF copies are hidden, so edits that never ask for a redraw (zoom, scroll, pen
-        // points, opacity, new or removed objects) are caught by comparing the signature.
+        // points, shape previews, new or removed objects) are caught by comparing the signature.
         int signature = ComputeSkiaBridgeSceneSignature();
         if (!skiaBridgeRedrawRequested && signature == skiaBridgeSceneSignature)
         {
@@ -127,6 +123,9 @@ public partial class MainWindow
 
         skiaBridgeRedrawRequested = false;
         skiaBridgeSceneSignature = signature;
+        // Objects drawn, restored from history or added by other paths arrive without a mask; a
+        // new object changes the signature, so it gets its mask here before it can show through.
+        EnsureSkiaBridgeMasks();
         PruneSkiaBridgeCaches();
         SkiaBridgeSurface.InvalidateVisual();
     }

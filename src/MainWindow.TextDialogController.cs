@@ -12,8 +12,9 @@ public partial class MainWindow
 {
     /// <summary>
     /// Upper limit for a text item's font size; every size path clamps to 6..MaxTextFontSize.
+    /// The dialog's size list ends at this size, and the main panel's list is cut here.
     /// </summary>
-    private const double MaxTextFontSize = 400.0;
+    private const double MaxTextFontSize = 200.0;
 
     // The text settings dialog and its controls. ShowTextSettingsWindow creates them and
     // TextDialogController.OnDialogClosed sets every one back to null, so null means "no dialog".
@@ -274,17 +275,14 @@ public partial class MainWindow
                 return;
             }
 
-            if (fontSizeEditor is not null)
-            {
-                fontSizeEditor.TextChanged -= OnFontSizeEditorTextChanged;
-            }
             fontSizeEditor = editor;
             fontSizeEditor.TextChanged += OnFontSizeEditorTextChanged;
         }
 
         /// <summary>
         /// A size is being typed. Only a complete size within 6..MaxTextFontSize is applied at once;
-        /// anything else waits for the box to lose focus, so typing "12" is not clamped at "1".
+        /// anything else waits for the box to lose focus, so the "1" typed on the way to "12" is not
+        /// applied as size 6.
         /// </summary>
         private void OnFontSizeEditorTextChanged(object sender, TextChangedEventArgs e)
         {
@@ -302,8 +300,9 @@ public partial class MainWindow
         }
 
         /// <summary>
-        /// Rewrites the size box as a valid size and applies it: a typed size is clamped to
-        /// 6..MaxTextFontSize, and text that is no size falls back to the edited item's size.
+        /// Rewrites the size box as the size that is applied (GetCurrentDialogFontSize: a typed
+        /// size clamped to 6..MaxTextFontSize, else the main panel's last applied size) and
+        /// applies it.
         /// </summary>
         private void CommitFontSizeText()
         {
@@ -313,10 +312,7 @@ public partial class MainWindow
                 return;
             }
 
-            var size = TryParseNumber(combo.Text, out var typed) && typed > 0
-                ? Math.Clamp(typed, 6.0, MaxTextFontSize)
-                : GetEditedItemFontSize();
-            var text = FormatNumber(size);
+            var text = FormatNumber(mainWindow.GetCurrentDialogFontSize());
             if (combo.Text != text)
             {
                 RunWithDialogEventsSuppressed(() => combo.Text = text);
@@ -745,19 +741,12 @@ public partial class MainWindow
         #region Helpers
 
         /// <summary>
-        /// The text item the dialog edits: the session's item, else the selected text item.
+        /// The text item of the edit session, or null when the session holds no text item.
         /// </summary>
         private Grid? GetEditedTextItem()
         {
-            var item = mainWindow.textEditingItem as Grid ?? mainWindow.selectedElement as Grid;
+            var item = mainWindow.textEditingItem;
             return item?.Tag?.ToString() == "TextItem" ? item : null;
-        }
-
-        private double GetEditedItemFontSize()
-        {
-            var item = GetEditedTextItem();
-            var content = item is null ? null : FindDescendant<TextBlock>(item, "TextContent");
-            return content?.FontSize ?? mainWindow.GetSelectedFontSize();
         }
 
         /// <summary>
@@ -812,11 +801,6 @@ public partial class MainWindow
 
         private static void StepOnWheel(MouseWheelEventArgs e, Action<double> step)
         {
-            if (e.Delta == 0)
-            {
-                return;
-            }
-
             step(Math.Sign(e.Delta));
             e.Handled = true;
         }

@@ -308,9 +308,7 @@ namespace Rectalog
                 if (data.Length >= 2 && data[0] == 0xFF && data[1] == 0xD8)
                     return ReadJpegExifPayload(data);
 
-                if (data.Length >= 12 &&
-                    data[0] == (byte)'R' && data[1] == (byte)'I' && data[2] == (byte)'F' && data[3] == (byte)'F' &&
-                    data[8] == (byte)'W' && data[9] == (byte)'E' && data[10] == (byte)'B' && data[11] == (byte)'P')
+                if (IsWebpData(data))
                     return ReadWebpExifPayload(data);
 
                 return null;
@@ -644,22 +642,7 @@ namespace Rectalog
                 FileName = baseName + extension
             };
 
-            string? folder = !string.IsNullOrEmpty(currentFilePath) ? Path.GetDirectoryName(currentFilePath) : null;
-            if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
-                saveDialog.InitialDirectory = folder;
-
-            bool? result;
-            PauseSkiaBridgeTimer();
-            try
-            {
-                result = saveDialog.ShowDialog(this);
-            }
-            finally
-            {
-                ResumeSkiaBridgeTimer();
-            }
-
-            if (result != true || string.IsNullOrWhiteSpace(saveDialog.FileName))
+            if (!ShowFileDialogInCurrentFolder(saveDialog) || string.IsNullOrWhiteSpace(saveDialog.FileName))
                 return false;
 
             string path = saveDialog.FileName;
@@ -706,10 +689,9 @@ namespace Rectalog
             byte[]? exifBytes,
             bool preserveTransparency)
         {
-            extension = extension.ToLowerInvariant();
             // Taken before any await, so an edit made while WebP is encoding still counts as
             // unsaved.
-            EditorSnapshot? savedSnapshot = historyIndex >= 0 && historyIndex < history.Count ? history[historyIndex] : null;
+            EditorSnapshot? savedSnapshot = GetCurrentHistorySnapshot();
 
             BitmapSource prepared = PrepareBitmapForSaveFormat(bitmap, extension, preserveTransparency);
             byte[]? exif = exifBytes != null && exifBytes.Length > 0 ? ResetExifOrientation(exifBytes) : null;
@@ -755,15 +737,15 @@ namespace Rectalog
         }
 
         /// <summary>
-        /// PNG and JPEG through the WPF encoders; JPEG quality is clamped to 1..100. WebP is
+        /// PNG and JPEG through the WPF encoders, JPEG at the given quality (1..100). WebP is
         /// encoded by EncodeBitmapToWebpWithChromiumAsync instead.
         /// </summary>
         private static byte[] EncodeBitmapToStandardBytes(BitmapSource bitmap, string extension, int quality)
         {
-            BitmapEncoder encoder = extension.ToLowerInvariant() switch
+            BitmapEncoder encoder = extension switch
             {
                 ".png" => new PngBitmapEncoder(),
-                ".jpg" or ".jpeg" => new JpegBitmapEncoder { QualityLevel = Math.Clamp(quality, 1, 100) },
+                ".jpg" or ".jpeg" => new JpegBitmapEncoder { QualityLevel = quality },
                 _ => throw new NotSupportedException($"{extension} 形式での保存には対応していません。")
             };
 
@@ -779,7 +761,6 @@ namespace Rectalog
         /// </summary>
         private static BitmapSource PrepareBitmapForSaveFormat(BitmapSource bitmap, string extension, bool preserveTransparency)
         {
-            extension = extension.ToLowerInvariant();
             bool flatten = extension == ".jpg" || extension == ".jpeg" || !preserveTransparency;
             if (!flatten)
                 return bitmap;
@@ -815,8 +796,8 @@ namespace Rectalog
             var flattened = BitmapSource.Create(
                 width,
                 height,
-                bitmap.DpiX > 0 ? bitmap.DpiX : 96.0,
-                bitmap.DpiY > 0 ? bitmap.DpiY : 96.0,
+                bitmap.DpiX,
+                bitmap.DpiY,
                 System.Windows.Media.PixelFormats.Bgr24,
                 null,
                 target,

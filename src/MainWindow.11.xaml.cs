@@ -455,6 +455,20 @@ namespace Rectalog
             Canvas.SetLeft(element, newLeft);
             Canvas.SetTop(element, newTop);
 
+            UpdateMovedElementFollowUps(element);
+
+            // Every mouse move marks the document modified and asks for a redraw, but no history
+            // entry is written until the button is released.
+            MarkModified();
+            RequestSkiaBridgeRedraw();
+        }
+
+        /// <summary>
+        /// After an element moves, the text dialog's position boxes and the selection frames
+        /// follow it.
+        /// </summary>
+        private void UpdateMovedElementFollowUps(FrameworkElement element)
+        {
             if (element is Grid movedGrid &&
                 movedGrid.Tag?.ToString() == "TextItem" &&
                 textDialogXTextBox != null &&
@@ -488,11 +502,6 @@ namespace Rectalog
                     UpdateBubbleTransformAdorner();
                 }
             }
-
-            // Every mouse move marks the document modified and asks for a redraw, but no history
-            // entry is written until the button is released.
-            MarkModified();
-            RequestSkiaBridgeRedraw();
         }
 
         private void EditableElement_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)

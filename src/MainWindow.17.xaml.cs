@@ -343,6 +343,9 @@ public partial class MainWindow : Window
                 Tag = direction,
                 Width = 10,
                 Height = 10,
+                // Centred on the frame's edge, 7 px outside the bubble, where ResizeBubbleAllowFlip
+                // expects the grab point (its selectionPadding).
+                Margin = new Thickness(-5),
                 HorizontalAlignment = direction.Contains("Left") ? HorizontalAlignment.Left : direction.Contains("Right") ? HorizontalAlignment.Right : HorizontalAlignment.Center,
                 VerticalAlignment = direction.Contains("Top") ? VerticalAlignment.Top : direction.Contains("Bottom") ? VerticalAlignment.Bottom : VerticalAlignment.Center
             };
@@ -368,8 +371,10 @@ public partial class MainWindow : Window
         TopNewImageButton = AddTopMenuButton(NewImage_Click, "新規作成");
         TopOpenImageButton = AddTopMenuButton(OpenImage_Click, "画像を開く");
         SaveButton = AddTopMenuButton(SaveImage_Click, "保存");
+        SaveButton.IsEnabled = false;
         GridButton = AddTopMenuButton(GridButton_Click, "グリッド");
         ResizeButton = AddTopMenuButton(ResizeButton_Click, "リサイズ");
+        ResizeButton.IsEnabled = false;
         MarginButton = AddTopMenuButton(MarginButton_Click, "余白");
         UndoButton = AddTopMenuButton(Undo_Click, "元に戻す");
         RedoButton = AddTopMenuButton(Redo_Click, "やり直す");
@@ -482,7 +487,7 @@ public partial class MainWindow : Window
         AddButton(cropCategory, HelpTextButton_Click, "自由トリミング：画像上をドラッグして範囲を作り、「実行」を押します。サイズ割り当て：幅と高さを数値で指定し、枠を動かして「実行」を押します。");
 
         // Workspace
-        WorkspaceHost = new Grid();
+        WorkspaceHost = new Grid { Background = new SolidColorBrush(WpfColor.FromRgb(228, 231, 235)) };
         Grid.SetColumn(WorkspaceHost, 1);
         mainGrid.Children.Add(WorkspaceHost);
         WorkspaceHost.SizeChanged += WorkspaceHost_SizeChanged;
@@ -494,7 +499,7 @@ public partial class MainWindow : Window
         SkiaBridgeSurface.PaintSurface += SkiaBridgeSurface_PaintSurface;
         WorkspaceHost.Children.Add(SkiaBridgeSurface);
 
-        WorkspaceScrollViewer = new ScrollViewer();
+        WorkspaceScrollViewer = new ScrollViewer { HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         WorkspaceScrollViewer.ScrollChanged += WorkspaceScrollViewer_ScrollChanged;
         WorkspaceHost.Children.Add(WorkspaceScrollViewer);
 
@@ -523,11 +528,12 @@ public partial class MainWindow : Window
         InteractionCanvas.MouseLeftButtonUp += InteractionCanvas_MouseLeftButtonUp;
         EditorSurface.Children.Add(InteractionCanvas);
 
-        CropMask = new System.Windows.Shapes.Path();
+        CropMask = new System.Windows.Shapes.Path { Fill = new SolidColorBrush(WpfColor.FromArgb(110, 0, 0, 0)), IsHitTestVisible = false, Visibility = Visibility.Collapsed };
         InteractionCanvas.Children.Add(CropMask);
-        MosaicSelectionRectangle = new WpfRectangle();
+        MosaicSelectionRectangle = new WpfRectangle { Stroke = Brushes.OrangeRed, StrokeThickness = 2, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
         InteractionCanvas.Children.Add(MosaicSelectionRectangle);
-        CropSelectionRectangle = new WpfRectangle();
+        // The transparent fill lets the inside of the frame be grabbed to move it.
+        CropSelectionRectangle = new WpfRectangle { Stroke = Brushes.White, StrokeThickness = 2, Fill = Brushes.Transparent, Cursor = WpfCursors.SizeAll, Visibility = Visibility.Collapsed };
         CropSelectionRectangle.MouseLeftButtonDown += CropSelectionRectangle_MouseLeftButtonDown;
         CropSelectionRectangle.MouseMove += CropSelectionRectangle_MouseMove;
         CropSelectionRectangle.MouseLeftButtonUp += CropSelectionRectangle_MouseLeftButtonUp;
@@ -544,7 +550,7 @@ public partial class MainWindow : Window
         CropHandleBottom = AddCropHandle("Bottom");
         CropHandleBottomRight = AddCropHandle("BottomRight");
 
-        PenSelectionFrame = new WpfRectangle();
+        PenSelectionFrame = new WpfRectangle { Stroke = Brushes.DodgerBlue, StrokeThickness = 1, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
         InteractionCanvas.Children.Add(PenSelectionFrame);
 
         BubbleTransformAdorner = new Grid { Visibility = Visibility.Collapsed };
@@ -564,7 +570,7 @@ public partial class MainWindow : Window
         AddBubbleResizeHandle("BottomLeft");
         AddBubbleResizeHandle("BottomRight");
 
-        NavigatorPanel = new Border();
+        NavigatorPanel = new Border { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 24, 24), Background = Brushes.White, Padding = new Thickness(6) };
         WorkspaceHost.Children.Add(NavigatorPanel);
         var navigatorContent = new Grid();
         NavigatorPanel.Child = navigatorContent;
@@ -576,12 +582,13 @@ public partial class MainWindow : Window
         NavigatorImage = new WpfImage();
         NavigatorImageBorder = new Border { Child = NavigatorImage };
         NavigatorCanvas.Children.Add(NavigatorImageBorder);
-        NavigatorViewportRect = new WpfRectangle();
+        NavigatorViewportRect = new WpfRectangle { Stroke = Brushes.Red, StrokeThickness = 2 };
         NavigatorCanvas.Children.Add(NavigatorViewportRect);
         NavigatorHintText = AddText(navigatorContent, "ドラッグで表示位置を移動");
 
-        EmptyStatePanel = new StackPanel();
+        EmptyStatePanel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         WorkspaceHost.Children.Add(EmptyStatePanel);
+        AddText(EmptyStatePanel, "「新規作成」または「画像を開く」で画像を用意してください（ファイルのドロップでも開けます）。");
 
         // Right panel: image actions, object settings and saving
         RightControlPanel = new StackPanel();
@@ -626,6 +633,7 @@ public partial class MainWindow : Window
         RightControlPanel.Children.Add(PreserveTransparencyCheckBox);
         TransparencySaveNoteText = AddText(RightControlPanel);
         EstimateButton = AddButton(RightControlPanel, EstimateSize_Click, "容量を計算");
+        EstimateButton.IsEnabled = false;
         EstimatedSizeText = AddText(RightControlPanel);
         ActiveToolText = AddText(RightControlPanel);
 

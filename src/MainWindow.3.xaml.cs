@@ -655,7 +655,8 @@ namespace Rectalog
                 return;
             }
 
-            if (e.Key == Key.Delete || e.Key == Key.Back)
+            // Keys typed into a text box edit its text and never delete the selected object.
+            if ((e.Key == Key.Delete || e.Key == Key.Back) && Keyboard.FocusedElement is not TextBoxBase)
             {
                 if (IsTextExclusiveEditActive)
                 {

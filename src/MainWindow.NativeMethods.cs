@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
@@ -22,6 +23,18 @@ public partial class MainWindow
     {
         color = Colors.Black;
         Color? picked;
+        // The window the eyedropper was started from (the colour picker) is moved beyond the
+        // top-left of the virtual screen before the capture, so it hides nothing that could be
+        // picked; it is put back afterwards, whether or not a colour was picked.
+        Window? dialog = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive && w != this);
+        double dialogLeft = dialog?.Left ?? 0;
+        double dialogTop = dialog?.Top ?? 0;
+        if (dialog is not null)
+        {
+            dialog.Left = SystemParameters.VirtualScreenLeft - dialog.ActualWidth - 200d;
+            dialog.Top = SystemParameters.VirtualScreenTop - dialog.ActualHeight - 200d;
+        }
+
         try
         {
             picked = ShowScreenEyedropper();
@@ -35,6 +48,12 @@ public partial class MainWindow
             // The eyedropper hides the system cursor through OverrideCursor on every mouse move
             // and never restores it; without this reset the pointer would stay invisible.
             Mouse.OverrideCursor = null;
+            if (dialog is not null)
+            {
+                dialog.Left = dialogLeft;
+                dialog.Top = dialogTop;
+                dialog.Activate();
+            }
         }
 
         if (picked is not Color value)

@@ -275,7 +275,9 @@ public partial class MainWindow
 
                 StatusText.Text = imageChanged
                     ? "画像オブジェクトを塗りました。OKで確定、キャンセルで元に戻します。"
-                    : "その場所はすでにこの色です。";
+                    : TryGetSkiaBridgeSvgDescriptor(imageItem, out _, out _, out _, out _, out _, out _)
+                        ? "アイコンやSVG素材はバケツで塗れません。"
+                        : "その場所はすでにこの色です。";
                 return;
             }
         }
@@ -446,7 +448,7 @@ public partial class MainWindow
     /// Returns false when the point misses the image object or lands on a fully transparent pixel
     /// of it, so the click goes on to what lies below. Otherwise the connected area in the
     /// object's own bitmap is filled, with the point mapped through the object's size, rotation
-    /// and flips.
+    /// and flips; an icon or SVG material item is hit but left as it is.
     /// </summary>
     private bool TryPaintImageItemWithBucket(Grid item, Point canvasPoint, Color fillColor, out bool changed)
     {
@@ -493,6 +495,13 @@ public partial class MainWindow
         if (pixel[3] == 0)
         {
             return false;
+        }
+
+        // Icon and SVG material items are drawn by Skia from their SVG file, not from this
+        // bitmap, so a fill would never show; the click is taken and nothing changes.
+        if (TryGetSkiaBridgeSvgDescriptor(item, out _, out _, out _, out _, out _, out _))
+        {
+            return true;
         }
 
         var filled = CreatePaintBucketFilledBitmap(source, x, y, fillColor);

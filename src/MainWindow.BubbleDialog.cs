@@ -82,20 +82,8 @@ public partial class MainWindow
         // Finds the Bubble type combo entry of the confirmed type when OK is pressed.
         state.TypeMatchPredicate = item => string.Equals(item.Tag?.ToString(), state.selectedType, StringComparison.Ordinal);
 
-        Window dialog = new Window
-        {
-            Owner = this,
-            Title = "吹き出し設定",
-            Width = 1000,
-            Height = 700,
-            MinWidth = 760,
-            MinHeight = 560,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            ResizeMode = ResizeMode.CanResize,
-            ShowInTaskbar = false,
-            Background = Brushes.White,
-            FontFamily = new FontFamily("Yu Gothic UI")
-        };
+        Window dialog = CreateResizableDialogWindow("吹き出し設定", 1000, 700, 760, 560);
+        dialog.FontFamily = new FontFamily("Yu Gothic UI");
         state.dialog = dialog;
 
         Grid root = new Grid { Margin = new Thickness(18) };
@@ -279,7 +267,6 @@ public partial class MainWindow
         state.shadowCheck.Checked += state.OnShadowChecked;
         state.shadowCheck.Unchecked += state.OnShadowUnchecked;
         state.okButton.Click += state.OnOkClick;
-        dialog.Loaded += (_, _) => ApplyDialogWindowIcon(dialog);
 
         state.SyncControls();
         dialog.Content = root;

@@ -352,18 +352,7 @@ public partial class MainWindow
         state.previewSource = CreateBgra32Bitmap(previewWidth, previewHeight, previewStride, previewDpiX, previewDpiY, previewPixels);
         state.previewScale = previewWidth / (double)Math.Max(1, source.PixelWidth);
 
-        var dialog = new Window
-        {
-            Owner = this,
-            Title = "画像処理",
-            Width = 1000,
-            Height = 620,
-            MinWidth = 820,
-            MinHeight = 480,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Background = WpfBrushes.White,
-            ShowInTaskbar = false
-        };
+        var dialog = CreateResizableDialogWindow("画像処理", 1000, 620, 820, 480);
         state.dialog = dialog;
 
         var root = new Grid { Margin = new Thickness(16) };
@@ -531,7 +520,6 @@ public partial class MainWindow
         root.Children.Add(buttonRow);
 
         dialog.Content = root;
-        dialog.Loaded += (_, _) => ApplyDialogWindowIcon(dialog);
 
         // ConfirmEffects sets DialogResult only with an effect chosen; Cancel, Escape and the
         // title-bar button leave it unset.

@@ -71,7 +71,7 @@ public partial class MainWindow
     /// </summary>
     private string? ShowBootstrapIconLibraryDialog(string folder)
     {
-        Window dialog = CreateMaterialDialogWindow("アイコンを選択", 780, 640, 420, 320);
+        Window dialog = CreateResizableDialogWindow("アイコンを選択", 780, 640, 420, 320);
         var state = new IconLibraryDialogState
         {
             Owner = this,

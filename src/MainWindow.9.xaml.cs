@@ -364,29 +364,7 @@ public partial class MainWindow : Window
         // an object.
         if (asBaseImage || currentBitmap == null)
         {
-            currentFilePath = null;
-            sourceMetadataFilePath = null;
-            DrawingCanvas.Children.Clear();
-            SetBaseBitmap(bitmap);
-            ResetCropSelection();
-            ClearSelection();
-            EmptyStatePanel.Visibility = Visibility.Collapsed;
-            FileNameText.Text = "クリップボード画像";
-            FileNameText.ToolTip = null;
-            FileSizeText.Text = string.Empty;
-            SaveButton.IsEnabled = true;
-            ResizeButton.IsEnabled = true;
-            EstimateButton.IsEnabled = true;
-            fitToWindow = true;
-            // The fit is deferred so it runs after layout has measured the new base image.
-            Dispatcher.BeginInvoke(new Action(ApplyFitZoom));
-            // History is reset so undo cannot return to the previous document. With the index at
-            // -1, the snapshot becomes the only entry.
-            history.Clear();
-            historyIndex = -1;
-            PushHistorySnapshot();
-            SelectTool(EditorTool.Select);
-            EstimatedSizeText.Text = string.Empty;
+            LoadBaseImageDocument(bitmap, null, "クリップボード画像");
             StatusText.Text = "クリップボードの画像を土台として貼り付けました。";
         }
         else

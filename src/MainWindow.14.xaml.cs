@@ -403,10 +403,10 @@ namespace Rectalog
                 // Normalising each box first means the int.Parse calls below always see a valid
                 // integer. Unparsable text becomes 0, and in outer mode negatives become 0; in
                 // inner mode negatives survive this step and are floored to 0 below.
-                ApplySide(topBox, innerRadio.IsChecked != true);
-                ApplySide(rightBox, innerRadio.IsChecked != true);
-                ApplySide(bottomBox, innerRadio.IsChecked != true);
-                ApplySide(leftBox, innerRadio.IsChecked != true);
+                ApplySide(topBox, innerRadio.IsChecked == true);
+                ApplySide(rightBox, innerRadio.IsChecked == true);
+                ApplySide(bottomBox, innerRadio.IsChecked == true);
+                ApplySide(leftBox, innerRadio.IsChecked == true);
                 UpdateResultSize();
                 // Inner margins are clamped to at most (width-1)+(height-1), so a 100×50 picture
                 // allows no more than 148 per side. Outer margins are left unclamped here.
@@ -508,6 +508,13 @@ namespace Rectalog
                 if (child is System.Windows.Shapes.Ellipse ellipse)
                 {
                     ScaleShape(ellipse, scaleX, scaleY);
+                    continue;
+                }
+
+                // Speech bubbles are Paths stretched to their Width and Height.
+                if (child is System.Windows.Shapes.Path bubble)
+                {
+                    ScaleShape(bubble, scaleX, scaleY);
                     continue;
                 }
 

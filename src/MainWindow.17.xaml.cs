@@ -487,7 +487,7 @@ public partial class MainWindow : Window
         AddButton(cropCategory, HelpTextButton_Click, "自由トリミング：画像上をドラッグして範囲を作り、「実行」を押します。サイズ割り当て：幅と高さを数値で指定し、枠を動かして「実行」を押します。");
 
         // Workspace
-        WorkspaceHost = new Grid { Background = new SolidColorBrush(WpfColor.FromRgb(228, 231, 235)) };
+        WorkspaceHost = new Grid { Background = new SolidColorBrush(WpfColor.FromRgb(228, 231, 235)), Focusable = true };
         Grid.SetColumn(WorkspaceHost, 1);
         mainGrid.Children.Add(WorkspaceHost);
         WorkspaceHost.SizeChanged += WorkspaceHost_SizeChanged;
@@ -518,7 +518,7 @@ public partial class MainWindow : Window
         GridOverlay = new WpfRectangle();
         EditorSurface.Children.Add(GridOverlay);
 
-        DrawingCanvas = new Canvas();
+        DrawingCanvas = new Canvas { Background = Brushes.Transparent };
         DrawingCanvas.MouseLeftButtonDown += DrawingCanvas_MouseLeftButtonDown;
         EditorSurface.Children.Add(DrawingCanvas);
 
@@ -585,6 +585,7 @@ public partial class MainWindow : Window
         NavigatorViewportRect = new WpfRectangle { Stroke = Brushes.Red, StrokeThickness = 2 };
         NavigatorCanvas.Children.Add(NavigatorViewportRect);
         NavigatorHintText = AddText(navigatorContent, "ドラッグで表示位置を移動");
+        NavigatorHintText.IsHitTestVisible = false;
 
         EmptyStatePanel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         WorkspaceHost.Children.Add(EmptyStatePanel);

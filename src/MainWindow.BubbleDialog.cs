@@ -7,7 +7,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using WpfPath = System.Windows.Shapes.Path;
 
 namespace Rectalog;
 
@@ -16,8 +15,7 @@ public partial class MainWindow
     /// <summary>
     /// Opens the bubble settings dialog: type A shapes drawn in code and type B SVG materials,
     /// with their colours, frame width and shadow. OK turns the Bubble tool on so the next drag
-    /// draws the confirmed bubble. With editSelectedBubble and a type A bubble selected, the dialog
-    /// starts from that bubble and OK restyles it instead.
+    /// draws the confirmed bubble.
     /// </summary>
     private void ShowCombinedBubbleSettingsDialog(bool editSelectedBubble)
     {
@@ -32,49 +30,16 @@ public partial class MainWindow
             return;
         }
 
-        WpfPath? targetBubble = editSelectedBubble &&
-                                selectedElement is WpfPath selectedPath &&
-                                selectedPath.Tag is string selectedTag &&
-                                selectedTag.StartsWith("Bubble:", StringComparison.Ordinal)
-            ? selectedPath
-            : null;
-
-        string initialType = GetBubbleType();
-        string initialFill = bubbleFillColorHex;
-        string initialFrame = bubbleStrokeColorHex;
-        double initialWidth = GetBubbleStrokeWidth();
-        if (targetBubble != null)
-        {
-            // The tag is "Bubble:<type>:<tail>"; the brushes and thickness are the bubble's own.
-            string[] parts = (targetBubble.Tag?.ToString() ?? string.Empty).Split(':');
-            if (parts.Length > 1 && !string.IsNullOrWhiteSpace(parts[1]))
-            {
-                initialType = parts[1];
-            }
-
-            if (targetBubble.Fill is SolidColorBrush fillBrush)
-            {
-                initialFill = ColorToRgbHex(fillBrush.Color);
-            }
-
-            if (targetBubble.Stroke is SolidColorBrush strokeBrush)
-            {
-                initialFrame = ColorToRgbHex(strokeBrush.Color);
-            }
-
-            initialWidth = Math.Clamp(targetBubble.StrokeThickness, 1.0, 20.0);
-        }
-
         var state = new BubbleDialogState
         {
             Owner = this,
             basicCards = new(),
             svgCards = new(),
             selectedIsSvg = false,
-            selectedType = initialType,
-            selectedStrokeWidth = initialWidth,
-            tempBasicFill = NormalizeHexColor(initialFill, "#FFFFFF"),
-            tempBasicFrame = NormalizeHexColor(initialFrame, "#111111"),
+            selectedType = GetBubbleType(),
+            selectedStrokeWidth = GetBubbleStrokeWidth(),
+            tempBasicFill = NormalizeHexColor(bubbleFillColorHex, "#FFFFFF"),
+            tempBasicFrame = NormalizeHexColor(bubbleStrokeColorHex, "#111111"),
             tempSvgFill = NormalizeHexColor(pendingSvgBubbleFillColor, "#FFFFFF"),
             tempSvgFrame = NormalizeHexColor(pendingSvgBubbleFrameColor, "#000000"),
             tempSvgShadow = NormalizeHexColor(pendingSvgBubbleShadowColor, "#2F80ED")
@@ -219,7 +184,7 @@ public partial class MainWindow
             Padding = new Thickness(6, 0, 6, 0),
             VerticalContentAlignment = VerticalAlignment.Center,
             TextAlignment = TextAlignment.Right,
-            Text = initialWidth.ToString("0.##", CultureInfo.InvariantCulture)
+            Text = state.selectedStrokeWidth.ToString("0.##", CultureInfo.InvariantCulture)
         };
         state.widthEditor.Children.Add(state.widthBox);
         // The small spinner sits to the right of the box, increase above decrease.
@@ -275,15 +240,14 @@ public partial class MainWindow
             return;
         }
 
-        ApplyBubbleDialogResult(state, targetBubble);
+        ApplyBubbleDialogResult(state);
     }
 
     /// <summary>
     /// Copies what the dialog confirmed into the bubble settings the Bubble tool draws with: the
     /// rendered SVG material for type B, otherwise the type, fixed tail, colours and frame width.
-    /// A restyled bubble gets its own undo step.
     /// </summary>
-    private void ApplyBubbleDialogResult(BubbleDialogState state, WpfPath? targetBubble)
+    private void ApplyBubbleDialogResult(BubbleDialogState state)
     {
         if (state.selectedIsSvg)
         {
@@ -319,16 +283,6 @@ public partial class MainWindow
         BubbleTailComboBox.SelectedItem = BubbleTailComboBox.Items.OfType<ComboBoxItem>()
             .FirstOrDefault(item => string.Equals(item.Tag?.ToString(), tail, StringComparison.Ordinal));
         BubbleStrokeWidthTextBox.Text = width.ToString("0.##", CultureInfo.InvariantCulture);
-
-        if (targetBubble != null && ReferenceEquals(selectedElement, targetBubble))
-        {
-            ApplyBubbleSettingsToSelected();
-            UpdateBubbleTransformAdorner();
-            RequestSkiaBridgeRedraw();
-            PushHistorySnapshot();
-            StatusText.Text = "吹き出しの設定を変更しました。";
-            return;
-        }
 
         SelectTool(EditorTool.Bubble);
         StatusText.Text = "画像上をドラッグして吹き出しを配置してください。";

@@ -311,6 +311,9 @@ public partial class MainWindow
             // The Loaded and SizeChanged handlers call this again once the size is known.
             if (width > 1 && height > 1)
             {
+                // The three layers fill the field; a Canvas gives its children no size of its own.
+                hueBase.Width = whiteOverlay.Width = blackOverlay.Width = width;
+                hueBase.Height = whiteOverlay.Height = blackOverlay.Height = height;
                 // The marker is centred on (S*width, (1-V)*height). For example, S=0.5 and V=0.25
                 // on a 400×245 canvas gives (200, 183.75). The offsets of 9 and 8 are half of each
                 // ellipse's size.

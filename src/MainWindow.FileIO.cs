@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using SkiaSharp;
-using Svg.Skia;
 
 namespace Rectalog;
 
@@ -205,7 +204,7 @@ public partial class MainWindow
     {
         if (string.Equals(Path.GetExtension(filePath), ".svg", StringComparison.OrdinalIgnoreCase))
         {
-            return ConvertToBgra32At96(LoadSvgFileAsBitmapSource(filePath));
+            return ConvertToBgra32At96(RenderSvgFileToBitmapSource(filePath));
         }
 
         // The whole file is read first, so the file is not kept open or locked after loading.
@@ -259,40 +258,6 @@ public partial class MainWindow
         var result = BitmapSource.Create(bitmap.Width, bitmap.Height, 96, 96, PixelFormats.Bgra32, null, bitmap.Bytes, bitmap.RowBytes);
         result.Freeze();
         return result;
-    }
-
-    /// <summary>
-    /// Draws an SVG file at the size of its picture bounds (at least 1×1) on a transparent
-    /// background. The result is premultiplied (Pbgra32), as Skia draws.
-    /// </summary>
-    private static BitmapSource LoadSvgFileAsBitmapSource(string filePath)
-    {
-        using var svg = new SKSvg();
-        SKPicture? picture = svg.Load(filePath);
-        if (picture == null)
-        {
-            throw new InvalidDataException("SVGを読み込めませんでした。");
-        }
-
-        SKRect cullRect = picture.CullRect;
-        if (cullRect.Width <= 0 || cullRect.Height <= 0)
-        {
-            throw new InvalidDataException("SVGの表示サイズを取得できませんでした。");
-        }
-
-        int width = Math.Max(1, (int)Math.Ceiling(cullRect.Width));
-        int height = Math.Max(1, (int)Math.Ceiling(cullRect.Height));
-
-        using var bitmap = new SKBitmap(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul));
-        using (var canvas = new SKCanvas(bitmap))
-        {
-            canvas.Clear(SKColors.Transparent);
-            canvas.Translate(-cullRect.Left, -cullRect.Top);
-            canvas.DrawPicture(picture);
-            canvas.Flush();
-        }
-
-        return CreatePbgra32BitmapSource(bitmap);
     }
 
     /// <summary>

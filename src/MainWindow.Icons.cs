@@ -256,14 +256,15 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Renders an SVG file unchanged with Svg.Skia, fitted so its longest side is maxSide pixels.
+    /// Renders an SVG file unchanged with Svg.Skia, fitted so its longest side is maxSide pixels,
+    /// or at the size of its picture bounds when no maxSide is given.
     /// </summary>
-    private static BitmapSource RenderSvgFileToBitmapSource(string path, int maxSide)
+    private static BitmapSource RenderSvgFileToBitmapSource(string path, int? maxSide = null)
     {
         using var svg = new Svg.Skia.SKSvg();
         SKPicture picture = LoadSvgPicture(svg, path);
         SKRect cullRect = picture.CullRect;
-        SKSizeI size = FitSvgRasterSize(cullRect, maxSide);
+        SKSizeI size = FitSvgRasterSize(cullRect, maxSide ?? Math.Max(cullRect.Width, cullRect.Height));
 
         using var bitmap = new SKBitmap(new SKImageInfo(size.Width, size.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
         using (var canvas = new SKCanvas(bitmap))
@@ -721,22 +722,6 @@ public partial class MainWindow
             double left = (currentBitmap.PixelWidth - width) / 2.0;
             double top = (currentBitmap.PixelHeight - height) / 2.0;
             SnapImportedImagePositionToPixelGrid(item, ref left, ref top);
-            var occupied = DrawingCanvas.Children.OfType<Grid>()
-                .Where(IsBootstrapIconItem)
-                .Select(icon => new Point(GetCanvasLeft(icon), GetCanvasTop(icon)))
-                .ToList();
-            for (int step = 0; step < 64; step++)
-            {
-                double candidateLeft = left;
-                double candidateTop = top;
-                if (!occupied.Any(point => Math.Abs(point.X - candidateLeft) < 0.5 && Math.Abs(point.Y - candidateTop) < 0.5))
-                {
-                    break;
-                }
-
-                left += 16;
-                top += 16;
-            }
 
             Canvas.SetLeft(item, left);
             Canvas.SetTop(item, top);

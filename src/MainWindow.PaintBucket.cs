@@ -39,8 +39,6 @@ public partial class MainWindow
     /// </summary>
     private BitmapSource? paintSessionOriginalBaseBitmap;
 
-    private static Cursor? paintBucketCursor;
-
     private bool IsPaintExclusiveEditActive => paintSettingsWindow is not null || paintBucketArmed;
 
     private void MosaicButton_Click(object sender, RoutedEventArgs e)
@@ -588,92 +586,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// A 32×32 paint-bucket cursor, built once from a small drawing. The hot spot is the tip of
-    /// the pouring paint. If Windows refuses the generated cursor, the cross is used instead.
+    /// The cursor shown over the workspace while the paint bucket is armed.
     /// </summary>
-    private static Cursor GetPaintBucketCursor()
-    {
-        if (paintBucketCursor is not null)
-        {
-            return paintBucketCursor;
-        }
-
-        const int size = 32;
-        const short hotSpotX = 27;
-        const short hotSpotY = 28;
-        try
-        {
-            var body = Geometry.Parse("M 4,15 L 14,5 L 25,16 L 15,26 Z");
-            var handle = Geometry.Parse("M 8,11 C 6,3 15,0 19,9");
-            var paint = Geometry.Parse("M 23,14 C 27,16 29,21 29,25 C 29,28.5 25.5,28.5 25.5,25.5 C 25.5,22 25,19 22.5,17 Z");
-
-            var visual = new DrawingVisual();
-            using (var context = visual.RenderOpen())
-            {
-                // A white halo under the black outline keeps the cursor visible on dark pictures.
-                var halo = new Pen(WpfBrushes.White, 3.5);
-                var outline = new Pen(WpfBrushes.Black, 1.5);
-                context.DrawGeometry(null, halo, handle);
-                context.DrawGeometry(WpfBrushes.White, halo, body);
-                context.DrawGeometry(null, halo, paint);
-                context.DrawGeometry(null, outline, handle);
-                context.DrawGeometry(WpfBrushes.White, outline, body);
-                context.DrawGeometry(WpfBrushes.Black, outline, paint);
-            }
-
-            var rendered = new RenderTargetBitmap(size, size, 96, 96, PixelFormats.Pbgra32);
-            rendered.Render(visual);
-            var straight = new FormatConvertedBitmap(rendered, PixelFormats.Bgra32, null, 0);
-            var pixels = new byte[size * size * 4];
-            straight.CopyPixels(pixels, size * 4, 0);
-
-            // A .cur file with one 32-bit image: the directory, then a bottom-up DIB whose height
-            // counts the colour rows and the AND mask rows. The mask is all zero, so the alpha
-            // channel alone decides transparency.
-            int maskStride = (size + 31) / 32 * 4;
-            int imageBytes = 40 + pixels.Length + maskStride * size;
-            using var stream = new MemoryStream();
-            using (var writer = new BinaryWriter(stream, System.Text.Encoding.ASCII, leaveOpen: true))
-            {
-                writer.Write((short)0);
-                writer.Write((short)2);
-                writer.Write((short)1);
-                writer.Write((byte)size);
-                writer.Write((byte)size);
-                writer.Write((byte)0);
-                writer.Write((byte)0);
-                writer.Write(hotSpotX);
-                writer.Write(hotSpotY);
-                writer.Write(imageBytes);
-                writer.Write(6 + 16);
-
-                writer.Write(40);
-                writer.Write(size);
-                writer.Write(size * 2);
-                writer.Write((short)1);
-                writer.Write((short)32);
-                writer.Write(0);
-                writer.Write(pixels.Length + maskStride * size);
-                writer.Write(0);
-                writer.Write(0);
-                writer.Write(0);
-                writer.Write(0);
-                for (int row = size - 1; row >= 0; row--)
-                {
-                    writer.Write(pixels, row * size * 4, size * 4);
-                }
-
-                writer.Write(new byte[maskStride * size]);
-            }
-
-            stream.Position = 0;
-            paintBucketCursor = new Cursor(stream);
-        }
-        catch (Exception)
-        {
-            paintBucketCursor = Cursors.Cross;
-        }
-
-        return paintBucketCursor;
-    }
+    private static Cursor GetPaintBucketCursor() => Cursors.Cross;
 }

@@ -528,6 +528,27 @@ namespace Rectalog
                 case "Airbrush":
                 {
                     bool squarePen = IsSquarePenTag(state.Kind);
+                    // A pen click without a drag was kept as a dot (an Ellipse, or a Rectangle for
+                    // the square pen), which is captured with its size and no points.
+                    if (state.Points == null && !IsAirbrushTag(state.Kind))
+                    {
+                        Shape dot = squarePen ? new Rectangle() : new Ellipse();
+                        dot.Width = state.Width;
+                        dot.Height = state.Height;
+                        dot.Fill = BrushFromHex(state.Fill);
+                        dot.Stroke = BrushFromHex(state.Stroke);
+                        dot.StrokeThickness = state.StrokeWidth;
+                        dot.Tag = state.Kind;
+                        dot.Opacity = Math.Clamp(state.Opacity, 0, 1);
+                        dot.RenderTransformOrigin = new Point(0.5, 0.5);
+                        dot.RenderTransform = new RotateTransform(state.Angle);
+                        Canvas.SetLeft(dot, state.Left);
+                        Canvas.SetTop(dot, state.Top);
+                        MakeElementEditable(dot);
+                        DrawingCanvas.Children.Add(dot);
+                        break;
+                    }
+
                     Polyline polyline = new Polyline
                     {
                         Stroke = BrushFromHex(state.Stroke),

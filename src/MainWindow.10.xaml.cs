@@ -386,6 +386,7 @@ public partial class MainWindow : Window
         Canvas.SetLeft(state.Item, finalLeft);
         Canvas.SetTop(state.Item, finalTop);
         UpdateImportedImageScalingMode(state.Item);
+        RequestSkiaBridgeRedraw();
         MarkModified();
 
         e.Handled = true;

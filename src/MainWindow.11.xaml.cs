@@ -392,8 +392,11 @@ namespace Rectalog
                     drawOpacity = Math.Clamp(shapeElement.Opacity, 0.01, 1d);
 
                     // The slider value is clamped into the slider's own range so a shape thicker
-                    // or thinner than the slider allows can still be selected.
+                    // or thinner than the slider allows can still be selected. The flag keeps the
+                    // slider's handler from writing that value back onto the shape.
+                    suppressDrawInlineSync = true;
                     StrokeWidthSlider.Value = Math.Clamp(shapeElement.StrokeThickness, StrokeWidthSlider.Minimum, StrokeWidthSlider.Maximum);
+                    suppressDrawInlineSync = false;
                     if (shapeElement.Tag?.ToString() is string shapeTag && !string.IsNullOrWhiteSpace(shapeTag))
                     {
                         foreach (WpfComboBoxItem item in ShapeTypeComboBox.Items.OfType<WpfComboBoxItem>())

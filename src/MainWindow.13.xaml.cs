@@ -109,8 +109,8 @@ public partial class MainWindow
 
         // Width and height are floored at 1 so the adorner never collapses for zero or unset
         // sizes.
-        var width = Math.Max(1.0, element.Width);
-        var height = Math.Max(1.0, element.Height);
+        var width = double.IsNaN(element.Width) ? 1.0 : Math.Max(1.0, element.Width);
+        var height = double.IsNaN(element.Height) ? 1.0 : Math.Max(1.0, element.Height);
         var elementLeft = GetCanvasLeft(element);
         var elementTop = GetCanvasTop(element);
         var elementAngle = GetElementAngle(element);

@@ -196,12 +196,13 @@ namespace Rectalog
             void UpdatePicker()
             {
                 // Windows Forms MousePosition gives the pointer in screen pixels, the same space
-                // as the capture and the work-area pixel rectangle.
+                // as the capture and the work-area pixel rectangle. The lens is placed in the
+                // picker's own units and centred on the pointer, so its red centre cell sits on
+                // the pixel that is sampled.
                 var screenPoint = System.Windows.Forms.Control.MousePosition;
-                double x = screenPoint.X - picker.Left;
-                double y = screenPoint.Y - picker.Top;
-                Canvas.SetLeft(lens, x);
-                Canvas.SetTop(lens, y);
+                WpfPoint pointer = pickerRoot.PointFromScreen(new WpfPoint(screenPoint.X, screenPoint.Y));
+                Canvas.SetLeft(lens, pointer.X - lens.Width / 2);
+                Canvas.SetTop(lens, pointer.Y - lens.Height / 2);
                 int sampleX = screenPoint.X;
                 int sampleY = screenPoint.Y;
                 RefreshPixels(sampleX, sampleY);
@@ -245,6 +246,8 @@ namespace Rectalog
             picker.Loaded += (_, _) => UpdatePicker();
             picker.Content = pickerRoot;
             bool? accepted = picker.ShowDialog();
+            // The hidden cursor set by UpdatePicker is given back once the picker is closed.
+            Mouse.OverrideCursor = null;
             // Only an accepted click returns a color; Escape or closing the window yields null.
             return accepted == true ? pickedColor : null;
         }

@@ -192,10 +192,10 @@ namespace Rectalog
                 using var pngStream = BitmapToPngStream(bitmap);
                 var pngBase64 = Convert.ToBase64String(pngStream.ToArray());
                 // Quality 0..100 maps to the canvas 0..1 range, with a floor of 0.1. Invariant
-                // culture guarantees a "." decimal separator inside the script; "0.0" rounds, so
-                // 85 becomes 0.9.
+                // culture guarantees a "." decimal separator inside the script; "0.00" keeps every
+                // whole quality, so 85 becomes 0.85.
                 var normalizedQuality = Math.Clamp(quality / 100.0, 0.1, 1.0);
-                var qualityText = normalizedQuality.ToString("0.0", CultureInfo.InvariantCulture);
+                var qualityText = normalizedQuality.ToString("0.00", CultureInfo.InvariantCulture);
                 // The request id filters out replies that belong to other or stale requests
                 // arriving on the same WebMessageReceived event.
                 var requestId = Guid.NewGuid().ToString("N");
@@ -456,7 +456,7 @@ namespace Rectalog
 
         private double GetSelectedFontSize()
         {
-            // Unparseable text falls back to BaseRotateHandleSize. Parsed values are clamped to
+            // Unparseable text falls back to a 28 font size. Parsed values are clamped to
             // 6..MaxTextFontSize.
             return double.TryParse(
                 FontSizeComboBox.Text,
@@ -464,7 +464,7 @@ namespace Rectalog
                 CultureInfo.InvariantCulture,
                 out var value)
                 ? Math.Clamp(value, 6, MaxTextFontSize)
-                : BaseRotateHandleSize;
+                : 28;
         }
 
         private double GetStrokeWidth()

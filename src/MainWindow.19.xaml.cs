@@ -466,10 +466,11 @@ namespace Rectalog
             }
 
             // The loop yields to the dispatcher after every 24 cards so the UI stays responsive.
-            // For example, 100 files yield after cards 24, 48, 72 and 96.
+            // For example, 100 files yield after cards 24, 48, 72 and 96. Background priority lets
+            // rendering and input run before the next batch.
             if ((i + 1) % 24 == 0)
             {
-                await Task.Yield();
+                await Dispatcher.Yield(DispatcherPriority.Background);
             }
         }
         if (!dialogClosed && generation == loadGeneration)
@@ -606,9 +607,19 @@ namespace Rectalog
             }
             folderPathText!.Text = folder;
 
-            string[] files = Directory.EnumerateFiles(folder, "*.svg", SearchOption.TopDirectoryOnly)
-                .OrderBy(path => Path.GetFileName(path), StringComparer.CurrentCultureIgnoreCase)
-                .ToArray();
+            string[] files;
+            try
+            {
+                files = Directory.EnumerateFiles(folder, "*.svg", SearchOption.TopDirectoryOnly)
+                    .OrderBy(path => Path.GetFileName(path), StringComparer.CurrentCultureIgnoreCase)
+                    .ToArray();
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // As in the icon dialog, a folder that cannot be listed falls through to the
+                // empty message instead of escaping the click.
+                files = Array.Empty<string>();
+            }
 
             if (files.Length == 0)
             {

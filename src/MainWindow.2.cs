@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         {
             var chip = new Button
             {
-                Width = BaseDeleteHandleSize,
+                Width = 22,
                 Height = 22,
                 Margin = new Thickness(2),
                 Background = BrushFromHex(hex),

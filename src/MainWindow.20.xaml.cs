@@ -154,7 +154,7 @@ namespace Rectalog
                 // state read above.
                 UpdateShadowControls();
                 // The preview render runs on the UI thread; an exception here propagates to the
-                // caller, which for Enter and focus loss shows a message box.
+                // caller: the dialog's opening, or TryRefreshPreview, which shows a message box.
                 previewImage.Source = LoadRecoloredSvgAsBitmapSource(svgPath, fill, frame, shadow, shadowEnabled, true);
                 if (queueFinalRender)
                     QueueFinalRender(fill, frame, shadow, shadowEnabled);
@@ -180,7 +180,7 @@ namespace Rectalog
                     SetColorPreviewColor(preview, originalHex);
                     // Live updates skipped the final render, and the restored color matches what
                     // was in place, so no new final render is queued.
-                    RefreshPreview(false);
+                    TryRefreshPreview(false);
                     return;
                 }
 
@@ -188,7 +188,7 @@ namespace Rectalog
                 SetColorPreviewColor(preview, pickedHex);
                 // Only a confirmed pick queues the background final render; live changes during
                 // picking render the preview only.
-                RefreshPreview(true);
+                TryRefreshPreview(true);
             }
 
             internal void OnFillSwatchClick(object sender, MouseButtonEventArgs e)
@@ -206,11 +206,11 @@ namespace Rectalog
                 OpenColorPicker(shadowBox, shadowPreview, "#2F80ED");
             }
 
-            internal void TryRefreshPreview()
+            internal void TryRefreshPreview(bool queueFinalRender = true)
             {
                 try
                 {
-                    RefreshPreview(true);
+                    RefreshPreview(queueFinalRender);
                 }
                 catch (Exception ex)
                 {
@@ -234,12 +234,12 @@ namespace Rectalog
 
             internal void OnInputChanged(object sender, RoutedEventArgs e)
             {
-                RefreshPreview(true);
+                TryRefreshPreview();
             }
 
             internal void OnOptionChanged(object sender, RoutedEventArgs e)
             {
-                RefreshPreview(true);
+                TryRefreshPreview();
             }
 
             internal async void AddSvgAsync(object sender, RoutedEventArgs e)
@@ -284,7 +284,8 @@ namespace Rectalog
                 catch (Exception ex)
                 {
                     // On failure the button is restored and the dialog stays open so the user can
-                    // retry.
+                    // retry; the failed render is dropped so a retry renders again.
+                    pendingFinalRenderTask = null;
                     okButton.IsEnabled = true;
                     okButton.Content = originalContent;
                     MessageBox.Show(dialog, "SVG素材を追加できませんでした。\n\n" + ex.Message, "SVG追加エラー", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -309,7 +310,7 @@ namespace Rectalog
                 SetColorPreviewColor(preview, liveHex);
                 // Live changes update only the preview; the final render is queued once the pick
                 // is confirmed.
-                svgDialog.RefreshPreview(false);
+                svgDialog.TryRefreshPreview(false);
             }
         }
 

@@ -123,7 +123,9 @@ public partial class MainWindow : Window {
     }
 
     private static double GetSvgBubbleAspectRatio(string type, string tail) {
-        Rect bounds = LoadBubbleSvgTemplateGeometry(type, tail).Bounds;
+        // Read through CreateBubbleGeometry so a missing or unreadable template falls back to
+        // the built-in shape here too.
+        Rect bounds = CreateBubbleGeometry(type, tail, 100, 100).Bounds;
         // Degenerate bounds would make the ratio zero, infinite or NaN; 1 keeps the later
         // divisions finite.
         if (bounds.Width <= 0 || bounds.Height <= 0) {

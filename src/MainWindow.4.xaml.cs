@@ -331,7 +331,7 @@ namespace Rectalog
             BitmapSource source = currentBitmap;
             // The averaging below reads fixed 4-byte BGRA pixels, so any other format is converted
             // first.
-            if (source.Format != PixelFormats.Bgra32 && source.Format != PixelFormats.Pbgra32)
+            if (source.Format != PixelFormats.Bgra32)
             {
                 FormatConvertedBitmap converted = new FormatConvertedBitmap();
                 converted.BeginInit();

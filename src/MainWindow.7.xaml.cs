@@ -273,6 +273,9 @@ namespace Rectalog
         {
             if (!IsLoaded) return;
             UpdateStrokeWidthLabel();
+            // While the slider is only being filled from a shape (or from the inline slider, which
+            // applies the width itself), the shape is left as it is.
+            if (suppressDrawInlineSync) return;
             UpdateDrawInlineControls();
             ApplyStrokeSettingsToSelectedShape(false);
         }

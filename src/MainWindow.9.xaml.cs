@@ -287,42 +287,50 @@ public partial class MainWindow : Window
                         continue;
                     }
 
-                    var raw = data.GetData(format);
-                    if (raw is Stream stream)
+                    try
                     {
-                        if (stream.CanSeek)
+                        var raw = data.GetData(format);
+                        if (raw is Stream stream)
                         {
-                            // The stream may already have been read, so it is rewound before
-                            // decoding when that is possible.
-                            stream.Position = 0;
-                        }
-
-                        // OnLoad makes the decoder read everything immediately, which matters
-                        // because the memory stream below is disposed on return.
-                        var decoder = new PngBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                        if (decoder.Frames.Count > 0)
-                        {
-                            var source = NormalizeBitmapDpiTo96(decoder.Frames[0]);
-                            if (source.CanFreeze && !source.IsFrozen)
+                            if (stream.CanSeek)
                             {
-                                source.Freeze();
+                                // The stream may already have been read, so it is rewound before
+                                // decoding when that is possible.
+                                stream.Position = 0;
                             }
-                            return source;
+
+                            // OnLoad makes the decoder read everything immediately, which matters
+                            // because the memory stream below is disposed on return.
+                            var decoder = new PngBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                            if (decoder.Frames.Count > 0)
+                            {
+                                var source = NormalizeBitmapDpiTo96(decoder.Frames[0]);
+                                if (source.CanFreeze && !source.IsFrozen)
+                                {
+                                    source.Freeze();
+                                }
+                                return source;
+                            }
+                        }
+                        else if (raw is byte[] bytes)
+                        {
+                            using var memory = new MemoryStream(bytes, false);
+                            var decoder = new PngBitmapDecoder(memory, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                            if (decoder.Frames.Count > 0)
+                            {
+                                var source = NormalizeBitmapDpiTo96(decoder.Frames[0]);
+                                if (source.CanFreeze && !source.IsFrozen)
+                                {
+                                    source.Freeze();
+                                }
+                                return source;
+                            }
                         }
                     }
-                    else if (raw is byte[] bytes)
+                    catch
                     {
-                        using var memory = new MemoryStream(bytes, false);
-                        var decoder = new PngBitmapDecoder(memory, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                        if (decoder.Frames.Count > 0)
-                        {
-                            var source = NormalizeBitmapDpiTo96(decoder.Frames[0]);
-                            if (source.CanFreeze && !source.IsFrozen)
-                            {
-                                source.Freeze();
-                            }
-                            return source;
-                        }
+                        // An entry that cannot be read or decoded falls through to the next
+                        // format and then to the bitmap fallback below.
                     }
                 }
             }

@@ -623,7 +623,7 @@ public partial class MainWindow
     private static BitmapSource TransformBitmap(BitmapSource source, BitmapEditOperation operation)
     {
         var working = source;
-        if (source.Format != PixelFormats.Bgra32 && source.Format != PixelFormats.Pbgra32)
+        if (source.Format != PixelFormats.Bgra32)
         {
             var converted = new FormatConvertedBitmap();
             converted.BeginInit();

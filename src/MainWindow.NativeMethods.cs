@@ -46,7 +46,7 @@ public partial class MainWindow
         finally
         {
             // The eyedropper hides the system cursor through OverrideCursor on every mouse move
-            // and never restores it; without this reset the pointer would stay invisible.
+            // and restores it when it closes; this reset also covers an eyedropper that threw.
             Mouse.OverrideCursor = null;
             if (dialog is not null)
             {

@@ -265,7 +265,7 @@ public partial class MainWindow
 
         string type = state.selectedType;
         string tail = GetFixedBasicBubbleTail(type);
-        double width = state.GetStrokeWidth2();
+        double width = state.GetStrokeWidth();
 
         pendingSvgBubbleBitmap = null;
         pendingSvgBubbleSourcePath = null;

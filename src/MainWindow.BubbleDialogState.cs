@@ -145,7 +145,7 @@ namespace Rectalog
                     dialogHandler.mainWindow.currentTextStyle.GradientColor3 = liveHex;
                 }
 
-                // The preview swatch and the caption are both updated on every live colour, so the
+                // The preview swatch and the text are both updated on every live colour, so the
                 // text shows the gradient while the picker is still open.
                 MainWindow.SetColorPreviewColor(preview, liveHex);
                 dialogHandler.mainWindow.AutoApplyTextSettings();
@@ -162,10 +162,10 @@ namespace Rectalog
             public TextDialogController dialogHandler;
 
             /// <summary>
-            /// The selection is restored on the combo box only if the dialog is still open. The
+            /// The alignment is selected on the combo box only if the dialog is still open. The
             /// text settings are refreshed either way.
             /// </summary>
-            internal void RestoreAlignmentSelection(object sender, RoutedEventArgs _)
+            internal void SelectAlignment(object sender, RoutedEventArgs _)
             {
                 if (dialogHandler.mainWindow.textDialogAlignmentComboBox != null)
                 {
@@ -398,13 +398,12 @@ namespace Rectalog
         /// <summary>
         /// 線幅TextBoxの値を数値化する。空欄や不正値のときは選択型設定の線幅を使う。
         /// </summary>
-        internal double GetStrokeWidth2()
+        internal double GetStrokeWidth()
         {
-            double parsed;
             // The width is parsed with the invariant culture, so "2.5" is read the same in every
             // locale. The result is clamped to 1 to 20; for example, 0 becomes 1 and 35 becomes
             // 20.
-            if (double.TryParse(widthBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed))
+            if (double.TryParse(widthBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed))
             {
                 return Math.Clamp(parsed, 1.0, 20.0);
             }
@@ -472,14 +471,14 @@ namespace Rectalog
                     System.Windows.Shapes.Path path = new System.Windows.Shapes.Path
                     {
                         Data = geometry,
-                        // 拡大時もframe線の太さが極端にずれないように、四角・T型は論理座標の等倍変換にする。
-                        // 補助吹き出しTypeBはSVG本体の座標配置が必要なためStretchモードを変えない。
+                        // Built-in shapes already fill the 230 by 136 box, so Fill keeps them and their
+                        // frame width at their own scale; SVG template shapes keep their aspect ratio.
                         Stretch = MainWindow.UsesSvgBubbleTemplate(selectedType)
                             ? Stretch.Uniform
                             : Stretch.Fill,
                         Fill = MainWindow.BrushFromHex(tempBasicFill),
                         Stroke = MainWindow.BrushFromHex(tempBasicFrame),
-                        StrokeThickness = Math.Min(GetStrokeWidth2(), 16),
+                        StrokeThickness = Math.Min(GetStrokeWidth(), 16),
                         Width = 230,
                         Height = 136,
                         HorizontalAlignment = HorizontalAlignment.Center,
@@ -556,7 +555,7 @@ namespace Rectalog
 
 
         /// <summary>
-        /// プレビューのOKボタンを、TypeBが選ばれている場合だけ押せるようにする。
+        /// Disables OK while TypeB is chosen with no file picked.
         /// </summary>
         internal void UpdateOkButtonState()
         {
@@ -646,10 +645,8 @@ namespace Rectalog
         /// </summary>
         internal Button CreateBasicCard(string label, string type)
         {
-            string localType = type;
-
-            string fixedTail = MainWindow.GetFixedBasicBubbleTail(localType);
-            Geometry geometry = MainWindow.CreateBubbleGeometry(localType, fixedTail, 96, 62);
+            string fixedTail = MainWindow.GetFixedBasicBubbleTail(type);
+            Geometry geometry = MainWindow.CreateBubbleGeometry(type, fixedTail, 96, 62);
             System.Windows.Shapes.Path path = new System.Windows.Shapes.Path
             {
                 Data = geometry,
@@ -690,7 +687,7 @@ namespace Rectalog
 
             Border card = new Border
             {
-                Width = MainWindow.NavigatorMaxPreviewHeight,
+                Width = 132,
                 Height = 116,
                 CornerRadius = new CornerRadius(7),
                 BorderBrush = new SolidColorBrush(Color.FromRgb(214, 218, 224)),
@@ -701,7 +698,7 @@ namespace Rectalog
             };
             // The card is registered by type so RefreshCardSelection can restyle it later. Calling
             // this twice with the same type replaces the earlier entry.
-            basicCards[localType] = card;
+            basicCards[type] = card;
 
             Button button = new Button
             {
@@ -714,8 +711,7 @@ namespace Rectalog
                 Content = card,
                 ToolTip = label
             };
-            // The lambda captures localType, so each card selects its own type.
-            button.Click += (_, __) => SelectBasicType(localType);
+            button.Click += (_, __) => SelectBasicType(type);
             return button;
         }
 
@@ -800,7 +796,7 @@ namespace Rectalog
             {
                 Border card = new Border
                 {
-                    Width = MainWindow.NavigatorMaxPreviewHeight,
+                    Width = 132,
                     Height = 116,
                     Margin = new Thickness(5),
                     Background = Brushes.White,
@@ -880,10 +876,10 @@ namespace Rectalog
         {
             // The step is applied to the already-clamped current width and then clamped again. For
             // example, 20 plus 1 stays 20, and unparsable text starts from the type's own width.
-            double size = Math.Clamp(GetStrokeWidth2() + step, 1.0, 20.0);
+            double size = Math.Clamp(GetStrokeWidth() + step, 1.0, 20.0);
 
             // The width is formatted with up to two decimals in the invariant form, so
-            // GetStrokeWidth2 can parse it back. Setting Text raises TextChanged, which redraws
+            // GetStrokeWidth can parse it back. Setting Text raises TextChanged, which redraws
             // the preview.
             widthBox.Text = size.ToString("0.##", CultureInfo.InvariantCulture);
             widthBox.CaretIndex = widthBox.Text.Length;

@@ -32,33 +32,33 @@ namespace Rectalog
     {
         AddSettingsHeader("基本調整", "明るさ・コントラスト・彩度をまとめて調整します。");
         AddSliderSetting("明るさ", -100, 100, effectSettings!.Brightness, 1,
-            LambdaCache.Instance.FormatSignedDelta, SetBrightness);
+            SliderValueFormats.FormatSigned, SetBrightness);
         AddSliderSetting("コントラスト", -100, 100, effectSettings.Contrast, 1,
-            LambdaCache.Instance.FormatSignedOffset, SetContrast);
+            SliderValueFormats.FormatSigned, SetContrast);
         AddSliderSetting("彩度", -100, 100, effectSettings.Saturation, 1,
-            LambdaCache.Instance.FormatSignedShift, SetSaturation);
+            SliderValueFormats.FormatSigned, SetSaturation);
     }
     else if (effect == ImageEffectKind.Sharpen)
     {
         AddSettingsHeader("シャープ", "輪郭を強調します。半径を上げすぎると輪郭が強く出ます。");
         AddSliderSetting("半径", 1, 8, effectSettings!.SharpenRadius, 1,
-            LambdaCache.Instance.FormatRoundedInteger, SetSharpenRadius);
+            SliderValueFormats.FormatInteger, SetSharpenRadius);
         AddSliderSetting("強さ", 0, 200, effectSettings.SharpenStrength, 1,
-            LambdaCache.Instance.FormatPercent, SetSharpenStrength);
+            SliderValueFormats.FormatPercentage, SetSharpenStrength);
     }
     else if (effect == ImageEffectKind.Backlight)
     {
         AddSettingsHeader("バックライト", "暗い部分を中心に明るくして、逆光の見え方を補正します。");
         AddSliderSetting("補正量", 0, 100, effectSettings!.BacklightStrength, 1,
-            LambdaCache.Instance.FormatPercentValue, SetBacklightStrength);
+            SliderValueFormats.FormatPercentage, SetBacklightStrength);
     }
     else if (effect == ImageEffectKind.Bloom)
     {
         AddSettingsHeader("ブルーム", "明るい部分を柔らかく広げて光をにじませます。");
         AddSliderSetting("ぼかし", 0, 30, effectSettings!.BloomRadius, 1,
-            LambdaCache.Instance.FormatRoundedIntegerText, SetBloomRadius);
+            SliderValueFormats.FormatInteger, SetBloomRadius);
         AddSliderSetting("強さ", 0, 100, effectSettings.BloomStrength, 1,
-            LambdaCache.Instance.FormatPercentLabel, SetBloomStrength);
+            SliderValueFormats.FormatPercentage, SetBloomStrength);
     }
     else if (effect == ImageEffectKind.Film)
     {
@@ -103,7 +103,7 @@ namespace Rectalog
         settingsPanel.Children.Add(presetCombo);
 
         AddSliderSetting("強さ", 0, 100, effectSettings.FilmStrength, 1,
-            LambdaCache.Instance.FormatPercentText, SetFilmStrength);
+            SliderValueFormats.FormatPercentage, SetFilmStrength);
     }
     else if (effect == ImageEffectKind.Sepia)
     {
@@ -218,25 +218,25 @@ namespace Rectalog
             public Action<double>? setter;
             public TextBlock? valueText;
             public Func<double, string>? formatter;
-            public EffectDialogState? ParentPanel;
+            public EffectDialogState? dialogState;
 
             internal void OnSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> args)
             {
                 // The setter runs before RefreshPreview so the preview renders with the new value.
                 setter!(args.NewValue);
                 valueText!.Text = formatter!(args.NewValue);
-                ParentPanel!.RefreshPreview();
+                dialogState!.RefreshPreview();
             }
         }
         private sealed class EffectCardHandler
         {
             public ImageEffectKind kind;
             public string? label;
-            public EffectDialogState? EffectPanel;
+            public EffectDialogState? dialogState;
 
             internal void OnCardClicked(object sender, MouseButtonEventArgs e)
             {
-                EffectPanel!.SelectEffect(kind, label!);
+                dialogState!.SelectEffect(kind, label!);
             }
         }
         private sealed class IconLibraryDialogState
@@ -404,10 +404,9 @@ namespace Rectalog
                 ClipToBounds = true
             };
 
-            BitmapSource? cachedThumbnail;
             // A cached thumbnail is shown synchronously. Only a cache miss starts a background
             // render.
-            if (MainWindow.TryGetCachedBootstrapIconThumbnail(file, out cachedThumbnail) && cachedThumbnail != null)
+            if (MainWindow.TryGetCachedBootstrapIconThumbnail(file, out BitmapSource? cachedThumbnail) && cachedThumbnail != null)
             {
                 var image = MainWindow.CreateBitmapImage(cachedThumbnail);
                 RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
@@ -623,13 +622,12 @@ namespace Rectalog
 
             if (files.Length == 0)
             {
-                var empty = new TextBlock
+                thumbnailPanel.Children.Add(new TextBlock
                 {
                     Text = "このフォルダにはSVGファイルがありません。",
                     Foreground = new SolidColorBrush(WpfColor.FromRgb(110, 114, 122)),
                     Margin = new Thickness(8)
-                };
-                thumbnailPanel.Children.Add(empty);
+                });
                 return 0;
             }
 
@@ -673,14 +671,13 @@ namespace Rectalog
                 }
                 catch
                 {
-                    var broken = new TextBlock
+                    imageArea.Child = new TextBlock
                     {
                         Text = "表示不可",
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center,
                         Foreground = WpfBrushes.Gray
                     };
-                    imageArea.Child = broken;
                 }
                 Grid.SetRow(imageArea, 0);
                 cardGrid.Children.Add(imageArea);

@@ -359,7 +359,7 @@ namespace Rectalog
             public int currentWidth;
             public int currentHeight;
             public bool syncing;
-            public CheckBox sameOn;
+            public CheckBox sameForAllSides;
             public Border colorSwatch;
             public Color selectedColor;
             public MainWindow owner;
@@ -444,7 +444,7 @@ namespace Rectalog
                     return;
 
                 // With "same" on, the edited box's text is copied to all four sides.
-                if (sameOn.IsChecked.GetValueOrDefault() && sender is TextBox source)
+                if (sameForAllSides.IsChecked.GetValueOrDefault() && sender is TextBox source)
                 {
                     syncing = true;
                     string text = source.Text;
@@ -458,7 +458,7 @@ namespace Rectalog
                 UpdateResultSize();
             }
 
-            internal void OnSameOnChecked(object sender, RoutedEventArgs e)
+            internal void OnSameForAllSidesChecked(object sender, RoutedEventArgs e)
             {
                 if (syncing)
                     return;
@@ -691,9 +691,9 @@ namespace Rectalog
 
             internal void UpdateHueMarker()
             {
-                // The hue track is shortened by BaseRotateLineLength so the marker stays inside
-                // the area at hue 360.
-                double trackWidth = Math.Max(1.0, hueArea.ActualWidth - BaseRotateLineLength);
+                // The hue track is shortened by 14 so the marker stays inside the area at hue
+                // 360.
+                double trackWidth = Math.Max(1.0, hueArea.ActualWidth - 14);
                 double left = Math.Clamp(currentHue / 360.0, 0.0, 1.0) * trackWidth;
                 Canvas.SetLeft(hueMarker, left);
             }

@@ -66,44 +66,24 @@ public partial class MainWindow
     /// Holds the slider value formatters that BuildSettingsPanel hands to AddSliderSetting. Each
     /// turns a slider value into the text shown beside the slider's label.
     /// </summary>
-    private sealed class LambdaCache
+    private static class SliderValueFormats
     {
-        public static readonly LambdaCache Instance = new();
-
-        internal string FormatSignedDelta(double value) => FormatSigned(value);
-
-        internal string FormatSignedOffset(double value) => FormatSigned(value);
-
-        internal string FormatSignedShift(double value) => FormatSigned(value);
-
-        internal string FormatRoundedInteger(double value) => FormatInteger(value);
-
-        internal string FormatRoundedIntegerText(double value) => FormatInteger(value);
-
-        internal string FormatPercent(double value) => FormatPercentage(value);
-
-        internal string FormatPercentValue(double value) => FormatPercentage(value);
-
-        internal string FormatPercentLabel(double value) => FormatPercentage(value);
-
-        internal string FormatPercentText(double value) => FormatPercentage(value);
-
         /// <summary>
         /// Positive values get an explicit plus sign, so +20 and -20 read as offsets from the
         /// neutral 0.
         /// </summary>
-        private static string FormatSigned(double value)
+        internal static string FormatSigned(double value)
         {
             var rounded = (int)Math.Round(value);
             return rounded > 0 ? "+" + rounded : rounded.ToString();
         }
 
-        private static string FormatInteger(double value)
+        internal static string FormatInteger(double value)
         {
             return ((int)Math.Round(value)).ToString();
         }
 
-        private static string FormatPercentage(double value)
+        internal static string FormatPercentage(double value)
         {
             return ((int)Math.Round(value)) + "%";
         }
@@ -188,7 +168,7 @@ public partial class MainWindow
                 setter = setter,
                 valueText = valueText,
                 formatter = formatter,
-                ParentPanel = this
+                dialogState = this
             };
             slider.ValueChanged += binding.OnSliderChanged;
             settingsPanel.Children.Add(slider);
@@ -407,7 +387,7 @@ public partial class MainWindow
             {
                 kind = kind,
                 label = name,
-                EffectPanel = state
+                dialogState = state
             };
             card.MouseLeftButtonUp += handler.OnCardClicked;
             state.effectCards[kind] = card;

@@ -553,7 +553,7 @@ public partial class MainWindow
             }
 
             var context = new AlignmentContext { alignment = alignment, dialogHandler = this };
-            radio.Checked += context.RestoreAlignmentSelection;
+            radio.Checked += context.SelectAlignment;
         }
 
         #endregion

@@ -272,9 +272,9 @@ namespace Rectalog
             style.FontFamilySource = family.Source;
             currentTextStyle.FontFamilySource = family.Source;
             double requestedFontSize = GetCurrentDialogFontSize();
-            // The requested size may be lowered to fit the canvas. When that happens, the size
-            // boxes below are updated to show the size actually used.
-            double fontSize = FitTextFontSizeToCanvas(style, family, requestedFontSize, textColorHex);
+            // The requested size is clamped once more. Should that change it, the size boxes
+            // below are updated to show the size actually used.
+            double fontSize = ClampTextFontSize(style, family, requestedFontSize, textColorHex);
             RebuildTextItemVisual(item, family, fontSize, textColorHex, true);
             Canvas.SetLeft(item, pos.X);
             Canvas.SetTop(item, pos.Y);
@@ -366,10 +366,10 @@ namespace Rectalog
             double newFontSize = Math.Clamp(state.InitialFontSize * scale, 6.0, MaxTextFontSize);
             var family = GetCurrentDialogFontFamily();
             var style = GetTextItemStyle(state.Item);
-            double fittedFontSize = FitTextFontSizeToCanvas(style, family, newFontSize, textColorHex);
+            double clampedFontSize = ClampTextFontSize(style, family, newFontSize, textColorHex);
             // Rebuilding the visual resizes the item from its measured text, so Width and Height
             // are read back only after this call.
-            RebuildTextItemVisual(state.Item, family, fittedFontSize, textColorHex, true);
+            RebuildTextItemVisual(state.Item, family, clampedFontSize, textColorHex, true);
             double newLeft = state.InitialLeft;
             double newTop = state.InitialTop;
             if (state.Direction.Contains("Left", StringComparison.Ordinal))
@@ -391,7 +391,7 @@ namespace Rectalog
                 textDialogYTextBox.Text = Math.Round(newTop).ToString(CultureInfo.InvariantCulture);
                 suppressTextDialogEvents = false;
             }
-            FontSizeComboBox.Text = fittedFontSize.ToString("0.#", CultureInfo.InvariantCulture);
+            FontSizeComboBox.Text = clampedFontSize.ToString("0.#", CultureInfo.InvariantCulture);
             if (textDialogFontSizeComboBox != null)
             {
                 suppressTextDialogEvents = true;

@@ -14,25 +14,24 @@ namespace Rectalog;
 public partial class MainWindow
 {
     /// <summary>
-    /// Holding the button repeats its click after 350 ms, then every 75 ms. Its height matches
-    /// BaseRotateLineLength so it lines up with the rotate controls.
+    /// Holding the button repeats its click after 350 ms, then every 75 ms. Its height of 14 lets
+    /// an up and a down button stack beside a 28-px number box.
     /// </summary>
     private static RepeatButton CreateTinyStepButton(string content)
     {
-        var button = new RepeatButton
+        return new RepeatButton
         {
             Delay = 350,
             Interval = 75,
             Content = content,
             Width = 16,
-            Height = BaseRotateLineLength,
+            Height = 14,
             Padding = new Thickness(0),
             Margin = new Thickness(1, 0, 0, 0),
             FontSize = 7,
             VerticalContentAlignment = VerticalAlignment.Center,
             HorizontalContentAlignment = HorizontalAlignment.Center
         };
-        return button;
     }
 
     /// <summary>
@@ -303,7 +302,7 @@ public partial class MainWindow
         };
         textDialogDirectionPadCanvas.Children.Add(line);
 
-        var centerDot = new Ellipse
+        var startDot = new Ellipse
         {
             Width = 7,
             Height = 7,
@@ -314,9 +313,9 @@ public partial class MainWindow
         };
         // The dot marks the arrow's start, not the pad centre; subtract half its 7-px size so it
         // is centred on that point.
-        Canvas.SetLeft(centerDot, arrowStartX - 3.5);
-        Canvas.SetTop(centerDot, arrowStartY - 3.5);
-        textDialogDirectionPadCanvas.Children.Add(centerDot);
+        Canvas.SetLeft(startDot, arrowStartX - 3.5);
+        Canvas.SetTop(startDot, arrowStartY - 3.5);
+        textDialogDirectionPadCanvas.Children.Add(startDot);
 
         var dx = arrowEndX - arrowStartX;
         var dy = arrowEndY - arrowStartY;

@@ -82,16 +82,16 @@ public partial class MainWindow
             maxColumnLength = Math.Max(maxColumnLength, count);
         }
 
-        float columnSpacing = MathF.Max(1f, fontSize * 1.08f);
+        float glyphAdvance = MathF.Max(1f, fontSize * 1.08f);
         // Columns are spaced by the widest glyph plus 8% of the font size, and never by less than
         // 1.08 times the font size.
-        float cellHeight = MathF.Max(fontSize * 1.08f, cellWidth + fontSize * 0.08f);
-        float columnsWidth = Math.Max(1, columns.Length) * cellHeight;
-        float contentHeight = Math.Max(1, maxColumnLength) * columnSpacing;
+        float columnWidth = MathF.Max(fontSize * 1.08f, cellWidth + fontSize * 0.08f);
+        float columnsWidth = Math.Max(1, columns.Length) * columnWidth;
+        float contentHeight = Math.Max(1, maxColumnLength) * glyphAdvance;
         for (int c = 0; c < columns.Length; c++)
         {
             // Column 0 is placed rightmost; each column is centred in its slot.
-            float x = -columnsWidth / 2f + (columns.Length - 1 - c + 0.5f) * cellHeight;
+            float x = -columnsWidth / 2f + (columns.Length - 1 - c + 0.5f) * columnWidth;
             float y = -contentHeight / 2f + fontSize;
             foreach (char item in columns[c])
             {
@@ -103,7 +103,7 @@ public partial class MainWindow
                 string text = item.ToString();
                 float width = font.MeasureText(text, measurePaint);
                 visitor(text, x - width / 2f, y, width);
-                y += columnSpacing;
+                y += glyphAdvance;
             }
         }
     }
@@ -131,8 +131,7 @@ public partial class MainWindow
         VisitSkiaBridgeTextRuns(style, source, font, measurePaint, fontSize, (runText, x, baseline, _) =>
         {
             // Skia's glyph bounds describe the actual ink, including descenders and vertical overhangs.
-            SKRect runBounds = default;
-            font.MeasureText(runText, out runBounds, measurePaint);
+            font.MeasureText(runText, out SKRect runBounds, measurePaint);
             if (!float.IsFinite(runBounds.Left) || !float.IsFinite(runBounds.Top) ||
                 !float.IsFinite(runBounds.Right) || !float.IsFinite(runBounds.Bottom)
                 || runBounds.Width <= 0f || runBounds.Height <= 0f)
@@ -224,10 +223,10 @@ public partial class MainWindow
                 maxColumnLength = Math.Max(maxColumnLength, count);
             }
 
-            float columnSpacing = MathF.Max(1f, fontSize * 1.08f);
-            float cellHeight = MathF.Max(fontSize * 1.08f, cellWidth + fontSize * 0.08f);
-            width = MathF.Max(1, columns.Length) * cellHeight;
-            height = MathF.Max(1, maxColumnLength) * columnSpacing;
+            float glyphAdvance = MathF.Max(1f, fontSize * 1.08f);
+            float columnWidth = MathF.Max(fontSize * 1.08f, cellWidth + fontSize * 0.08f);
+            width = MathF.Max(1, columns.Length) * columnWidth;
+            height = MathF.Max(1, maxColumnLength) * glyphAdvance;
         }
 
         // The typeface is disposed only after the last measurement that uses it.
@@ -308,9 +307,9 @@ public partial class MainWindow
             }
 
             maxColumnLength = Math.Max(1, maxColumnLength);
-            float columnSpacing = MathF.Max(1f, fontSize * 1.08f);
-            contentTop = -(maxColumnLength * columnSpacing) / 2f + fontSize;
-            contentBottom = contentTop + ((maxColumnLength - 1) * columnSpacing);
+            float glyphAdvance = MathF.Max(1f, fontSize * 1.08f);
+            contentTop = -(maxColumnLength * glyphAdvance) / 2f + fontSize;
+            contentBottom = contentTop + ((maxColumnLength - 1) * glyphAdvance);
         }
 
         float gradientTop = contentTop + localTop;

@@ -102,9 +102,9 @@ public partial class MainWindow : Window
         textDialogGradientColor1Preview = CreateColorPreview(currentTextStyle.GradientColor1);
         textDialogGradientColor2Preview = CreateColorPreview(currentTextStyle.GradientColor2);
         textDialogGradientColor3Preview = CreateColorPreview(currentTextStyle.GradientColor3);
-        textDialogGradientColor1Preview.Width = WorkspaceOverscrollScreenPadding;
-        textDialogGradientColor2Preview.Width = WorkspaceOverscrollScreenPadding;
-        textDialogGradientColor3Preview.Width = WorkspaceOverscrollScreenPadding;
+        textDialogGradientColor1Preview.Width = 48;
+        textDialogGradientColor2Preview.Width = 48;
+        textDialogGradientColor3Preview.Width = 48;
         textDialogGradientColor1Preview.Margin = new Thickness(0, 0, 6, 0);
         textDialogGradientColor2Preview.Margin = new Thickness(0, 0, 6, 0);
         textDialogSmoothColorBoundariesCheckBox = new CheckBox
@@ -252,7 +252,7 @@ public partial class MainWindow : Window
         textSettingsWindow = controller.dialog;
         SetTextExclusiveEditLock(true);
 
-        var root = new Grid { Margin = new Thickness(16, BaseRotateLineLength, 16, BaseRotateLineLength) };
+        var root = new Grid { Margin = new Thickness(16, 14, 16, 14) };
         for (var i = 0; i < 8; i++) root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
@@ -305,23 +305,23 @@ public partial class MainWindow : Window
             Margin = new Thickness(2, 10, 0, 2),
             VerticalAlignment = VerticalAlignment.Center
         };
-        ApplyToggleButtonStyle(textDialogBoldCheckBox, BaseRotateHandleSize);
+        ApplyToggleButtonStyle(textDialogBoldCheckBox, 28);
         textDialogBoldCheckBox.Content = new TextBlock
         {
             Text = "B",
-            FontSize = BaseRotateLineLength,
+            FontSize = 14,
             FontWeight = FontWeights.Bold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        ApplyToggleButtonStyle(textDialogItalicCheckBox, BaseRotateHandleSize);
+        ApplyToggleButtonStyle(textDialogItalicCheckBox, 28);
         textDialogItalicCheckBox.Content = new TextBlock
         {
             Text = "I",
-            FontSize = BaseRotateLineLength,
+            FontSize = 14,
             FontStyle = FontStyles.Italic,
             VerticalAlignment = VerticalAlignment.Center
         };
-        ApplyToggleButtonStyle(textDialogUnderlineCheckBox, BaseRotateHandleSize);
+        ApplyToggleButtonStyle(textDialogUnderlineCheckBox, 28);
         textDialogUnderlineCheckBox.Content = new TextBlock
         {
             Text = "U",
@@ -353,17 +353,17 @@ public partial class MainWindow : Window
         };
         if (textDialogAlignLeftRadio is not null)
         {
-            ApplyToggleButtonStyle(textDialogAlignLeftRadio, BaseRotateHandleSize);
+            ApplyToggleButtonStyle(textDialogAlignLeftRadio, 28);
             textDialogAlignLeftRadio.Content = MakeAlignmentIcon("左");
         }
         if (textDialogAlignCenterRadio is not null)
         {
-            ApplyToggleButtonStyle(textDialogAlignCenterRadio, BaseRotateHandleSize);
+            ApplyToggleButtonStyle(textDialogAlignCenterRadio, 28);
             textDialogAlignCenterRadio.Content = MakeAlignmentIcon("中央");
         }
         if (textDialogAlignRightRadio is not null)
         {
-            ApplyToggleButtonStyle(textDialogAlignRightRadio, BaseRotateHandleSize);
+            ApplyToggleButtonStyle(textDialogAlignRightRadio, 28);
             textDialogAlignRightRadio.Content = MakeAlignmentIcon("右");
         }
         styleRow.Children.Add(textDialogBoldCheckBox);
@@ -393,20 +393,20 @@ public partial class MainWindow : Window
         };
         opacityRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(64) });
         opacityRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(248) });
-        opacityRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(WorkspaceOverscrollScreenPadding) });
+        opacityRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(48) });
         opacityRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         opacityRow.Children.Add(new TextBlock
         {
             Text = "不透明",
             FontWeight = FontWeights.Normal,
-            FontSize = BaseRotateLineLength,
+            FontSize = 14,
             VerticalAlignment = VerticalAlignment.Center
         });
         textDialogOpacitySlider.Width = 240;
         textDialogOpacitySlider.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         Grid.SetColumn(textDialogOpacitySlider, 1);
         opacityRow.Children.Add(textDialogOpacitySlider);
-        textDialogOpacityText.Width = WorkspaceOverscrollScreenPadding;
+        textDialogOpacityText.Width = 48;
         textDialogOpacityText.TextAlignment = TextAlignment.Left;
         textDialogOpacityText.Margin = new Thickness(6, 0, 0, 0);
         Grid.SetColumn(textDialogOpacityText, 2);
@@ -867,9 +867,9 @@ public partial class MainWindow : Window
                 Text = "  " + textValue + "  ",
                 Background = Brushes.White,
                 FontWeight = FontWeights.SemiBold,
-                FontSize = BaseRotateLineLength,
+                FontSize = 14,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
-                Margin = new Thickness(-4, -30, 0, BaseRotateLineLength)
+                Margin = new Thickness(-4, -30, 0, 14)
             };
         Canvas MakeAlignmentIcon(string alignment)
         {
@@ -879,8 +879,8 @@ public partial class MainWindow : Window
                 Height = 16,
                 IsHitTestVisible = false
             };
-            var lineWidths = new double[] { 15, 11, BaseRotateLineLength, 9 };
-            var lineTops = new double[] { 2, 6, 10, BaseRotateLineLength };
+            var lineWidths = new double[] { 15, 11, 14, 9 };
+            var lineTops = new double[] { 2, 6, 10, 14 };
             for (var i = 0; i < lineWidths.Length; i++)
             {
                 var left = alignment switch

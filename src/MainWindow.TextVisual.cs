@@ -11,7 +11,6 @@ using System.Windows.Shapes;
 using System.Xml.Serialization;
 using System.Windows.Media.TextFormatting;
 using SkiaSharp;
-using DMath = System.Math;
 using Image = System.Windows.Controls.Image;
 using Point = System.Windows.Point;
 
@@ -178,17 +177,17 @@ public partial class MainWindow : Window
     {
         // 作成・編集時はフォントサイズを自動補正しません。選択したpt数のまま
         // Skia に渡し、Canvas／画像から文字がはみ出しても切られないようにします。
-        double safeFontSize = DMath.Clamp(fontSize, 6.0, MaxTextFontSize);
+        double safeFontSize = Math.Clamp(fontSize, 6.0, MaxTextFontSize);
         SKSize skiaMetrics = MeasureSkiaBridgeTextContent(style, fontFamily.Source, (float)safeFontSize);
         // Without an outline the pad is fixed at 2. With an outline it is thickness plus 2, and
         // never below 2.
-        double skiaPad = style.OutlineEnabled ? DMath.Max(2.0, style.OutlineThickness + 2.0) : 2.0;
+        double skiaPad = style.OutlineEnabled ? Math.Max(2.0, style.OutlineThickness + 2.0) : 2.0;
         double skiaInnerPad = 3.0 + skiaPad;
 
         var container = new Grid
         {
-            Width = DMath.Max(1.0, skiaMetrics.Width + skiaInnerPad * 2.0),
-            Height = DMath.Max(1.0, skiaMetrics.Height + skiaInnerPad * 2.0),
+            Width = Math.Max(1.0, skiaMetrics.Width + skiaInnerPad * 2.0),
+            Height = Math.Max(1.0, skiaMetrics.Height + skiaInnerPad * 2.0),
             ClipToBounds = false,
             Background = Brushes.Transparent
         };
@@ -232,11 +231,11 @@ public partial class MainWindow : Window
     /// 選択したptサイズを維持し、Canvasやキャンバスを通り越す場合は
     /// Skia Surface 側できれいにはみ出してよい仕様です。
     /// </summary>
-    private double FitTextFontSizeToCanvas(TextItemStyle style, FontFamily fontFamily, double requestedFontSize, string colorHex)
+    private double ClampTextFontSize(TextItemStyle style, FontFamily fontFamily, double requestedFontSize, string colorHex)
     {
         // Only the 6-to-MaxTextFontSize clamp is applied. The other arguments do not affect the
         // result.
-        return DMath.Clamp(requestedFontSize, 6.0, MaxTextFontSize);
+        return Math.Clamp(requestedFontSize, 6.0, MaxTextFontSize);
     }
     private void RebuildTextItemVisual(Grid item, FontFamily fontFamily, double fontSize, string colorHex, bool resizeToContent)
     {
@@ -247,15 +246,15 @@ public partial class MainWindow : Window
 
         // The clamp and the padding formula here must stay identical to BuildTextVisual, or a
         // rebuilt item would measure differently from a newly created one.
-        double safeFontSize = DMath.Clamp(fontSize, 6.0, MaxTextFontSize);
+        double safeFontSize = Math.Clamp(fontSize, 6.0, MaxTextFontSize);
         SKSize metrics = MeasureSkiaBridgeTextContent(style, fontFamily.Source, (float)safeFontSize);
         // Padding grows with the outline so the stroke stays inside the container. With an outline
         // thickness of 4 the pad is 6 and the inner pad 9, so each side gains 9 units beyond the
         // Skia-measured text size.
-        double pad = style.OutlineEnabled ? DMath.Max(2.0, style.OutlineThickness + 2.0) : 2.0;
+        double pad = style.OutlineEnabled ? Math.Max(2.0, style.OutlineThickness + 2.0) : 2.0;
         double innerPad = 3.0 + pad;
-        double containerWidth = DMath.Max(1.0, metrics.Width + innerPad * 2.0);
-        double containerHeight = DMath.Max(1.0, metrics.Height + innerPad * 2.0);
+        double containerWidth = Math.Max(1.0, metrics.Width + innerPad * 2.0);
+        double containerHeight = Math.Max(1.0, metrics.Height + innerPad * 2.0);
 
         // The existing container is reused when present, so its other children stay in place. A
         // new one is made only when the selection border has no Grid child.
@@ -307,8 +306,8 @@ public partial class MainWindow : Window
             // The outer item gets a 10-unit margin around the container and never shrinks below
             // the rotate-handle size in width or 28 in height, so the handles stay usable on very
             // short text.
-            item.Width = DMath.Max(BaseRotateHandleSize, containerWidth + 10.0);
-            item.Height = DMath.Max(28.0, containerHeight + 10.0);
+            item.Width = Math.Max(BaseRotateHandleSize, containerWidth + 10.0);
+            item.Height = Math.Max(28.0, containerHeight + 10.0);
         }
 
         // Chrome scale and redraw run after the size change, so the handles and Skia image use the
@@ -339,13 +338,13 @@ public partial class MainWindow : Window
         double left = anchor is "左上" or "左" or "左下"
             ? 0
             : anchor is "上" or "中央" or "下"
-                ? DMath.Max(0, (DrawingCanvas.Width - item.Width) / 2)
-                : DMath.Max(0, DrawingCanvas.Width - item.Width);
+                ? Math.Max(0, (DrawingCanvas.Width - item.Width) / 2)
+                : Math.Max(0, DrawingCanvas.Width - item.Width);
         double top = anchor is "左上" or "上" or "右上"
             ? 0
             : anchor is "左" or "中央" or "右"
-                ? DMath.Max(0, (DrawingCanvas.Height - item.Height) / 2)
-                : DMath.Max(0, DrawingCanvas.Height - item.Height);
+                ? Math.Max(0, (DrawingCanvas.Height - item.Height) / 2)
+                : Math.Max(0, DrawingCanvas.Height - item.Height);
         Canvas.SetLeft(item, left);
         Canvas.SetTop(item, top);
     }

@@ -14,8 +14,6 @@ namespace Rectalog;
 
 public partial class MainWindow
 {
-    #region TextBox SyncTextDialogFromHiddenControls
-
     /// <summary>
     /// Both suppression flags stay set while the controls are filled, so handlers fired by these
     /// assignments do not write partial values back into the style; the finally block always clears
@@ -48,13 +46,14 @@ public partial class MainWindow
                 fillMode = "2色";
                 currentTextStyle.FillMode = fillMode;
             }
-            // A "単色" fill is shown as the rainbow choice in the dialog.
-            bool isRainbow = fillMode == "単色";
-            if (textDialogSingleFillRadio is not null) textDialogSingleFillRadio.IsChecked = isRainbow;
-            if (textDialogMultiFillRadio is not null) textDialogMultiFillRadio.IsChecked = !isRainbow;
+            // A "単色" fill checks the single-colour card and shows rainbow as the multi-colour
+            // choice.
+            bool isSingleColor = fillMode == "単色";
+            if (textDialogSingleFillRadio is not null) textDialogSingleFillRadio.IsChecked = isSingleColor;
+            if (textDialogMultiFillRadio is not null) textDialogMultiFillRadio.IsChecked = !isSingleColor;
             if (textDialogFillModeComboBox is not null)
             {
-                textDialogFillModeComboBox.SelectedItem = isRainbow ? "レインボー" : fillMode;
+                textDialogFillModeComboBox.SelectedItem = isSingleColor ? "レインボー" : fillMode;
                 // If the combo box has no matching item, SelectedItem stays null, so "レインボー" is
                 // used instead.
                 if (textDialogFillModeComboBox.SelectedItem is null) textDialogFillModeComboBox.SelectedItem = "レインボー";
@@ -108,9 +107,6 @@ public partial class MainWindow
             suppressTextDialogEvents = false;
         }
     }
-
-
-    #endregion
 
     /// <summary>
     /// On a resize the fit zoom is always recomputed, but it is applied only in fit mode. Otherwise
@@ -248,7 +244,7 @@ public partial class MainWindow
     {
         foreach (UIElement element in DrawingCanvas.Children)
         {
-            if (element is Grid item && (element as FrameworkElement)?.Tag?.ToString() == "TextItem")
+            if (element is Grid item && item.Tag?.ToString() == "TextItem")
                 UpdateTextChromeScale(item);
         }
     }
@@ -521,8 +517,8 @@ public partial class MainWindow
         double navScale = Math.Min(NavigatorMaxPreviewWidth / docWidth, NavigatorMaxPreviewHeight / docHeight);
         navScale = Math.Max(0.01, navScale);
 
-        double previewWidth = Math.Max(WorkspaceOverscrollScreenPadding, docWidth * navScale);
-        double previewHeight = Math.Max(BaseDeleteHandleSize, docHeight * navScale);
+        double previewWidth = Math.Max(48, docWidth * navScale);
+        double previewHeight = Math.Max(22, docHeight * navScale);
 
         NavigatorCanvas.Width = previewWidth;
         NavigatorCanvas.Height = previewHeight;

@@ -159,7 +159,7 @@ namespace Rectalog
         /// bitmap first makes the estimate reflect the same flattening or format conversion as a
         /// real save.
         /// </summary>
-        private async Task<long> EncodeBitmapToBytesAsync(BitmapSource bitmap, string extension, int quality, bool preserveTransparency)
+        private async Task<long> GetEncodedByteCountAsync(BitmapSource bitmap, string extension, int quality, bool preserveTransparency)
         {
             bitmap = PrepareBitmapForSaveFormat(bitmap, extension, preserveTransparency);
 

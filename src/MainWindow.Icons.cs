@@ -677,9 +677,8 @@ public partial class MainWindow
 
     /// <summary>
     /// Places the chosen icon in the icon colour and opacity, centred on the image and sized to a
-    /// fifth of its shorter side (24 to 512 px). An icon placed where another icon already sits is
-    /// moved 16 px down and right, so repeated placing stays visible. The new icon is selected and
-    /// the Icon tool stays active.
+    /// fifth of its shorter side (24 to 512 px). The new icon is selected and the Icon tool stays
+    /// active.
     /// </summary>
     private void PlaceIconButton_Click(object sender, RoutedEventArgs e)
     {

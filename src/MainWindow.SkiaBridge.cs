@@ -279,12 +279,12 @@ namespace Rectalog
 
         private SKBitmap GetSkiaBridgeSvgRaster(Grid item, string path, string? monoColor, string? fillColor, string? strokeColor, string? shadowColor, bool shadowEnabled, float screenWidth, float screenHeight, float dpiScale, bool forDocument)
         {
-            double exportBoost = forDocument ? 2.5 : 2.0;
+            double oversample = forDocument ? 2.5 : 2.0;
             // The raster is made larger than its screen size (2.0x on screen, 2.5x for export) so
             // it stays sharp after scaling. Each side is capped at 8192 px. A 100 px icon at 1.5
             // DPI on screen becomes 300 px.
-            int pixelWidth = Math.Clamp((int)Math.Ceiling(Math.Max(1, screenWidth * dpiScale * exportBoost)), 1, 8192);
-            int pixelHeight = Math.Clamp((int)Math.Ceiling(Math.Max(1, screenHeight * dpiScale * exportBoost)), 1, 8192);
+            int pixelWidth = Math.Clamp((int)Math.Ceiling(Math.Max(1, screenWidth * dpiScale * oversample)), 1, 8192);
+            int pixelHeight = Math.Clamp((int)Math.Ceiling(Math.Max(1, screenHeight * dpiScale * oversample)), 1, 8192);
 
             // The file's write time is part of the key, so editing the SVG on disk forces a
             // re-raster. If the time cannot be read it stays 0 and only the other fields decide.
@@ -326,7 +326,7 @@ namespace Rectalog
 
         private static SKBitmap RasterizeSkiaBridgeSvg(string path, string? monoColor, string? fillColor, string? strokeColor, string? shadowColor, bool shadowEnabled, int pixelWidth, int pixelHeight)
         {
-            XDocument doc = System.Xml.Linq.XDocument.Load(path, System.Xml.Linq.LoadOptions.PreserveWhitespace);
+            XDocument doc = XDocument.Load(path, LoadOptions.PreserveWhitespace);
             XElement root = doc.Root ?? throw new InvalidDataException("SVGのルート要素がありません。");
 
             // Mono mode recolours every explicit fill, stroke and color, including inline style,
@@ -460,8 +460,7 @@ namespace Rectalog
                 // The snapshot is round-tripped through PNG to get a standalone SKBitmap that does
                 // not depend on the surface disposed at the end of this scope.
                 using var stream = new MemoryStream(data.ToArray());
-                SKBitmap bitmap = SKBitmap.Decode(stream) ?? throw new InvalidOperationException("SVGの高品質画像を読み込めませんでした。");
-                return bitmap;
+                return SKBitmap.Decode(stream) ?? throw new InvalidOperationException("SVGの高品質画像を読み込めませんでした。");
             }
             finally
             {
@@ -675,7 +674,7 @@ namespace Rectalog
             // Unlike the two-colour path, opacity is not clamped here, so a value outside 0..1
             // overflows the byte cast. Callers must pass opacity already in range.
             byte alpha = (byte)Math.Round(255 * opacity);
-            var hardColors = new[]
+            var rainbowColors = new[]
             {
                 new SKColor(255, 48, 48, alpha),
                 new SKColor(255, 138, 0, alpha),
@@ -688,7 +687,7 @@ namespace Rectalog
 
             if (style.SmoothColorBoundaries)
             {
-                colors = hardColors;
+                colors = rainbowColors;
                 // The smooth rainbow spreads the seven colours evenly at 0, 1/6, ..., 1.
                 positions = Enumerable.Range(0, 7).Select(i => i / 6f).ToArray();
                 return;
@@ -702,7 +701,7 @@ namespace Rectalog
             var outColors = new List<SKColor>(14);
             var outPositions = new List<float>(14);
 
-            outColors.Add(hardColors[0]);
+            outColors.Add(rainbowColors[0]);
             outPositions.Add(0f);
 
             for (int c = 1; c < 7; c++)
@@ -711,13 +710,13 @@ namespace Rectalog
                 // Each boundary adds two stops, the previous colour just before it and the next
                 // colour just after. Six boundaries plus the two ends give the fourteen stops the
                 // lists are sized for.
-                outColors.Add(hardColors[c - 1]);
+                outColors.Add(rainbowColors[c - 1]);
                 outPositions.Add(Math.Clamp(boundary - blend, 0f, 1f));
-                outColors.Add(hardColors[c]);
+                outColors.Add(rainbowColors[c]);
                 outPositions.Add(Math.Clamp(boundary + blend, 0f, 1f));
             }
 
-            outColors.Add(hardColors[^1]);
+            outColors.Add(rainbowColors[^1]);
             outPositions.Add(1f);
             colors = outColors.ToArray();
             positions = outPositions.ToArray();

@@ -167,7 +167,7 @@ namespace Rectalog
                 int quality = (int)Math.Round(QualitySlider.Value);
                 bool preserveTransparency = ShouldPreserveTransparencyForCurrentSave();
 
-                long byteCount = await EncodeBitmapToBytesAsync(rendered, ext, quality, preserveTransparency);
+                long byteCount = await GetEncodedByteCountAsync(rendered, ext, quality, preserveTransparency);
 
                 EstimatedSizeText.Text = "予想容量：約 " + FormatFileSize(byteCount);
             }
@@ -203,7 +203,7 @@ namespace Rectalog
                 bool hasExif = originalExifBytes != null && originalExifBytes.Length > 0;
 
                 // Both are out parameters that the confirmation dialog fills in.
-                bool useSameFilter = false;
+                bool keepExif = false;
                 string saveFilePath;
 
                 if (!ShowSaveConfirmation(
@@ -213,7 +213,7 @@ namespace Rectalog
                     hasExif,
                     currentBitmapHasTransparency,
                     preserveTransparency,
-                    out useSameFilter,
+                    out keepExif,
                     out saveFilePath))
                 {
                     return;
@@ -231,9 +231,9 @@ namespace Rectalog
                 // The file is written to a unique path, so an existing file (including the
                 // original) is never overwritten.
                 string actualFilePath = BuildUniqueSavePath(saveFilePath);
-                // EXIF from the source is written only when the dialog's useSameFilter option is
+                // EXIF from the source is written only when the dialog's keepExif option is
                 // chosen.
-                byte[] exifBytesForSave = useSameFilter ? originalExifBytes : null;
+                byte[] exifBytesForSave = keepExif ? originalExifBytes : null;
 
                 await SaveBitmapToFileAsync(
                     rendered,
@@ -493,7 +493,7 @@ namespace Rectalog
         /// <summary>
         /// The save dialog: it shows a preview with the format, quality, pixel size and the
         /// transparency and EXIF notes, lets the user choose to keep the source EXIF
-        /// (useSameFilter), then asks for the file name. Returns false when either step is
+        /// (keepExif), then asks for the file name. Returns false when either step is
         /// cancelled. A name without a supported extension gets the selected one.
         /// </summary>
         private bool ShowSaveConfirmation(
@@ -503,10 +503,10 @@ namespace Rectalog
             bool hasExif,
             bool hasTransparency,
             bool preserveTransparency,
-            out bool useSameFilter,
+            out bool keepExif,
             out string saveFilePath)
         {
-            useSameFilter = false;
+            keepExif = false;
             saveFilePath = string.Empty;
 
             bool isJpeg = extension == ".jpg" || extension == ".jpeg";
@@ -650,7 +650,7 @@ namespace Rectalog
             if (chosenExtension is not (".webp" or ".png" or ".jpg" or ".jpeg"))
                 path += extension;
 
-            useSameFilter = hasExif && exifCheckBox.IsChecked == true;
+            keepExif = hasExif && exifCheckBox.IsChecked == true;
             saveFilePath = path;
             return true;
         }

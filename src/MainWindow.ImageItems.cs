@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         updatedStyle = Regex.Replace(style, pattern, match =>
         {
             var value = match.Groups["value"].Value.Trim();
-            // Paints that IsSvgMaterialVisible rejects are left exactly as written, including
+            // Paints that IsVisibleSvgPaint rejects are left exactly as written, including
             // their original spacing. An element that is not painted therefore stays unpainted
             // after a recolour.
             if (!IsVisibleSvgPaint(value))
@@ -398,7 +398,7 @@ public partial class MainWindow : Window
         var dialog = new OpenFileDialog
         {
             Title = "画像を読み込み",
-            Filter = "画像ファイル|*.png;*.jpg;*.jpeg;*.webp;*.bmp;*.gif;*.svg|SVGファイル|*.svg|すべてのファイル|*.*"
+            Filter = OpenImageFilter
         };
 
         bool? result;

@@ -115,12 +115,12 @@ public partial class MainWindow
         var elementTop = GetCanvasTop(element);
         var elementAngle = GetElementAngle(element);
 
-        // The frame is enlarged by BaseRotateLineLength and shifted by half of it on each side, so
-        // it stays centred on the element while leaving room around it.
-        BubbleTransformAdorner.Width = width + BaseRotateLineLength;
-        BubbleTransformAdorner.Height = height + BaseRotateLineLength;
-        Canvas.SetLeft(BubbleTransformAdorner, elementLeft - BaseRotateLineLength / 2.0);
-        Canvas.SetTop(BubbleTransformAdorner, elementTop - BaseRotateLineLength / 2.0);
+        // The frame reaches 7 pixels past the element on each side, where the resize handles
+        // expect their grab point, so it stays centred on the element with room around it.
+        BubbleTransformAdorner.Width = width + 14.0;
+        BubbleTransformAdorner.Height = height + 14.0;
+        Canvas.SetLeft(BubbleTransformAdorner, elementLeft - 7.0);
+        Canvas.SetTop(BubbleTransformAdorner, elementTop - 7.0);
         BubbleTransformAdorner.RenderTransformOrigin = new Point(0.5, 0.5);
         BubbleTransformAdorner.RenderTransform = new RotateTransform(elementAngle);
         BubbleTransformAdorner.Visibility = Visibility.Visible;
@@ -294,14 +294,14 @@ public partial class MainWindow
         // The buffer is prefilled with the margin colour, so only the original pixels need copying
         // and every margin pixel is already set.
         var destinationPixels = CreateFilledBgraBuffer(newWidth, newHeight, marginColor);
-        var copyWidthBytes = checked(left * 4);
+        var leftMarginBytes = checked(left * 4);
 
         for (var y = 0; y < source.PixelHeight; y++)
         {
             var sourceOffset = y * sourceStride;
             // Each source row starts top rows down and left pixels in. The right margin is simply
             // the fill left beyond the copied sourceStride bytes.
-            var destinationOffset = checked((y + top) * destinationStride + copyWidthBytes);
+            var destinationOffset = checked((y + top) * destinationStride + leftMarginBytes);
             System.Buffer.BlockCopy(sourcePixels, sourceOffset, destinationPixels, destinationOffset, sourceStride);
         }
 

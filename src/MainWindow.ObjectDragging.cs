@@ -107,7 +107,7 @@ namespace Rectalog
                         // Text comes from the stored style's SourceText, not from textBlock.Text,
                         // so the captured text is the source string as stored in the item's style.
                         TextItemStyle style = GetTextItemStyle(itemGrid);
-                        EditorObjectState textState = new()
+                        return new EditorObjectState
                         {
                             Kind = "Text",
                             Left = GetCanvasLeft(itemGrid),
@@ -147,7 +147,6 @@ namespace Rectalog
                             ObjectFlipX = GetGenericObjectFlipX(itemGrid),
                             ObjectFlipY = GetGenericObjectFlipY(itemGrid)
                         };
-                        return textState;
                     }
 
                 case Grid imageContainer when imageContainer.Tag?.ToString() == "ImageItem":
@@ -737,9 +736,9 @@ namespace Rectalog
                 ResizeBubbleAllowFlip(bubbleResizeState, BaseRotateHandleSize, 7d);
                 // Here a missing tail falls back to "BottomRight". The geometry is rebuilt after
                 // the resize so it matches the new Width and Height.
-                string[] xmlParts = (bubblePath.Tag?.ToString() ?? "").Split(':');
-                string bubbleType = xmlParts.Length > 1 ? xmlParts[1] : "Oval";
-                string tail = xmlParts.Length > 2 ? xmlParts[2] : "BottomRight";
+                string[] tagParts = (bubblePath.Tag?.ToString() ?? "").Split(':');
+                string bubbleType = tagParts.Length > 1 ? tagParts[1] : "Oval";
+                string tail = tagParts.Length > 2 ? tagParts[2] : "BottomRight";
                 bubblePath.Data = CreateBubbleGeometry(bubbleType, tail, bubblePath.Width, bubblePath.Height);
                 UpdateBubbleTransformAdorner();
                 MarkModified();
@@ -751,9 +750,8 @@ namespace Rectalog
 
             if (shapeResizeState != null)
             {
-                Shape resizeItem = shapeResizeState.Item;
                 ResizeRotatedBox(
-                    resizeItem,
+                    shapeResizeState.Item,
                     shapeResizeState.Direction,
                     shapeResizeState.Angle,
                     shapeResizeState.FixedAnchor,

@@ -41,22 +41,22 @@ public partial class MainWindow : Window
         // The center is taken from Width and Height, not ActualWidth, on the assumption that
         // layout size matches them. It is the pivot because RenderTransformOrigin is set to 0.5,
         // 0.5 below.
-        double center_x = GetCanvasLeft(item) + item.Width / 2.0;
-        double center_y = GetCanvasTop(item) + item.Height / 2.0;
+        double centerX = GetCanvasLeft(item) + item.Width / 2.0;
+        double centerY = GetCanvasTop(item) + item.Height / 2.0;
 
-        double dx = mousePosition.X - center_x;
-        double dy = mousePosition.Y - center_y;
+        double dx = mousePosition.X - centerX;
+        double dy = mousePosition.Y - centerY;
 
         // Atan2 measures from the +X axis, and adding 90 makes a handle straight above the center
         // read as 0 degrees. A mouse directly to the right gives atan2(0, d) = 0, plus 90, which
         // is 90.
-        double angleToAdd = Math.Atan2(dy, dx) * 180.0 / Math.PI + 90.0;
-        angleToAdd = NormalizeAngle(angleToAdd);
+        double angle = Math.Atan2(dy, dx) * 180.0 / Math.PI + 90.0;
+        angle = NormalizeAngle(angle);
 
         item.RenderTransformOrigin = new Point(0.5, 0.5);
         // The angle is absolute, not accumulated: each delta replaces the whole transform based on
         // the current mouse position. Any other RenderTransform on the item is discarded.
-        item.RenderTransform = new RotateTransform(angleToAdd);
+        item.RenderTransform = new RotateTransform(angle);
         UpdateImportedImageScalingMode(item);
 
         UpdateObjectRotationControls();

@@ -124,7 +124,7 @@ namespace Rectalog
                 BorderBrush = new SolidColorBrush(Color.FromRgb(214, 218, 224)),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(6),
-                Padding = new Thickness(BaseRotateLineLength),
+                Padding = new Thickness(14),
                 Background = Brushes.White
             };
             root.Children.Add(box);
@@ -199,7 +199,7 @@ namespace Rectalog
 
             Grid colorRow = new()
             {
-                Margin = new Thickness(0, BaseRotateLineLength, 0, 0),
+                Margin = new Thickness(0, 14, 0, 0),
                 VerticalAlignment = VerticalAlignment.Center
             };
             colorRow.ColumnDefinitions.Add(new() { Width = new GridLength(70) });
@@ -223,8 +223,7 @@ namespace Rectalog
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(0)
             };
-            Grid colorContent = CreateCompactColorPickerContent("#FFFFFF", out Border colorSwatch);
-            colorPicker.Content = colorContent;
+            colorPicker.Content = CreateCompactColorPickerContent("#FFFFFF", out Border colorSwatch);
             Grid.SetColumn(colorPicker, 1);
             colorRow.Children.Add(colorPicker);
             root.Children.Add(colorRow);
@@ -233,7 +232,7 @@ namespace Rectalog
             TextBlock resultSizeText = new()
             {
                 Text = $"変更後サイズ：{currentWidth} × {currentHeight} px",
-                Margin = new Thickness(0, BaseRotateLineLength, 0, 0),
+                Margin = new Thickness(0, 14, 0, 0),
                 Foreground = new SolidColorBrush(Color.FromRgb(90, 95, 104)),
                 FontSize = 12.5
             };
@@ -283,7 +282,7 @@ namespace Rectalog
                 UpdateResultSize();
             }
 
-            void ApplySide(TextBox box, bool canNegative)
+            void NormalizeSide(TextBox box, bool canNegative)
             {
                 // Unparsable text becomes 0. In outer mode negatives are raised to 0, and the box
                 // is rewritten with the normalised value.
@@ -372,14 +371,14 @@ namespace Rectalog
             {
                 Content = "適用",
                 Width = 100,
-                Height = BaseRotateHandleSize,
+                Height = 28,
                 Margin = new Thickness(0, 0, 8, 0)
             };
             Button cancel = new()
             {
                 Content = "キャンセル",
                 Width = 100,
-                Height = BaseRotateHandleSize
+                Height = 28
             };
             StackPanel buttons = new()
             {
@@ -403,10 +402,10 @@ namespace Rectalog
                 // Normalising each box first means the int.Parse calls below always see a valid
                 // integer. Unparsable text becomes 0, and in outer mode negatives become 0; in
                 // inner mode negatives survive this step and are floored to 0 below.
-                ApplySide(topBox, innerRadio.IsChecked == true);
-                ApplySide(rightBox, innerRadio.IsChecked == true);
-                ApplySide(bottomBox, innerRadio.IsChecked == true);
-                ApplySide(leftBox, innerRadio.IsChecked == true);
+                NormalizeSide(topBox, innerRadio.IsChecked == true);
+                NormalizeSide(rightBox, innerRadio.IsChecked == true);
+                NormalizeSide(bottomBox, innerRadio.IsChecked == true);
+                NormalizeSide(leftBox, innerRadio.IsChecked == true);
                 UpdateResultSize();
                 // Inner margins are clamped to at most (width-1)+(height-1), so a 100×50 picture
                 // allows no more than 148 per side. Outer margins are left unclamped here.
@@ -535,16 +534,16 @@ namespace Rectalog
 
                 // Polyline points are relative to the element, so both the points and the canvas
                 // offset are scaled. Otherwise the shape would keep its size or drift.
-                if (child is System.Windows.Shapes.Polyline arrow)
+                if (child is System.Windows.Shapes.Polyline polyline)
                 {
-                    for (int i = 0; i < arrow.Points.Count; i++)
+                    for (int i = 0; i < polyline.Points.Count; i++)
                     {
-                        MWPoint p = arrow.Points[i];
-                        arrow.Points[i] = new MWPoint(p.X * scaleX, p.Y * scaleY);
+                        MWPoint p = polyline.Points[i];
+                        polyline.Points[i] = new MWPoint(p.X * scaleX, p.Y * scaleY);
                     }
-                    Canvas.SetLeft(arrow, GetCanvasLeft(arrow) * scaleX);
-                    Canvas.SetTop(arrow, GetCanvasTop(arrow) * scaleY);
-                    arrow.StrokeThickness *= Math.Max(scaleX, scaleY);
+                    Canvas.SetLeft(polyline, GetCanvasLeft(polyline) * scaleX);
+                    Canvas.SetTop(polyline, GetCanvasTop(polyline) * scaleY);
+                    polyline.StrokeThickness *= Math.Max(scaleX, scaleY);
                     continue;
                 }
             }
@@ -612,7 +611,7 @@ namespace Rectalog
             {
                 BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#D6DAE0")),
                 BorderThickness = new Thickness(1),
-                Padding = new Thickness(BaseRotateLineLength),
+                Padding = new Thickness(14),
                 CornerRadius = new CornerRadius(4)
             };
             Grid.SetRow(resizeBorder, 0);
@@ -680,14 +679,14 @@ namespace Rectalog
             {
                 Content = "OK",
                 Width = 100,
-                Height = BaseRotateHandleSize,
+                Height = 28,
                 Margin = new Thickness(0, 0, 8, 0)
             };
             Button cancel = new()
             {
                 Content = "キャンセル",
                 Width = 100,
-                Height = BaseRotateHandleSize
+                Height = 28
             };
 
             StackPanel buttons = new()
@@ -774,7 +773,7 @@ namespace Rectalog
                 return;
             }
 
-            // The parse here is culture-invariant, while ApplySide uses int.TryParse with the
+            // The parse here is culture-invariant, while NormalizeSide uses int.TryParse with the
             // current culture. Stepped values therefore only round-trip when they are whole
             // numbers.
             if (!double.TryParse(box.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))

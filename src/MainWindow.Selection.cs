@@ -442,8 +442,8 @@ namespace Rectalog
 
                 flipX = projectionX < 0;
                 flipY = projectionY < 0;
-                double selectionAbsWidth = Math.Abs(projectionX);
-                double selectionAbsHeight = Math.Abs(projectionY);
+                double absProjectionX = Math.Abs(projectionX);
+                double absProjectionY = Math.Abs(projectionY);
 
                 double baseWidth = state.InitialWidth;
                 double baseHeight = state.InitialHeight;
@@ -452,15 +452,15 @@ namespace Rectalog
                 // 60, the scale is (12000+3000)/12500 = 1.2, which gives 120x60. For a size of
                 // near zero the scale stays at 1.
                 double baseDiagonalSq = baseWidth * baseWidth + baseHeight * baseHeight;
-                double widthAreaScale = baseDiagonalSq > 0.0001
-                    ? (selectionAbsWidth * baseWidth + selectionAbsHeight * baseHeight) / baseDiagonalSq
+                double cornerScale = baseDiagonalSq > 0.0001
+                    ? (absProjectionX * baseWidth + absProjectionY * baseHeight) / baseDiagonalSq
                     : 1d;
 
-                // Minimumdimensies ook behouden wanneer de vorm kleiner wordt.
-                widthAreaScale = Math.Max(widthAreaScale, Math.Max(minSize / Math.Max(0.001, baseWidth), minSize / Math.Max(0.001, baseHeight)));
+                // The minimum size still holds when the shape shrinks.
+                cornerScale = Math.Max(cornerScale, Math.Max(minSize / Math.Max(0.001, baseWidth), minSize / Math.Max(0.001, baseHeight)));
 
-                width = baseWidth * widthAreaScale;
-                height = baseHeight * widthAreaScale;
+                width = baseWidth * cornerScale;
+                height = baseHeight * cornerScale;
 
                 double centerSignX = flipX ? -directionSignX : directionSignX;
                 double centerSignY = flipY ? -directionSignY : directionSignY;
@@ -469,7 +469,6 @@ namespace Rectalog
                     + (axisY * (centerSignY * height / 2d));
             }
 
-            // Bestaande ongelijke schaal van het item respecteren en combineren met richtingkeringen.
             double left = center.X - width / 2d;
             double top = center.Y - height / 2d;
             bool isAxisAlignedDrag = dragDirection == "Left" || dragDirection == "Right"
@@ -570,8 +569,8 @@ namespace Rectalog
 
                         if (preserveAspectOnCorners)
                         {
-                            // De hoekvormen behouden hun oorspronkelijke aspectverhouding.
-                            // Schaal ze uniform met een proportionele heuristiek.
+                            // Corner handles keep the original aspect ratio by scaling
+                            // uniformly with a proportional heuristic.
                             double baseWidth = initialWidth;
                             double baseHeight = initialHeight;
                             double baseDiagonalSq = baseWidth * baseWidth + baseHeight * baseHeight;
@@ -588,7 +587,7 @@ namespace Rectalog
                         }
                         else
                         {
-                            // Breedte en hoogte via de hoekgreep vrij vergroten/verkleinen.
+                            // The corner handle sizes width and height freely.
                             width = Math.Max(minSize, projectionX);
                             height = Math.Max(minSize, projectionY);
                         }
@@ -683,13 +682,13 @@ namespace Rectalog
                 double angle = (Math.Atan2(mouse.Y - centerY, mouse.X - centerX) * 180d / Math.PI) + 90d;
                 angle = NormalizeAngle(angle);
 
-                // The second and third outputs are used as the horizontal and vertical scale, so
-                // rotating the bubble keeps its size and mirroring.
-                GetBubbleTransformState(bubblePath, out double scaleY, out double scaleX, out double scaleXVertical);
-                ApplyBubbleTransform(bubblePath, angle, scaleX, scaleXVertical);
+                // The current scale is read back and reapplied, so rotating the bubble keeps its
+                // size and mirroring.
+                GetBubbleTransformState(bubblePath, out _, out double scaleX, out double scaleY);
+                ApplyBubbleTransform(bubblePath, angle, scaleX, scaleY);
                 bubbleRotationAngle = angle;
                 bubbleScaleX = scaleX;
-                bubbleScaleY = scaleXVertical;
+                bubbleScaleY = scaleY;
                 UpdateBubbleTransformAdorner();
                 UpdateObjectRotationControls();
                 MarkModified();

@@ -1,4 +1,3 @@
-#pragma warning disable CS0108, IDE0079
 using System;
 using System.CodeDom.Compiler;
 using System.Globalization;
@@ -258,11 +257,11 @@ public partial class MainWindow : Window {
             out double constrainedW, out double constrainedH);
         // The origin is placed from the constrained size, not the raw drag, so the shape stays
         // anchored at the start corner.
-        double left2 = dx < 0 ? dragStart.X - constrainedW : dragStart.X;
-        double top2 = dy < 0 ? dragStart.Y - constrainedH : dragStart.Y;
+        double pathLeft = dx < 0 ? dragStart.X - constrainedW : dragStart.X;
+        double pathTop = dy < 0 ? dragStart.Y - constrainedH : dragStart.Y;
 
-        Canvas.SetLeft(path, left2);
-        Canvas.SetTop(path, top2);
+        Canvas.SetLeft(path, pathLeft);
+        Canvas.SetTop(path, pathTop);
         path.Width = constrainedW;
         path.Height = constrainedH;
         path.Data = CreateBubbleGeometry(bubbleType, tail, constrainedW, constrainedH);
@@ -282,7 +281,7 @@ public partial class MainWindow : Window {
         // SVG tail tip positions:
         //   TopLeft=28, TopRight=72, Left=28, Right=72
         //   BottomLeft=28, BottomRight=72, Center=50
-        int tipX = tail switch {
+        double tipCoord = tail switch {
             "TopLeft" => 28,
             "TopRight" => 72,
             "Left" => 28,
@@ -292,7 +291,6 @@ public partial class MainWindow : Window {
             "Center" => 50,
             _ => 50,
         };
-        double tipCoord = tipX;
 
         bool isTopTail = tail == "TopLeft" || tail == "TopRight";
         bool isLeftTail = tail == "Left";
@@ -322,7 +320,7 @@ public partial class MainWindow : Window {
 
             // Each cloud tail is two small blobs drawn after the body; any name not listed,
             // including BottomLeft, gets the bottom-left pair.
-            string base_ = tail switch {
+            string tailBlobs = tail switch {
                 "TopLeft" =>
                     "M 24,20 C 18,14 20,8 27,7 C 34,6 38,12 35,17 Z " +
                     "M 16,8 C 12,4 14,0 19,0 C 24,0 26,4 23,8 Z",
@@ -345,12 +343,12 @@ public partial class MainWindow : Window {
                     "M 26,80 C 18,79 14,85 18,91 C 22,97 29,94 30,88 Z " +
                     "M 12,92 C 6,91 3,96 7,100 C 11,104 16,101 15,96 Z",
             };
-            return Geometry.Parse(cloudBody + base_);
+            return Geometry.Parse(cloudBody + tailBlobs);
         }
 
         // ---- 左右の尾 ----
         if (isLeftTail) {
-            Geometry body = type switch {
+            return type switch {
                 "Rounded" => Geometry.Parse(
                     "M 18,8 L 88,8 Q 96,8 96,18 L 96,82 Q 96,92 86,92 L 18,92 Q 8,92 8,82 " +
                     "L 8,60 L 0,50 L 8,40 L 8,18 Q 8,8 18,8 Z"),
@@ -365,10 +363,9 @@ public partial class MainWindow : Window {
                     "M 52,6 C 78,6 96,24 96,50 C 96,76 78,94 52,94 C 30,94 14,82 9,63 " +
                     "L 0,50 L 9,37 C 14,18 30,6 52,6 Z"),
             };
-            return body;
         }
         if (isRightTail) {
-            Geometry body = type switch {
+            return type switch {
                 "Rounded" => Geometry.Parse(
                     "M 12,8 L 82,8 Q 92,8 92,18 L 92,40 L 100,50 L 92,60 L 92,82 " +
                     "Q 92,92 82,92 L 12,92 Q 4,92 4,82 L 4,18 Q 4,8 12,8 Z"),
@@ -382,7 +379,6 @@ public partial class MainWindow : Window {
                     "M 48,6 C 70,6 86,18 91,37 L 100,50 L 91,63 " +
                     "C 86,82 70,94 48,94 C 22,94 4,76 4,50 C 4,24 22,6 48,6 Z"),
             };
-            return body;
         }
 
         // ---- 下寄り尾 / 上寄り尾 ----
@@ -474,7 +470,7 @@ public partial class MainWindow : Window {
                 $"C 4,38 22,{pad} {tipCoord - 8},{pad} " +
                 $"L {tipCoord},{tailY} " +
                 $"L {tipCoord + 8},{pad} " +
-                $"C {tipCoord + 18},{pad} 40,{pad} {50},{pad} Z");
+                $"C {tipCoord + 18},{pad} 40,{pad} 50,{pad} Z");
         }
         else {
             // 下寄り尾

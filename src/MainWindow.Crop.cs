@@ -121,9 +121,9 @@ public partial class MainWindow {
                 // For a corner, the axis the pointer has moved further in proportion wins.
                 // Example: from 200x100, dragging the bottom-right corner by (+50, +10) gives
                 // scales 1.25 and 1.1, so width becomes 250 and height follows from the ratio.
-                var widthScaleX = (left ? rect.Width - delta.X : rect.Width + delta.X) / Math.Max(1, rect.Width);
-                var widthScaleY = (top ? rect.Height - delta.Y : rect.Height + delta.Y) / Math.Max(1, rect.Height);
-                var dominantScale = Math.Abs(widthScaleX - 1) >= Math.Abs(widthScaleY - 1) ? widthScaleX : widthScaleY;
+                var scaleX = (left ? rect.Width - delta.X : rect.Width + delta.X) / Math.Max(1, rect.Width);
+                var scaleY = (top ? rect.Height - delta.Y : rect.Height + delta.Y) / Math.Max(1, rect.Height);
+                var dominantScale = Math.Abs(scaleX - 1) >= Math.Abs(scaleY - 1) ? scaleX : scaleY;
                 desiredWidth = rect.Width * dominantScale;
             }
 

@@ -301,11 +301,10 @@ namespace Rectalog
             suppressDrawInlineSync = true;
             if (DrawStrokeWidthSlider != null)
             {
-                double stepValue = Math.Clamp(
+                DrawStrokeWidthSlider.Value = Math.Clamp(
                     GetStrokeWidth(),
                     DrawStrokeWidthSlider.Minimum,
                     DrawStrokeWidthSlider.Maximum);
-                DrawStrokeWidthSlider.Value = stepValue;
             }
             if (DrawStrokeWidthValueText != null)
                 DrawStrokeWidthValueText.Text = Math.Round(GetStrokeWidth()).ToString("0");
@@ -332,8 +331,7 @@ namespace Rectalog
                 string? picked = ShowAdvancedColorPicker(originalHex,
                     previewHex =>
                     {
-                        Brush b = BrushFromHex(previewHex);
-                        selectedShape.Stroke = b;
+                        selectedShape.Stroke = BrushFromHex(previewHex);
                         if (isFilled) selectedShape.Fill = BrushFromHex(previewHex);
                         if (DrawColorPreview != null)
                             DrawColorPreview.Background = BrushFromHex(previewHex);
@@ -562,7 +560,7 @@ namespace Rectalog
                 string tag = grid.Tag?.ToString() ?? string.Empty;
                 if (tag == "ImageItem" && grid.Uid.StartsWith("BubbleMaterial:", StringComparison.Ordinal))
                     return "吹き出し素材";
-                if (tag == "ImageItem" && grid.Uid.StartsWith("BootstrapIcon:", StringComparison.Ordinal))
+                if (tag == "ImageItem" && grid.Uid.StartsWith(BootstrapIconUidPrefix, StringComparison.Ordinal))
                     return "アイコン";
                 return tag == "TextItem" ? "文字" : tag == "ImageItem" ? "画像" : "オブジェクト";
             }

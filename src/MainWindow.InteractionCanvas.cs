@@ -51,7 +51,7 @@ namespace Rectalog
 
             // Allowed squared RGB distance from the ideal blend line; 972 is 18*18*3, so each
             // channel may be about 18 levels off.
-            double maxLutError2 = 972d;
+            double maxBlendError2 = 972d;
             // The reference color must sit clearly away from the target. With tolerance 32 it must
             // be at least 40 levels away in squared RGB distance (1600), so the blend direction is
             // not mostly noise.
@@ -206,11 +206,11 @@ namespace Rectalog
                     double abB = targetB - refB;
                     double abG = targetG - refG;
                     double abR = targetR - refR;
-                    double abln = abB * abB + abG * abG + abR * abR;
+                    double abLength2 = abB * abB + abG * abG + abR * abR;
 
                     // Guards the division below when the reference and target colors are nearly
                     // the same.
-                    if (abln < 1d)
+                    if (abLength2 < 1d)
                     {
                         continue;
                     }
@@ -222,7 +222,7 @@ namespace Rectalog
                     // t is where the source pixel projects on the line from the reference (0) to
                     // the target (1). For example, a pixel halfway between a white background and
                     // a black target gives t of about 0.5.
-                    double t = ((acB * abB) + (acG * abG) + (acR * abR)) / abln;
+                    double t = ((acB * abB) + (acG * abG) + (acR * abR)) / abLength2;
                     // Pixels at the very ends are skipped. Values near 0 are plain background, and
                     // values near 1 would already have been caught by the flood fill's tolerance.
                     if (t < 0.015 || t >= 0.995)
@@ -231,16 +231,16 @@ namespace Rectalog
                     }
 
                     // 背景へ向かう線形アンチエイリアスとして一致するか確認します。
-                    double lutB = refB + t * abB;
-                    double lutG = refG + t * abG;
-                    double lutR = refR + t * abR;
+                    double blendB = refB + t * abB;
+                    double blendG = refG + t * abG;
+                    double blendR = refR + t * abR;
 
-                    double dLutB = srcB - lutB;
-                    double dLutG = srcG - lutG;
-                    double dLutR = srcR - lutR;
-                    double lutError2 = dLutB * dLutB + dLutG * dLutG + dLutR * dLutR;
+                    double dBlendB = srcB - blendB;
+                    double dBlendG = srcG - blendG;
+                    double dBlendR = srcR - blendR;
+                    double blendError2 = dBlendB * dBlendB + dBlendG * dBlendG + dBlendR * dBlendR;
 
-                    if (lutError2 > maxLutError2)
+                    if (blendError2 > maxBlendError2)
                     {
                         continue;
                     }
@@ -443,9 +443,7 @@ namespace Rectalog
 
             // Right-clicks outside the image leave the paste point and any menu as they were.
             Point point = e.GetPosition(DrawingCanvas);
-            int imageWidthForPointCheck = currentBitmap.PixelWidth;
-            int imageHeightForPointCheck = currentBitmap.PixelHeight;
-            if (point.X < 0 || point.Y < 0 || point.X > imageWidthForPointCheck || point.Y > imageHeightForPointCheck)
+            if (point.X < 0 || point.Y < 0 || point.X > currentBitmap.PixelWidth || point.Y > currentBitmap.PixelHeight)
             {
                 return;
             }
@@ -590,9 +588,8 @@ namespace Rectalog
                     return false;
                 }
 
-                Visual canvasVisual = DrawingCanvas;
                 Rect bounds = new Rect(0, 0, w, h);
-                Rect canvasBounds = element.TransformToAncestor(canvasVisual).TransformBounds(bounds);
+                Rect canvasBounds = element.TransformToAncestor(DrawingCanvas).TransformBounds(bounds);
                 return canvasBounds.Contains(canvasPoint);
             }
             catch

@@ -327,10 +327,10 @@ namespace Rectalog
             // 選択中のクロップマーカーだけを解除する。
             // WorkspaceHostはCaptureMouse() - > キャプチャ中でもPreviewは必ず発火するため、
             // ここで感知できる。MouseLeftButtonDownに任せるとキャプチャ中に発火しない。
-            var outsideThumb = FindAncestor<Thumb>(originalSource);
+            var pressedThumb = FindAncestor<Thumb>(originalSource);
             // A press on a crop handle must reach the handle's own drag logic, so it does not
             // clear the crop.
-            if (outsideThumb != null && IsCropHandleThumb(outsideThumb))
+            if (pressedThumb != null && IsCropHandleThumb(pressedThumb))
                 return;
 
             // Only a press outside the canvas clears the crop range; the crop tool itself stays

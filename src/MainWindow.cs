@@ -288,11 +288,9 @@ public partial class MainWindow : Window
             // CreateCropSelectionFromSize clamps each side to at least 1 pixel and at most the
             // image size.
             UpdateCropInlineControls(true);
-            var initialW = currentBitmap.PixelWidth;
-            var initialH = currentBitmap.PixelHeight;
             if (createFixedSelection)
             {
-                CreateCropSelectionFromSize(initialW, initialH);
+                CreateCropSelectionFromSize(currentBitmap.PixelWidth, currentBitmap.PixelHeight);
             }
             StatusText.Text = "サイズ割り当て：数値または枠で範囲を調整して「実行」を押してください。";
         }

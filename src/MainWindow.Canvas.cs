@@ -237,21 +237,19 @@ public partial class MainWindow
             Columns = 8,
             Rows = 2
         };
-        // capturedHex gives each click handler its own copy of the swatch value.
         foreach (string hex in presetColors)
         {
-            string capturedHex = hex;
             Button presetButton = new Button
             {
                 Height = 27,
                 Margin = new Thickness(2),
-                Background = BrushFromHex(capturedHex),
+                Background = BrushFromHex(hex),
                 BorderBrush = new SolidColorBrush(Color.FromRgb(185, 190, 198)),
                 BorderThickness = new Thickness(1),
-                Tag = capturedHex,
+                Tag = hex,
                 Cursor = Cursors.Hand,
                 FocusVisualStyle = null,
-                ToolTip = capturedHex
+                ToolTip = hex
             };
             // The replacement template is just a Border bound to the button's own colours. This
             // stops the default button chrome from hiding the swatch colour and drawing a hover
@@ -264,9 +262,9 @@ public partial class MainWindow
             presetButton.Click += (_, _) =>
             {
                 // If the preset fails to parse, the current colour is kept.
-                selected = ParseRgbColorString(capturedHex, selected);
+                selected = ParseRgbColorString(hex, selected);
                 RgbToHsv(selected, out currentHue, out currentSaturation, out currentValue);
-                hexBox.Text = capturedHex;
+                hexBox.Text = hex;
                 livePreview?.Invoke(ColorToRgbHex(selected));
                 UpdateDialogVisuals();
             };
@@ -369,7 +367,7 @@ public partial class MainWindow
                 return;
 
             // Only text that the user typed is applied. Programmatic writes such as a preset click
-            // (hexBox.Text = capturedHex) happen while the box has no focus, so they change
+            // (hexBox.Text = hex) happen while the box has no focus, so they change
             // nothing here. Nor do the mouse-up calls from the SV field or the hue lane, unless
             // the box still holds keyboard focus.
             if (!hexBox.IsKeyboardFocusWithin)

@@ -503,22 +503,22 @@ public partial class MainWindow
             return;
         }
 
-        if (element is Grid componentGrid && componentGrid.Tag?.ToString() == "TextItem")
+        if (element is Grid textGrid && textGrid.Tag?.ToString() == "TextItem")
         {
-            var componentFlipX = GetGenericObjectFlipX(componentGrid);
-            var componentFlipY = GetGenericObjectFlipY(componentGrid);
+            var textFlipX = GetGenericObjectFlipX(textGrid);
+            var textFlipY = GetGenericObjectFlipY(textGrid);
             if (mirrorX)
             {
-                componentFlipX = !componentFlipX;
+                textFlipX = !textFlipX;
             }
 
             if (mirrorY)
             {
-                componentFlipY = !componentFlipY;
+                textFlipY = !textFlipY;
             }
 
-            SetGenericObjectFlipState(componentGrid, componentFlipX, componentFlipY);
-            ApplyGenericObjectTransform(componentGrid, GetElementAngle(componentGrid), componentFlipX, componentFlipY);
+            SetGenericObjectFlipState(textGrid, textFlipX, textFlipY);
+            ApplyGenericObjectTransform(textGrid, GetElementAngle(textGrid), textFlipX, textFlipY);
             return;
         }
 

@@ -74,7 +74,7 @@ namespace Rectalog
                 }
             };
             Canvas.SetLeft(infoChip, Math.Max(8, (ownerArea.Width - infoChip.Width) / 2));
-            Canvas.SetTop(infoChip, BaseRotateLineLength);
+            Canvas.SetTop(infoChip, 14);
             pickerRoot.Children.Add(infoChip);
 
             // The lens shows a 5×5 pixel neighbourhood; 100 bytes is 5 rows × 5 pixels × 4 bytes
@@ -203,9 +203,7 @@ namespace Rectalog
                 WpfPoint pointer = pickerRoot.PointFromScreen(new WpfPoint(screenPoint.X, screenPoint.Y));
                 Canvas.SetLeft(lens, pointer.X - lens.Width / 2);
                 Canvas.SetTop(lens, pointer.Y - lens.Height / 2);
-                int sampleX = screenPoint.X;
-                int sampleY = screenPoint.Y;
-                RefreshPixels(sampleX, sampleY);
+                RefreshPixels(screenPoint.X, screenPoint.Y);
                 // Set on every update so the system arrow stays hidden behind the lens while it
                 // moves.
                 Mouse.OverrideCursor = System.Windows.Input.Cursors.None;

@@ -210,8 +210,7 @@ public partial class MainWindow
     {
         if (element is Line || element is Polyline)
         {
-            var geometryBounds = ((Shape)element).RenderedGeometry?.Bounds ?? Rect.Empty;
-            return geometryBounds;
+            return ((Shape)element).RenderedGeometry?.Bounds ?? Rect.Empty;
         }
 
         double width = double.IsFinite(element.Width) && element.Width > 0 ? element.Width : element.ActualWidth;

@@ -336,15 +336,15 @@ namespace Rectalog
                     else if (string.Equals(imageGrid.Uid, "SvgMaterial", StringComparison.Ordinal))
                     {
                         string materialSourcePath = state.ObjectSourcePath ?? "";
-                        string baseColor = NormalizeHexColor(state.ObjectColor, "#FFFFFF");
-                        string lightColor = NormalizeHexColor(state.ObjectSecondaryColor, "#000000");
-                        string depthColor = NormalizeHexColor(state.ObjectTertiaryColor, "#2F80ED");
+                        string fillColor = NormalizeHexColor(state.ObjectColor, "#FFFFFF");
+                        string strokeColor = NormalizeHexColor(state.ObjectSecondaryColor, "#000000");
+                        string shadowColor = NormalizeHexColor(state.ObjectTertiaryColor, "#2F80ED");
                         SetSvgMaterialMetadata(
                             imageGrid,
                             materialSourcePath,
-                            baseColor,
-                            lightColor,
-                            depthColor,
+                            fillColor,
+                            strokeColor,
+                            shadowColor,
                             state.ObjectShadowEnabled);
                         AddSvgAxisStretchHandles(imageGrid);
                     }

@@ -61,7 +61,7 @@ namespace Rectalog
             TextBlock icon = new TextBlock
             {
                 Text = "⚠",
-                FontSize = BaseRotateHandleSize,
+                FontSize = 28,
                 Foreground = new SolidColorBrush(Color.FromRgb(214, 156, 0)),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 16, 0)

@@ -217,12 +217,12 @@ public partial class MainWindow
         /// <summary>
         /// The font family drop-down closed; applies whatever family it now shows.
         /// </summary>
-        internal void OnDialogEventRaised(object? sender, EventArgs e) => RefreshTextSettings(false);
+        internal void OnFontFamilyDropDownClosed(object? sender, EventArgs e) => RefreshTextSettings(false);
 
         /// <summary>
         /// The font family box lost focus; applies a typed family name.
         /// </summary>
-        internal void OnDialogRoutedRefresh(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnFontFamilyLostFocus(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>
         /// A size was picked from the list or matched while typing. An editable combo box updates
@@ -243,12 +243,12 @@ public partial class MainWindow
         /// <summary>
         /// The font size drop-down closed; the shown size is normalized and applied.
         /// </summary>
-        internal void OnDialogValueChanged(object? sender, EventArgs e) => CommitFontSizeText();
+        internal void OnFontSizeDropDownClosed(object? sender, EventArgs e) => CommitFontSizeText();
 
         /// <summary>
         /// The font size box lost focus; the typed size is normalized and applied.
         /// </summary>
-        internal void OnTextOptionToggled(object sender, RoutedEventArgs e) => CommitFontSizeText();
+        internal void OnFontSizeLostFocus(object sender, RoutedEventArgs e) => CommitFontSizeText();
 
         /// <summary>
         /// The font size combo box's template is in place, so its editable text box can be hooked.
@@ -328,49 +328,49 @@ public partial class MainWindow
         // current state, which SyncCurrentTextStyleFromDialog reads.
 
         /// <summary>The bold box was checked.</summary>
-        internal void OnBoldToggled(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnBoldChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The bold box was unchecked.</summary>
-        internal void OnItalicToggled(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnBoldUnchecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The italic box was checked.</summary>
-        internal void OnUnderlineToggled(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnItalicChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The italic box was unchecked.</summary>
-        internal void OnStrikeToggled(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnItalicUnchecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The underline box was checked.</summary>
-        internal void OnCapsToggled(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnUnderlineChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The underline box was unchecked.</summary>
-        internal void OnOutlineToggled(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnUnderlineUnchecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The vertical-writing box was checked.</summary>
-        internal void OnGlowToggled(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnVerticalChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The vertical-writing box was unchecked.</summary>
-        internal void OnVerticalToggled(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnVerticalUnchecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The anti-alias box was checked.</summary>
-        internal void OnWrapToggled(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnAntiAliasChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The anti-alias box was unchecked.</summary>
-        internal void OnLetterSpacingChanged(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnAntiAliasUnchecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>
         /// The opacity slider moved; the style and its percentage label follow it.
         /// </summary>
-        internal void OnLineSpacingChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => RefreshTextSettings(false);
+        internal void OnOpacitySliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => RefreshTextSettings(false);
 
         #endregion
 
         #region Fill
 
         /// <summary>The single-colour fill card was chosen.</summary>
-        internal void OnFillModeChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(true);
+        internal void OnSingleFillChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(true);
 
         /// <summary>The multi-colour fill card was chosen.</summary>
-        internal void OnFillOpacityChanged(object sender, RoutedEventArgs e) => RefreshTextSettings(true);
+        internal void OnMultiFillChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(true);
 
         /// <summary>
         /// Hooks a multi-colour sub-mode radio (rainbow or two colours) so checking it applies that
@@ -389,16 +389,16 @@ public partial class MainWindow
         private void OnMultiFillOptionChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(true);
 
         /// <summary>The "blend colour boundaries" box was checked.</summary>
-        internal void OnTextPaddingChanged(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnSmoothBoundariesChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The "blend colour boundaries" box was unchecked.</summary>
-        internal void OnTextWeightChanged(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnSmoothBoundariesUnchecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>
         /// The fill mode combo box (which mirrors the sub-mode radios) changed: the matching radio
         /// is checked, then the fill is applied.
         /// </summary>
-        internal void OnFontFamilyChanged(object sender, SelectionChangedEventArgs e)
+        internal void OnFillModeSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!IsDialogLive)
             {
@@ -561,32 +561,32 @@ public partial class MainWindow
         #region Outline and shadow
 
         /// <summary>The outline box was checked.</summary>
-        internal void OnAlignmentChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnOutlineChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The outline box was unchecked.</summary>
-        internal void OnSpacingChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnOutlineUnchecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>
         /// The outline thickness was typed; SyncCurrentTextStyleFromDialog keeps the old value for
         /// text that is no number and clamps the rest to 1..20.
         /// </summary>
-        internal void OnTextContentChanged(object sender, TextChangedEventArgs e) => RefreshTextSettings(false);
+        internal void OnOutlineThicknessTextChanged(object sender, TextChangedEventArgs e) => RefreshTextSettings(false);
 
         internal void OnOutlineThicknessIncrease(object sender, RoutedEventArgs e) => StepOutlineThickness(1);
 
         internal void OnOutlineThicknessDecrease(object sender, RoutedEventArgs e) => StepOutlineThickness(-1);
 
         /// <summary>The shadow box was checked.</summary>
-        internal void OnOpacityChanged(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnShadowChecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The shadow box was unchecked.</summary>
-        internal void OnBlurChanged(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
+        internal void OnShadowUnchecked(object sender, RoutedEventArgs e) => RefreshTextSettings(false);
 
         /// <summary>The shadow blur slider moved.</summary>
-        internal void OnShadowOffsetSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => RefreshTextSettings(false);
+        internal void OnShadowBlurSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => RefreshTextSettings(false);
 
         /// <summary>The shadow opacity slider moved.</summary>
-        internal void OnShadowBlurSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => RefreshTextSettings(false);
+        internal void OnShadowOpacitySliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => RefreshTextSettings(false);
 
         /// <summary>The shadow X offset was typed.</summary>
         internal void OnShadowXTextChanged(object sender, TextChangedEventArgs e) => RefreshTextSettings(false);

@@ -783,55 +783,55 @@ public partial class MainWindow : Window
 
         textDialogTextBox.TextChanged += controller.OnFontFilterTextChanged;
         textDialogFontFamilyComboBox.SelectionChanged += controller.OnFontSelectionChanged;
-        textDialogFontFamilyComboBox.DropDownClosed += controller.OnDialogEventRaised;
-        textDialogFontFamilyComboBox.LostFocus += controller.OnDialogRoutedRefresh;
+        textDialogFontFamilyComboBox.DropDownClosed += controller.OnFontFamilyDropDownClosed;
+        textDialogFontFamilyComboBox.LostFocus += controller.OnFontFamilyLostFocus;
         textDialogFontSizeComboBox.SelectionChanged += controller.OnFontSizeSelectionChanged;
-        textDialogFontSizeComboBox.DropDownClosed += controller.OnDialogValueChanged;
-        textDialogFontSizeComboBox.LostFocus += controller.OnTextOptionToggled;
+        textDialogFontSizeComboBox.DropDownClosed += controller.OnFontSizeDropDownClosed;
+        textDialogFontSizeComboBox.LostFocus += controller.OnFontSizeLostFocus;
         controller.fontSizeEditor = null;
         textDialogFontSizeComboBox.Loaded += controller.OnFontSizeTemplateLoaded;
         controller.AttachFontSizeEditorHandler();
-        textDialogBoldCheckBox.Checked += controller.OnBoldToggled;
-        textDialogBoldCheckBox.Unchecked += controller.OnItalicToggled;
-        textDialogItalicCheckBox.Checked += controller.OnUnderlineToggled;
-        textDialogItalicCheckBox.Unchecked += controller.OnStrikeToggled;
-        textDialogUnderlineCheckBox.Checked += controller.OnCapsToggled;
-        textDialogUnderlineCheckBox.Unchecked += controller.OnOutlineToggled;
-        textDialogVerticalCheckBox.Checked += controller.OnGlowToggled;
-        textDialogVerticalCheckBox.Unchecked += controller.OnVerticalToggled;
-        textDialogAntiAliasCheckBox.Checked += controller.OnWrapToggled;
-        textDialogAntiAliasCheckBox.Unchecked += controller.OnLetterSpacingChanged;
-        textDialogOpacitySlider.ValueChanged += controller.OnLineSpacingChanged;
+        textDialogBoldCheckBox.Checked += controller.OnBoldChecked;
+        textDialogBoldCheckBox.Unchecked += controller.OnBoldUnchecked;
+        textDialogItalicCheckBox.Checked += controller.OnItalicChecked;
+        textDialogItalicCheckBox.Unchecked += controller.OnItalicUnchecked;
+        textDialogUnderlineCheckBox.Checked += controller.OnUnderlineChecked;
+        textDialogUnderlineCheckBox.Unchecked += controller.OnUnderlineUnchecked;
+        textDialogVerticalCheckBox.Checked += controller.OnVerticalChecked;
+        textDialogVerticalCheckBox.Unchecked += controller.OnVerticalUnchecked;
+        textDialogAntiAliasCheckBox.Checked += controller.OnAntiAliasChecked;
+        textDialogAntiAliasCheckBox.Unchecked += controller.OnAntiAliasUnchecked;
+        textDialogOpacitySlider.ValueChanged += controller.OnOpacitySliderChanged;
 
         if (textDialogSingleFillRadio is not null)
         {
-            textDialogSingleFillRadio.Checked += controller.OnFillModeChecked;
+            textDialogSingleFillRadio.Checked += controller.OnSingleFillChecked;
         }
         if (textDialogMultiFillRadio is not null)
         {
-            textDialogMultiFillRadio.Checked += controller.OnFillOpacityChanged;
+            textDialogMultiFillRadio.Checked += controller.OnMultiFillChecked;
         }
         controller.RegisterFillRadioButton(textDialogRainbowFillRadio);
         controller.RegisterFillRadioButton(textDialogTwoColorFillRadio);
         if (textDialogSmoothColorBoundariesCheckBox is not null)
         {
-            textDialogSmoothColorBoundariesCheckBox.Checked += controller.OnTextPaddingChanged;
-            textDialogSmoothColorBoundariesCheckBox.Unchecked += controller.OnTextWeightChanged;
+            textDialogSmoothColorBoundariesCheckBox.Checked += controller.OnSmoothBoundariesChecked;
+            textDialogSmoothColorBoundariesCheckBox.Unchecked += controller.OnSmoothBoundariesUnchecked;
         }
-        textDialogFillModeComboBox.SelectionChanged += controller.OnFontFamilyChanged;
+        textDialogFillModeComboBox.SelectionChanged += controller.OnFillModeSelectionChanged;
         textDialogRainbowDirectionComboBox.SelectionChanged += controller.OnDirectionSelectionChanged;
         controller.RegisterAlignmentRadioButton(textDialogAlignLeftRadio, "");
         controller.RegisterAlignmentRadioButton(textDialogAlignCenterRadio, "");
         controller.RegisterAlignmentRadioButton(textDialogAlignRightRadio, "");
-        textDialogOutlineCheckBox.Checked += controller.OnAlignmentChecked;
-        textDialogOutlineCheckBox.Unchecked += controller.OnSpacingChecked;
-        textDialogOutlineThicknessTextBox.TextChanged += controller.OnTextContentChanged;
+        textDialogOutlineCheckBox.Checked += controller.OnOutlineChecked;
+        textDialogOutlineCheckBox.Unchecked += controller.OnOutlineUnchecked;
+        textDialogOutlineThicknessTextBox.TextChanged += controller.OnOutlineThicknessTextChanged;
         outerThicknessUpButton.Click += controller.OnOutlineThicknessIncrease;
         outerThicknessDownButton.Click += controller.OnOutlineThicknessDecrease;
-        textDialogShadowCheckBox.Checked += controller.OnOpacityChanged;
-        textDialogShadowCheckBox.Unchecked += controller.OnBlurChanged;
-        textDialogShadowBlurSlider.ValueChanged += controller.OnShadowOffsetSliderChanged;
-        textDialogShadowOpacitySlider.ValueChanged += controller.OnShadowBlurSliderChanged;
+        textDialogShadowCheckBox.Checked += controller.OnShadowChecked;
+        textDialogShadowCheckBox.Unchecked += controller.OnShadowUnchecked;
+        textDialogShadowBlurSlider.ValueChanged += controller.OnShadowBlurSliderChanged;
+        textDialogShadowOpacitySlider.ValueChanged += controller.OnShadowOpacitySliderChanged;
         textDialogShadowXTextBox.TextChanged += controller.OnShadowXTextChanged;
         textDialogShadowYTextBox.TextChanged += controller.OnShadowYTextChanged;
         shadowXUpButton.Click += controller.OnShadowXIncrease;

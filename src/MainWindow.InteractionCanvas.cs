@@ -484,7 +484,7 @@ namespace Rectalog
 
             // 右クリック直前が自由ペン・四角ペンの場合は、オブジェクトを掴む範囲を
             // 各線分のBoundsではなく、線全体の外形へ広げます。
-            useDrawMenuMoveBoundsForBottomSelectedFreehand =
+            usePenStrokeMoveBounds =
                 clickedObject is Shape clickedShape && IsPenTag(clickedShape.Tag?.ToString());
 
             selectedElement = clickedObject;

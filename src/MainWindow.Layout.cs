@@ -605,7 +605,7 @@ public partial class MainWindow : Window
         FlipVerticalButton = AddButton(RightControlPanel, FlipVerticalButton_Click, "上下反転");
         ImageImportButton = AddButton(RightControlPanel, ImageImport_Click, "画像を追加");
         ClipboardPasteButton = AddButton(RightControlPanel, ClipboardPasteButton_Click, "貼り付け");
-        SvgMaterialButton = AddButton(RightControlPanel, SvgColorTest_Click, "SVG素材");
+        SvgMaterialButton = AddButton(RightControlPanel, SvgMaterialButton_Click, "SVG素材");
         AddButton(RightControlPanel, HelpTextButton_Click, "左回転・右回転・鏡面・上下反転は、選択中のオブジェクトがあればそれに、なければ土台画像に適用します。「画像を追加」「貼り付け」「SVG素材」は画像をオブジェクトとして重ねます。Ctrl+Vでクリップボードの画像を土台として貼り付けます。");
 
         ObjectOpacityPanel = new StackPanel();

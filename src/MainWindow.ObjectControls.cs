@@ -94,7 +94,7 @@ namespace Rectalog
 
             selectedElement = objects[nextIndex];
             FocusWorkspaceForObjectShortcuts();
-            useDrawMenuMoveBoundsForBottomSelectedFreehand = selectedElement is Shape selectedShape
+            usePenStrokeMoveBounds = selectedElement is Shape selectedShape
                 && IsPenTag(selectedShape.Tag?.ToString());
             UpdateSelectionVisuals();
             UpdateToolHeader();

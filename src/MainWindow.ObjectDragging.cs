@@ -299,7 +299,7 @@ namespace Rectalog
             // The event is marked handled before anything else so the canvas does not also treat
             // this press as the start of a new drawing.
             e.Handled = true;
-            useDrawMenuMoveBoundsForBottomSelectedFreehand = element is Shape drawShape && IsPenTag(drawShape.Tag?.ToString());
+            usePenStrokeMoveBounds = element is Shape drawShape && IsPenTag(drawShape.Tag?.ToString());
             selectedElement = element;
             FocusWorkspaceForObjectShortcuts();
 

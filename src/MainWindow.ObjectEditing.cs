@@ -500,7 +500,7 @@ public partial class MainWindow : Window
             SelectTool(EditorTool.Select);
         }
 
-        useDrawMenuMoveBoundsForBottomSelectedFreehand = element is Shape shape && IsPenTag(shape.Tag?.ToString());
+        usePenStrokeMoveBounds = element is Shape shape && IsPenTag(shape.Tag?.ToString());
         selectedElement = element;
         FocusWorkspaceForObjectShortcuts();
         UpdateSelectionVisuals();
@@ -660,7 +660,7 @@ public partial class MainWindow : Window
         }
 
         selectedElement = newElement;
-        useDrawMenuMoveBoundsForBottomSelectedFreehand = newElement is Shape shape && IsPenTag(shape.Tag?.ToString());
+        usePenStrokeMoveBounds = newElement is Shape shape && IsPenTag(shape.Tag?.ToString());
         UpdateSelectionVisuals();
         UpdateToolHeader();
         UpdateObjectActionButtons();
@@ -697,7 +697,7 @@ public partial class MainWindow : Window
         }
 
         selectedElement = newElement;
-        useDrawMenuMoveBoundsForBottomSelectedFreehand = newElement is Shape shape && IsPenTag(shape.Tag?.ToString());
+        usePenStrokeMoveBounds = newElement is Shape shape && IsPenTag(shape.Tag?.ToString());
         UpdateSelectionVisuals();
         UpdateToolHeader();
         UpdateObjectActionButtons();

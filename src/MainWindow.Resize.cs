@@ -110,14 +110,14 @@ namespace Rectalog
             root.Children.Add(modePanel);
             Grid.SetRow(modePanel, 1);
 
-            CheckBox sameOn = new()
+            CheckBox sameForAllSides = new()
             {
                 Content = "四辺を同じにする",
                 IsChecked = true,
                 Margin = new Thickness(0, 0, 0, 10)
             };
-            root.Children.Add(sameOn);
-            Grid.SetRow(sameOn, 2);
+            root.Children.Add(sameForAllSides);
+            Grid.SetRow(sameForAllSides, 2);
 
             Border box = new()
             {
@@ -248,7 +248,7 @@ namespace Rectalog
                 // With "same on all sides" checked, editing any box copies its text to the other
                 // three. The syncing flag stops those copies from re-entering this handler and
                 // copying again.
-                if (sameOn.IsChecked == true)
+                if (sameForAllSides.IsChecked == true)
                 {
                     // syncing must be reset after the copies, or every later edit would be ignored
                     // until the dialog closes.
@@ -323,7 +323,7 @@ namespace Rectalog
             rightBox.TextChanged += OnMarginTextChanged;
             bottomBox.TextChanged += OnMarginTextChanged;
             leftBox.TextChanged += OnMarginTextChanged;
-            sameOn.Checked += (_, _) => UpdateResultSize();
+            sameForAllSides.Checked += (_, _) => UpdateResultSize();
 
             // The colour is read from the shared colorBoard when it exists; otherwise the swatch
             // shows the colour last stored in selectedColor.

@@ -40,7 +40,7 @@ namespace Rectalog
         {
             // The selection is cleared first, then the visuals and header are refreshed, so they
             // read the empty state.
-            useDrawMenuMoveBoundsForBottomSelectedFreehand = false;
+            usePenStrokeMoveBounds = false;
             selectedElement = null;
             UpdateSelectionVisuals();
             UpdateToolHeader();

@@ -181,9 +181,9 @@ namespace Rectalog
         /// Lets the Select tool move a selected pen stroke by dragging anywhere inside its padded
         /// bounds, when that option is enabled.
         /// </summary>
-        private bool TryBeginBottomSelectedFreehandMove(MouseButtonEventArgs e)
+        private bool TryBeginSelectedPenStrokeMove(MouseButtonEventArgs e)
         {
-            if (currentTool != EditorTool.Select || !useDrawMenuMoveBoundsForBottomSelectedFreehand)
+            if (currentTool != EditorTool.Select || !usePenStrokeMoveBounds)
                 return false;
 
             if (selectedElement is not Shape shape || !IsPenTag(shape.Tag?.ToString()))
@@ -315,7 +315,7 @@ namespace Rectalog
 
             // The freehand move is tried before the Ctrl move; each one marks the event handled
             // when it starts, so only one of them runs.
-            if (TryBeginBottomSelectedFreehandMove(e))
+            if (TryBeginSelectedPenStrokeMove(e))
                 return;
 
             if (TryBeginCtrlMoveSelectedDrawShape(e))

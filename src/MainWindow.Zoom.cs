@@ -450,11 +450,11 @@ public partial class MainWindow
         return bounds.Contains(point);
     }
 
-    private bool CanMoveBottomSelectedFreehandAtCurrentPointer()
+    private bool CanMoveSelectedPenStrokeAtCurrentPointer()
     {
         if (WorkspaceHost is null || DrawingCanvas is null ||
             currentTool != EditorTool.Draw ||
-            !useDrawMenuMoveBoundsForBottomSelectedFreehand ||
+            !usePenStrokeMoveBounds ||
             selectedElement is not Shape shape ||
             !IsPenTag(shape.Tag?.ToString()))
             return false;
@@ -478,7 +478,7 @@ public partial class MainWindow
         {
             WorkspaceHost.Cursor = Cursors.Hand;
         }
-        else if (CanMoveBottomSelectedFreehandAtCurrentPointer() || CanCtrlMoveSelectedDrawShapeAtCurrentPointer())
+        else if (CanMoveSelectedPenStrokeAtCurrentPointer() || CanCtrlMoveSelectedDrawShapeAtCurrentPointer())
         {
             WorkspaceHost.Cursor = Cursors.SizeAll;
         }

@@ -341,7 +341,7 @@ public partial class MainWindow : Window
         {
             // This flag only applies under the Select tool, so it is cleared on every switch to
             // another tool.
-            useDrawMenuMoveBoundsForBottomSelectedFreehand = false;
+            usePenStrokeMoveBounds = false;
         }
 
         currentTool = tool;
